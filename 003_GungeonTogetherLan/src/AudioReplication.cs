@@ -168,6 +168,8 @@ namespace GungeonTogether.Lan {
         public int Dropped { get; private set; }
         public int FailedEvents { get; private set; }
         public int SwitchesApplied { get; private set; }
+        public int HurtDispatched { get; private set; }
+        public int HurtFailed { get; private set; }
 
         public void ObserveClock(int epoch, double senderTime) { sequence.ObserveClock(epoch, senderTime, Time.realtimeSinceStartup); }
 
@@ -188,7 +190,11 @@ namespace GungeonTogether.Lan {
         public void PlayHurt(PlayerController player, int character) {
             if (player == null) return;
             replaying = true;
-            try { AkSoundEngine.SetSwitch("CHR_Player", CharacterCatalog.Identity(character), player.gameObject); AkSoundEngine.PostEvent("Play_CHR_general_hurt_01", player.gameObject); }
+            try {
+                AkSoundEngine.SetSwitch("CHR_Player", CharacterCatalog.Identity(character), player.gameObject);
+                uint playing = AkSoundEngine.PostEvent("Play_CHR_general_hurt_01", player.gameObject); ++HurtDispatched;
+                if (playing == 0 && !DungeonPlugin.Instance.IsSmoke) ++HurtFailed;
+            }
             finally { replaying = false; }
         }
 

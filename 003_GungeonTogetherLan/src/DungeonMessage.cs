@@ -18,5 +18,6 @@ namespace GungeonTogether.Lan
         Equipment = 11,
         Secrets = 12,
         SceneEffects = 13,
+        Rules = 14,
     }
 }

@@ -330,6 +330,9 @@ namespace GungeonTogether.Lan
             if (transport == null) return;
             // The inventory caption is drawn even when the menu is hidden or a smoke run hides it.
             if (Session != null && Session.Mirroring && InventoryBook.BookOpen) InventoryBook.DrawCaption(Session);
+#if GT_CLIENT_HUD
+            if (Session != null && Session.Mirroring && Session.Snapshot != null) clientHud.Draw(Session.Snapshot);
+#endif
             if (IsSmoke && !smokeMenuVisible) return;
             // Styles copy GUI.skin, which can only be read inside OnGUI, so they are built here
             // and not in Awake.
@@ -607,6 +610,9 @@ namespace GungeonTogether.Lan
         private Vector3 smokeCultistStart;
         private int smokeStartAmmo;
         private DesktopSmoke desktopSmoke;
+#if GT_CLIENT_HUD
+        private readonly ClientHud clientHud = new ClientHud();
+#endif
         private float smokeLobbyAt, smokeSecondFloorAt;
         private bool smokeFoyerPassed, smokeDesktopPassed, smokeMenuRequested, smokeMenuVisible;
         private int smokePort = 27639;

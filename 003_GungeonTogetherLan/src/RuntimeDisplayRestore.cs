@@ -128,7 +128,7 @@ namespace GungeonTogether.Lan
                 var mode = options.CurrentPreferredFullscreenMode;
                 // Borderless mode takes its target from the monitor's current resolution, not the
                 // stored preferred size.
-                if (mode == GameOptions.PreferredFullscreenMode.BORDERLESS_MODE)
+                if (mode == GameOptions.PreferredFullscreenMode.BORDERLESS)
                 {
                     width = Screen.currentResolution.width;
                     height = Screen.currentResolution.height;
@@ -136,7 +136,7 @@ namespace GungeonTogether.Lan
                 // Only reapply when the current fullscreen flag already agrees with the preferred
                 // mode; a mode mismatch is left alone so the resolution call below never flips
                 // fullscreen, since it passes the current Screen.fullScreen.
-                var modeMatches = Screen.fullScreen == (mode == GameOptions.PreferredFullscreenMode.FULLSCREEN_MODE);
+                var modeMatches = Screen.fullScreen == (mode == GameOptions.PreferredFullscreenMode.FULLSCREEN);
                 // Values outside 51 to 50000 are treated as unreported and never applied.
                 var reported = width > 50 && height > 50 && width <= 50000 && height <= 50000;
                 var mismatch = modeMatches && reported && (width != Screen.width || height != Screen.height);

@@ -113,6 +113,9 @@ namespace GungeonTogether.Lan {
 				s.Speaker = hostSpeaker; s.Responses.AddRange(hostResponses);
 				s.Selected = (int)AccessTools.Field(typeof(GameUIRoot), "selectedResponse").GetValue(ui);
 			}
+#if GT_NATIVE_INTERFACE
+			NativeInterface.Capture(s, player);   // 004: labels, boss bars, doors and map rooms
+#endif
 			send(s.Encode());
 		}
 		/// <summary>

@@ -283,6 +283,9 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
         harmony=new Harmony("com.gungeontogether.lan.dungeon-0.4.0");
         try{harmony.PatchAll(typeof(DungeonPlugin).Assembly);}
         catch(Exception failure){if(IsSmoke){Log("GT_DUNGEON_SMOKE_FAIL: patch initialization: "+failure);Application.Quit();}throw;}
+#if GT_RUN_OWNERSHIP
+        NativeRunOwnership.InitializeOptionalCompatibility(harmony,Log);
+#endif
         menuLanguage="en";
         LobbyRules.SeparateMoney=Config.Bind("RunRules","SeparateMoney",false,"Credit enemy money to the last attacking player; split boss money.").Value;
         LobbyRules.SeparateKeys=Config.Bind("RunRules","SeparateKeys",false,"Separate keys for each player.").Value;

@@ -417,7 +417,7 @@ public sealed class DungeonSession : IDisposable
             if (type == DungeonMessage.SceneEffects)
             {
                 EffectsState state = EffectsState.Decode(bytes);
-                if (Mirroring && state.Epoch == epoch) SceneEffects.Apply(state); return;
+                if (Mirroring && state.Epoch == epoch) { SceneEffects.Apply(state); if (SceneEffects.LastState == state) Interface.Apply(state); } return;
             }
             if (type == DungeonMessage.Equipment)
             {

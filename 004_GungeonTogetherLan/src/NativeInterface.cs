@@ -134,7 +134,7 @@ namespace GungeonTogether.Lan
                         health += part;
                 // Slot is the index into Bosses(), which Apply uses to match each bar back to the
                 // same controller.
-                state.Bosses.Add(new BossBarState { Slot = (byte)slot, Health = Mathf.Clamp01(health), Name = boss.bossNameLabel.Text.CleanHudName() });
+                state.Bosses.Add(new BossBarState { Slot = (byte)slot, Health = Mathf.Clamp01(health), Name = WorldSnapshot.CleanHudName(boss.bossNameLabel.Text) });
             }
             if (hostDoors == null)
                 hostDoors = UnityEngine.Object.FindObjectsOfType<DungeonDoorController>();

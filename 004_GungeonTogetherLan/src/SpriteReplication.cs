@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using Dungeonator;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace GungeonTogether.Lan
 {

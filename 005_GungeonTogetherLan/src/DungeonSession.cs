@@ -380,7 +380,7 @@ namespace GungeonTogether.Lan
             // The guest's own generation context and prefab are saved once, so Dispose can restore
             // them after the host's values are imported.
             if (clientOriginalContext == null) clientOriginalContext = NativeWorld.ExportGenerationContext();
-            if (epoch == 1) clientOriginalPrefab = GameManager.LastUsedPlayerPrefab;
+            if (epoch == 1) clientOriginalPrefab = GameManager.PlayerPrefabForNewGame;
             if (!string.IsNullOrEmpty(command.GenerationData)) NativeWorld.ImportGenerationContext(command.GenerationData);
             hostCharacter = command.HostCharacter;
             GuestCharacter = command.GuestCharacter;

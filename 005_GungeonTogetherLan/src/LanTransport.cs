@@ -18,16 +18,24 @@ namespace GungeonTogether.Lan
         private Socket listener, peer;
         private IAsyncResult connecting;
         private readonly List<byte> incoming = new List<byte>();
-        private readonly Queue<byte[]> outgoing = new Queue<byte[]>();
+        private readonly List<byte[]> outgoing = new List<byte[]>();
+        private readonly List<double> enqueued = new List<double>();
+        private readonly Dictionary<byte, byte[]> latest = new Dictionary<byte, byte[]>();
         private int offset, queued;
         private string code, fingerprint;
-        private double started, received, sent;
+        private double started, received, sent, pinged;
         private readonly Func<double> clock;
         public bool IsHost { get; private set; }
         public bool Connected { get; private set; }
         public bool Active { get { return listener != null || peer != null; } }
         public int BoundPort { get; private set; }
         public string Status { get; private set; }
+        /// <summary>Seconds of silence before the link is dropped.</summary>
+        public double InactivityTimeout { get; set; }
+        public double RoundTripMilliseconds { get; private set; }
+        public int ReplacedFrames { get; private set; }
+        public int PendingBytes { get { return queued - offset; } }
+        public double OldestPendingMilliseconds { get { return enqueued.Count == 0 ? 0 : (clock() - enqueued[0]) * 1000; } }
 
         public event Action<byte[]> PacketReceived;
         public event Action ConnectedEvent;
@@ -42,6 +50,7 @@ namespace GungeonTogether.Lan
         {
             this.clock = clock;
             Status = "Offline";
+            InactivityTimeout = 15;
         }
 
         private void Prepare(string sessionCode, string gameFingerprint)
@@ -109,7 +118,7 @@ namespace GungeonTogether.Lan
         {
             peer.Blocking = false;
             peer.NoDelay = true;
-            started = received = sent = clock();
+            started = received = sent = pinged = clock();
             using (var ms = new MemoryStream())
             using (var w = new BinaryWriter(ms))
             {
@@ -132,16 +141,49 @@ namespace GungeonTogether.Lan
             Enqueue(data);
         }
 
-        private void Enqueue(byte[] data)
+        /// <summary>Like Send, but a newer unsent frame of the same message type (first byte) replaces this one.
+        /// The newer frame goes to the end of the queue, so frames sent before it stay ahead.</summary>
+        public void SendLatest(byte[] data)
+        {
+            Send(data);
+            if (!Connected)
+                return;
+            byte[] old;
+            int at = latest.TryGetValue(data[0], out old) ? outgoing.IndexOf(old) : -1;
+            if (at > 0 || (at == 0 && offset == 0))
+            {
+                outgoing.RemoveAt(at);
+                enqueued.RemoveAt(at);
+                queued -= old.Length;
+                ReplacedFrames++;
+            }
+            latest[data[0]] = outgoing[outgoing.Count - 1];
+        }
+
+        /// <summary>Writes queued frames now, as Poll does; a failure drops the link on the next Poll.</summary>
+        public void FlushPending()
+        {
+            try
+            {
+                if (Connected)
+                    Flush();
+            }
+            catch
+            {
+            }
+        }
+
+        private void Enqueue(byte[] data, int? header = null)
         {
             if (queued + data.Length + 4 > MaxQueuedBytes)
                 throw new IOException("Peer is too slow; queue limit reached.");
             var frame = new byte[data.Length + 4];
-            int n = data.Length;
+            int n = header ?? data.Length;   // -1 ping, -2 pong: 8 bytes of the pinging side's clock
             for (int i = 0; i < 4; i++)
                 frame[i] = (byte)(n >> (8 * i));   // portable explicit LE
             Buffer.BlockCopy(data, 0, frame, 4, data.Length);
-            outgoing.Enqueue(frame);
+            outgoing.Add(frame);
+            enqueued.Add(clock());
             queued += frame.Length;
         }
 
@@ -174,8 +216,8 @@ namespace GungeonTogether.Lan
                     BeginHandshake();
                 }
                 if (!Connected && (clock() - started) > 10.0) throw new IOException("Handshake timed out.");
-                if (Connected && (clock() - received) > 15.0) throw new IOException("Friend stopped responding.");
-                if (Connected && (clock() - sent) > 2.0 && outgoing.Count == 0) Enqueue(new byte[0]);   // wire keep-alive
+                if (Connected && (clock() - received) > InactivityTimeout) throw new IOException("Friend stopped responding.");
+                if (Connected && (clock() - pinged) >= 1.0) Enqueue(BitConverter.GetBytes(pinged = clock()), -1);   // ping: keep-alive and round trip
                 Flush();
                 Read();
             }
@@ -200,7 +242,7 @@ namespace GungeonTogether.Lan
             {
                 if (!peer.Poll(0, SelectMode.SelectWrite))
                     return;
-                var frame = outgoing.Peek();
+                var frame = outgoing[0];
                 int n = peer.Send(frame, offset, frame.Length - offset, SocketFlags.None);
                 if (n == 0)
                     throw new IOException("Socket closed while sending.");
@@ -209,7 +251,8 @@ namespace GungeonTogether.Lan
                 if (offset == frame.Length)
                 {
                     queued -= frame.Length;
-                    outgoing.Dequeue();
+                    outgoing.RemoveAt(0);
+                    enqueued.RemoveAt(0);
                     offset = 0;
                 }
             }
@@ -231,19 +274,24 @@ namespace GungeonTogether.Lan
             for (int frames = 0; frames < 64 && peer != null && incoming.Count >= 4; frames++)
             {
                 int len = incoming[0] | (incoming[1] << 8) | (incoming[2] << 16) | (incoming[3] << 24);
-                if (len < 0 || len > MaxFrame)
+                if (len < -2 || len > MaxFrame)
                     throw new IOException("Invalid frame length.");
-                if (incoming.Count < len + 4)
+                int size = len < 0 ? 8 : len;
+                if (incoming.Count < size + 4)
                     return;
-                var data = incoming.GetRange(4, len).ToArray();
-                incoming.RemoveRange(0, len + 4);
+                var data = incoming.GetRange(4, size).ToArray();
+                incoming.RemoveRange(0, size + 4);
                 received = clock();
                 if (!Connected)
                 {
-                    if (len == 0)
+                    if (len <= 0)
                         throw new IOException("Missing handshake.");
                     AcceptHandshake(data);
                 }
+                else if (len == -1)
+                    Enqueue(data, -2);
+                else if (len == -2)
+                    RoundTripMilliseconds = (clock() - BitConverter.ToDouble(data, 0)) * 1000;
                 else if (len != 0 && PacketReceived != null)
                     PacketReceived(data);
             }
@@ -287,6 +335,8 @@ namespace GungeonTogether.Lan
             Connected = false;
             incoming.Clear();
             outgoing.Clear();
+            enqueued.Clear();
+            latest.Clear();
             offset = queued = 0;
             Status = status + (listener != null ? " Waiting for another connection." : "");
             if (was && DisconnectedEvent != null)

@@ -163,6 +163,9 @@ namespace GungeonTogether.Lan
             return guest;
         }
 
+        /// <summary>Player two as the Cultist, the guest's only character in 0.2.2.</summary>
+        public static PlayerController EnsureCultist() { return EnsureGuest(0); }
+
         /// <summary>Resolve known player resources on the main Unity thread before foyer departure.</summary>
         public static void WarmAssets()
         {

@@ -7,11 +7,6 @@ using InControl;
 
 namespace GungeonTogether.Lan
 {
-    public enum DungeonMessage : byte
-    {
-        Input = 2, Level = 3, Ready = 4, Snapshot = 5, Collection = 6, Stop = 7
-    }
-
     public sealed class RemoteInput
     {
         public uint Sequence; public int Epoch; public float MoveX, MoveY, AimX, AimY; public ulong Buttons;

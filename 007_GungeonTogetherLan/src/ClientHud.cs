@@ -88,7 +88,7 @@ public sealed class ClientHud : System.IDisposable
         // miss.
         if(equipment.Count>=64)
         {
-            foreach(var texture in owned)UnityEngine.Object.Destroy(texture);
+            foreach(var stale in owned)UnityEngine.Object.Destroy(stale);
             owned.Clear();
             equipment.Clear();
         }

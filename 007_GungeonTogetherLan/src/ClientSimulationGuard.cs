@@ -23,6 +23,13 @@ internal static class ClientSimulationGuard
             return s!=null&&s.Mirroring;}
     }
 
+    // Put a local placeholder player at a world position, keeping its depth; physics is skipped
+    // while mirroring, so nothing simulates it from there.
+    internal static void MovePlaceholder(PlayerController player,UnityEngine.Vector2 position)
+    {
+        if(player!=null)player.transform.position=new UnityEngine.Vector3(position.x,position.y,player.transform.position.z);
+    }
+
     // Move the given player into a room by setting the native room fields directly,
     // then refresh visibility and occlusion for the old and new rooms.
     internal static void UpdatePlaceholderRoom(PlayerController player,Dungeonator.RoomHandler room)

@@ -87,7 +87,7 @@ namespace GungeonTogether.Networking.Sync
                     continue;
 
                 var interact = AccessTools.Method(type, "Interact", new[] { typeof(PlayerController) });
-                if (interact == null || interact.IsAbstract || !patchedMethods.Add(interact))
+                if (interact == null || interact.IsAbstract || interact.DeclaringType != type || !patchedMethods.Add(interact))
                     continue;
 
                 try { harmony.Patch(interact, prefix: interactPrefix, postfix: interactPostfix); }

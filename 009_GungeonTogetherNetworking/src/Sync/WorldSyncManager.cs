@@ -5,6 +5,7 @@ using System.Reflection;
 using UnityEngine;
 using HarmonyLib;
 using GungeonTogether.Networking.Packets;
+using Debug = GungeonTogether.Systems.Logging.Debug;
 
 namespace GungeonTogether.Networking.Sync
 {

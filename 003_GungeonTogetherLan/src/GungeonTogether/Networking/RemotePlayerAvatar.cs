@@ -24,6 +24,16 @@ namespace GungeonTogether.Networking {
             frames.Push(state, state.Sequence, state.SentAt, Time.realtimeSinceStartup);
         }
         /// <summary>
+        /// For callers that send bare positions (0.2.2): stamped on arrival and drawn with the local
+        /// player's collection, which those callers have checked matches the sender's.
+        /// </summary>
+        public void Apply(Vector2 position, float rotation, bool flipX, int spriteId) {
+            PlayerController local = GameManager.HasInstance ? GameManager.Instance.PrimaryPlayer : null;
+            Apply(new LanPlayerState { InFoyer = true, X = position.x, Y = position.y, Rotation = rotation, FlipX = flipX, SpriteId = spriteId,
+                Collection = local != null && local.sprite != null ? local.sprite.Collection.name : "", Sequence = ++bareSequence, SentAt = Time.realtimeSinceStartup });
+        }
+        private uint bareSequence;
+        /// <summary>
         /// Runs in LateUpdate so the remote avatar is placed after this frame's other updates.
         /// </summary>
         private void LateUpdate() {

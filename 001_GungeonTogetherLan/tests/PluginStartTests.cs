@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GungeonTogether.Lan;
+using HarmonyLib;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace GungeonTogether.Lan.Tests
+{
+    public class PluginStartTests
+    {
+        [Fact]
+        public void PluginStartsPatchesLoadsAndRefusesABadPort()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "gt-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Path.Combine(root, "EtG_Data", "Managed"));
+            foreach (string f in new[] { "Assembly-CSharp.dll", "Assembly-CSharp-firstpass.dll", "UnityEngine.CoreModule.dll" })
+                File.WriteAllText(Path.Combine(root, "EtG_Data", "Managed", f), f);
+            // A BepInEx folder outside the game root is the LAN manager's install: Auto picks the separate profile.
+            Paths.SetGameRoot(root, Path.Combine(root, "lan-profile", "BepInEx"));
+            try
+            {
+                Assert.Single(Chainloader.LoadPlugins(typeof(DungeonPlugin).Assembly));
+                GameBootstrap.Boot();
+                for (int i = 0; i < 3; i++) EngineLoop.Frame();
+                Assert.NotNull(DungeonPlugin.Instance);
+                Assert.True(DungeonPlugin.Instance.UsesSeparateProfile);
+                Assert.EndsWith("dungeon-profile", SaveManager.SavePath);
+                var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
+                foreach (string target in new[] { "GameManager.LoadCustomLevel", "GameManager.LoadNextLevel", "GameManager.DelayedLoadNextLevel", "GameManager.LoadNextLevelAsync_CR", "tk2dBaseSprite.Awake", "tk2dBaseSprite.OnDestroy", "PhysicsEngine.LateUpdate" })
+                    Assert.Contains(target, patched);
+                Assert.Contains(EngineLoop.GuiLines, l => l.Contains("HOST"));
+                EngineLoop.Type(3, "70000"); EngineLoop.Frame();
+                EngineLoop.Click("HOST"); EngineLoop.Frame(); EngineLoop.Frame();
+                Assert.Contains(EngineLoop.GuiLines, l => l.Contains("Invalid TCP port."));
+            }
+            finally { EngineLoop.Shutdown(); }
+            Assert.Null(DungeonPlugin.Instance);
+        }
+    }
+}
