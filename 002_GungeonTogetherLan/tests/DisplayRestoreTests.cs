@@ -40,6 +40,7 @@ namespace GungeonTogether.Lan.Tests
             // and the preferred mode is kept.
             Assert.Equal(1024, Pixelator.Instance.RenderWidth);
             Assert.Equal(2f, GameUIRoot.Instance.Scale);
+            Assert.Equal(new Vector2(1024, 768), Object.FindObjectOfType<dfGUIManager>().RenderResolution);
             Assert.Equal(GameOptions.PreferredFullscreenMode.WINDOWED, GameManager.Options.CurrentPreferredFullscreenMode);
             // Refreshed right after the resize request and again once the new size had settled.
             Assert.Equal(2, Count("GT_DISPLAY_RESTORE_REFRESH "));

@@ -37,7 +37,8 @@ namespace GungeonTogether.Lan
         public int GuestCharacter { get; private set; }
         public bool GuestChoiceReceived { get; private set; }
         public RunPhase Phase { get; private set; }
-        public bool IsHost { get { return transport.IsHost; } }
+        // Fixed when the session is made: the shared transport may host or join again before this session is disposed.
+        public bool IsHost { get; }
         public bool Mirroring { get { return !IsHost && Phase == RunPhase.Running; } }
         public bool InRun { get { return Phase != RunPhase.Lobby; } }
         public string Status { get; private set; }
@@ -66,6 +67,7 @@ namespace GungeonTogether.Lan
             this.transport = transport;
             this.timeOwner = timeOwner;
             this.log = log;
+            IsHost = transport.IsHost;
             Phase = RunPhase.Lobby;
             Status = "Connected: host can start synchronized dungeon";
         }
@@ -88,8 +90,8 @@ namespace GungeonTogether.Lan
             if (!GuestChoiceReceived)
                 throw new IOException("Wait for the friend's character selection.");
             hostCharacter = CharacterCatalog.FromIdentity(manager.PrimaryPlayer.characterIdentity.ToString());
-            controls = new RemoteControls();
             NativeWorld.EnsureGuest(GuestCharacter);
+            controls = new RemoteControls();
             controls.Bind();
             controls.Enabled = false;
             generationContext = NativeWorld.ExportGenerationContext();
@@ -474,7 +476,7 @@ namespace GungeonTogether.Lan
             if (clientOriginalContext == null) clientOriginalContext = NativeWorld.ExportGenerationContext();
             // The player prefab is remembered only on the first level, because later epochs
             // already run with the prefab set up for the shared run.
-            if (epoch == 1) clientOriginalPrefab = GameManager.LastUsedPlayerPrefab;
+            if (epoch == 1) clientOriginalPrefab = GameManager.PlayerPrefabForNewGame;
             if (!string.IsNullOrEmpty(command.GenerationData)) NativeWorld.ImportGenerationContext(command.GenerationData);
             hostCharacter = command.HostCharacter;
             GuestCharacter = command.GuestCharacter;

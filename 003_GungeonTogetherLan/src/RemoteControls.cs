@@ -64,8 +64,8 @@ namespace GungeonTogether.Lan {
 
         /// <summary>
         /// Maps action indices 0 to 40 onto the device's controls: 0 to 7 are stick directions, 8
-        /// is the right trigger, 9 and 10 both map to Action1, 11 to 19 map from Action1 onward, 20
-        /// to 39 to Button0 onward, and 40 to Back.
+        /// is the right trigger, 10 maps to Action1, 9 and 11 to 19 map from Action1 onward (9 to
+        /// Action2), 20 to 39 to Button0 onward, and 40 to Back.
         /// </summary>
         private static InputControlType ControlFor(int action) {
             InputControlType[] direct = {

@@ -271,7 +271,8 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
         if(IsSmoke){
             GameManager.AUDIO_ENABLED=false;AudioListener.pause=true;AudioListener.volume=0;
             string path=Path.Combine(BepInEx.Paths.GameRootPath,"BepInEx/GungeonTogetherLAN/dungeon-profile");
-            Directory.CreateDirectory(path);SaveManager.SavePath=path;SaveManager.OldSavePath=path;
+            // A profile check leaves the path to the mode under test (it isolates itself after checking).
+            if(smokeRole!=null){Directory.CreateDirectory(path);SaveManager.SavePath=path;SaveManager.OldSavePath=path;}
             desktopSmoke=gameObject.AddComponent<DesktopSmoke>();
         }
         if(smokeRole!=null){

@@ -260,12 +260,13 @@ namespace GungeonTogether.Lan
 
         private void Read()
         {
+            bool closed = false;   // frames that came before the close are still read, e.g. a refusing handshake
             for (int packets = 0; packets < 16 && peer != null && peer.Poll(0, SelectMode.SelectRead); packets++)
             {
                 var buf = new byte[16 * 1024];
                 int n = peer.Receive(buf);
-                if (n == 0)
-                    throw new IOException("Friend closed the connection.");
+                if (n == 0 && (closed = true))
+                    break;
                 for (int i = 0; i < n; i++)
                     incoming.Add(buf[i]);
                 if (incoming.Count > MaxQueuedBytes)
@@ -278,7 +279,7 @@ namespace GungeonTogether.Lan
                     throw new IOException("Invalid frame length.");
                 int size = len < 0 ? 8 : len;
                 if (incoming.Count < size + 4)
-                    return;
+                    break;
                 var data = incoming.GetRange(4, size).ToArray();
                 incoming.RemoveRange(0, size + 4);
                 received = clock();
@@ -295,6 +296,8 @@ namespace GungeonTogether.Lan
                 else if (len != 0 && PacketReceived != null)
                     PacketReceived(data);
             }
+            if (closed)
+                throw new IOException("Friend closed the connection.");
         }
 
         private void AcceptHandshake(byte[] data)

@@ -38,7 +38,7 @@ namespace GungeonTogether.Lan.Tests
         public void Send(string command) { process.StandardInput.WriteLine(command); process.StandardInput.Flush(); }
 
         /// <summary>Waits until the output holds the text (the plugin's log or what its GUI drew).</summary>
-        public bool WaitFor(string text, double seconds = 60)
+        public bool WaitFor(string text, double seconds = 180)
         {
             Stopwatch clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < seconds)

@@ -8,7 +8,7 @@ namespace GungeonTogether.Lan.Tests
         [Fact]
         public void TheMirroringGuestDrawsPlayerTwosHudFromTheHostsSnapshots()
         {
-            string port = (29000 + System.Environment.ProcessId % 1000).ToString();
+            string port = (29000 + System.Environment.ProcessId % 300).ToString();
             using (HostProcess host = new HostProcess("007_GungeonTogetherLan", "--gt-lan-profile"))
             {
                 // On the LAN profile the co-op menu is open from the start.

@@ -10,7 +10,7 @@ namespace GungeonTogether.Lan.Tests
 {
     public class RunOwnershipTests
     {
-        static readonly int Port = 28000 + System.Environment.ProcessId % 2000;
+        static readonly int Port = 28000 + System.Environment.ProcessId % 1000;
         static void Boot()
         {
             World.Start("[Profile]\nSaveProfileMode = LAN\n[LAN]\nBindIP = 127.0.0.1\nPort = " + Port + "\n");

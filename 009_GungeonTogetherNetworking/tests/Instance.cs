@@ -45,6 +45,23 @@ public sealed class Instance : IDisposable
         _process.BeginErrorReadLine();
     }
 
+    /// <summary>A host-example command (key, click, wait, objects, quit...).</summary>
+    public void Send(string command) { _process.StandardInput.WriteLine(command); _process.StandardInput.Flush(); }
+
+    /// <summary>Waits until the text appears after the first line holding the marker; false on timeout.</summary>
+    public bool WaitForAfter(string marker, string text, double seconds = 60)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < deadline)
+        {
+            string output = Output;
+            int at = output.IndexOf(marker, StringComparison.Ordinal);
+            if (at >= 0 && output.IndexOf(text, at, StringComparison.Ordinal) >= 0) return true;
+            Thread.Sleep(100);
+        }
+        return false;
+    }
+
     /// <summary>Waits until the output holds the text; false on timeout.</summary>
     public bool WaitFor(string text, double seconds = 60)
     {
@@ -58,8 +75,12 @@ public sealed class Instance : IDisposable
         return false;
     }
 
+    private bool _disposed;
+
     public void Dispose()
     {
+        if (_disposed) return;
+        _disposed = true;
         try
         {
             if (!_process.HasExited)

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using GungeonTogether.Networking;
 using GungeonTogether.Networking.Steam;
 using UnityEngine.StandIn;
@@ -15,16 +16,24 @@ public class SessionTests
         using var host = new Instance(hostId, "--host");
         Assert.True(host.WaitFor("Gungeon Together ready"), host.Output);
         Assert.True(host.WaitFor("Hosting a session as " + hostId), host.Output);
-        // Every patch of the plugin applied.
-        Assert.DoesNotContain("Could not patch", host.Output);
-        Assert.DoesNotContain("Install failed", host.Output);
-        Assert.DoesNotContain("was not found", host.Output);
+        // Every patch of the plugin applied: the start logs no warning and no error.
+        string start = host.Output;
+        Assert.Contains("Installed 8 progress query patches", start);
+        Assert.DoesNotContain("[Warning:", start);
+        Assert.DoesNotContain("[Error:", start);
         using var client = new Instance(hostId + 1, "--join", hostId.ToString());
         Assert.True(client.WaitFor("Connected: host " + hostId + " accepted the join"), client.Output);
         Assert.True(host.WaitFor("Accepted " + (hostId + 1)), host.Output);
         // Both sides learn of the other player.
         Assert.True(host.WaitFor("Remote player " + (hostId + 1) + " joined"), host.Output);
         Assert.True(client.WaitFor("Remote player " + hostId + " joined"), client.Output);
+        // The host gathers both profiles into the shared progress.
+        Assert.True(host.WaitFor("Shared progress for 2 player(s)"), host.Output);
+        // Leaving: the host drops the player, its body and its share of the progress.
+        client.Dispose();
+        Assert.True(host.WaitFor("Player " + (hostId + 1) + " left."), host.Output);
+        Assert.True(host.WaitFor("Remote player " + (hostId + 1) + " left."), host.Output);
+        Assert.True(host.WaitFor("Shared progress for 1 player(s)"), host.Output);
     }
 
     [Fact]
@@ -48,5 +57,46 @@ public class SessionTests
             Assert.Equal(0, NetworkManager.Instance.Host.ClientCount);
         }
         finally { NetworkManager.Instance.Shutdown(); }
+    }
+
+    [Fact]
+    public void ClientFollowsTheHostOntoItsFloorWithItsSeed()
+    {
+        ulong hostId = NewId();
+        using var host = new Instance(hostId, "--host");
+        Assert.True(host.WaitFor("Hosting a session as " + hostId), host.Output);
+        using var client = new Instance(hostId + 1, "--join", hostId.ToString());
+        host.Send("click NEW GAME");
+        client.Send("click NEW GAME");
+        Assert.True(client.WaitFor("Client world ready at"), client.Output);
+        // The host takes the foyer's elevator (a gun that the join left on the floor may be nearer: press again).
+        for (int i = 0; i < 5 && !host.Output.Contains("level=tt_castle"); i++) { host.Send("key E"); host.WaitFor("level=tt_castle", 2); }
+        Assert.True(host.WaitFor("Host world state changed: isFoyer=False, floor=1, level=tt_castle"), host.Output);
+        string seed = System.Text.RegularExpressions.Regex.Match(host.Output, @"level=tt_castle, seed=(\d+)").Groups[1].Value;
+        Assert.True(client.WaitFor("Loading the host's level tt_castle (floor 1, seed " + seed + ")"), client.Output);
+        Assert.True(client.WaitFor("Paired host enemy 1"), client.Output);
+        Assert.True(client.WaitForAfter("Loading the host's level", "Client world ready at"), client.Output);
+        Assert.DoesNotContain("Map layout differs", client.Output);
+
+        // Combat both ways: a shot of one side is spawned on the other, as a copy.
+        System.Threading.Thread.Sleep(1500);
+        for (int i = 0; i < 5 && !Regex.IsMatch(client.Output, @"\[OBJ\] Bullet_\d+\(Clone\)"); i++)
+        {
+            host.Send("key Space");
+            System.Threading.Thread.Sleep(150);
+            client.Send("objects");
+            client.WaitFor("[OBJ] Bullet_", 2);
+        }
+        Assert.Matches(@"\[OBJ\] Bullet_\d+\(Clone\)", client.Output);
+        // The host's own shots are gone (range or wall) before the client fires.
+        System.Threading.Thread.Sleep(2500);
+        for (int i = 0; i < 5 && !Regex.IsMatch(host.Output, @"\[OBJ\] Bullet_\d+\(Clone\)"); i++)
+        {
+            client.Send("key Space");
+            System.Threading.Thread.Sleep(150);
+            host.Send("objects");
+            host.WaitFor("[OBJ] Bullet_", 2);
+        }
+        Assert.Matches(@"\[OBJ\] Bullet_\d+\(Clone\)", host.Output);
     }
 }

@@ -240,9 +240,20 @@ namespace GungeonTogether.Networking.Sync
             foreach (int f in Flags) h += Mix((uint)f);
             foreach (var kv in Stats) h += Mix((uint)(kv.Key * 31 + Mathf.RoundToInt(kv.Value)));
             foreach (var kv in Maxima) h += Mix((uint)(kv.Key * 17 + Mathf.RoundToInt(kv.Value) + 7));
-            foreach (var kv in Rooms) h += Mix((uint)(kv.Key.GetHashCode() * 13 + kv.Value));
-            foreach (var kv in Trackables) h += Mix((uint)(kv.Key.GetHashCode() * 11 + kv.Value + 3));
+            foreach (var kv in Rooms) h += Mix((uint)(StableHash(kv.Key) * 13 + kv.Value));
+            foreach (var kv in Trackables) h += Mix((uint)(StableHash(kv.Key) * 11 + kv.Value + 3));
             return h;
+        }
+
+        /// <summary>
+        /// FNV-1a over the characters: the same on every peer (string.GetHashCode is randomized per
+        /// process on .NET Core).
+        /// </summary>
+        private static int StableHash(string text)
+        {
+            uint hash = 2166136261;
+            foreach (char c in text) { hash ^= c; hash *= 16777619; }
+            return unchecked((int)hash);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 // Stand-in for the floor generator: Build(seed, level) lays out rooms and cells from GetDungeonSeed() and the level name, so one seed gives one layout.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -134,6 +135,7 @@ namespace Dungeonator {
                 }
                 data.Entrance = data.rooms[0];
                 data.Exit = data.rooms[count - 1];
+                data.Exit.IsBossRoom = !foyer && count > 1;
                 // The way on: an elevator below the foyer's centre, and in the middle of a floor's exit room.
                 ElevatorDepartureController.Create(transform, foyer ? data.Entrance.area.Center + new Vector2(0f, -1f) : data.Exit.area.Center);
                 data.Entrance.visibility = RoomHandler.VisibilityStatus.CURRENT;
@@ -169,6 +171,32 @@ namespace Dungeonator {
             if (exit.downstreamCells.Count < 2) return;
             IntVector2 cell = exit.downstreamCells[exit.downstreamCells.Count - 2];
             DungeonDoorController.Create(exit, cell, northSouth).transform.SetParent(transform, false);
+        }
+
+        /// <summary>
+        /// Rooms fight behind closed doors: a room with living enemies seals once a player stands in it, and
+        /// unseals when the last of them dies (a boss room hands out its reward instead).
+        /// </summary>
+        private void Update() {
+            if (data == null || !GameManager.HasInstance) return;
+            Dictionary<RoomHandler, int> alive = new Dictionary<RoomHandler, int>();
+            foreach (AIActor actor in FindObjectsOfType<AIActor>()) {
+                if (actor == null || actor.ParentRoom == null || (actor.healthHaver != null && actor.healthHaver.IsDead)) continue;
+                int count;
+                alive.TryGetValue(actor.ParentRoom, out count);
+                alive[actor.ParentRoom] = count + 1;
+            }
+            PlayerController[] players = GameManager.Instance.AllPlayers;
+            foreach (RoomHandler room in data.rooms) {
+                bool fighting = alive.ContainsKey(room);
+                if (!room.IsSealed && fighting) {
+                    foreach (PlayerController player in players)
+                        if (player != null && player.CurrentRoom == room) { room.SealRoom(); break; }
+                } else if (room.IsSealed && !fighting) {
+                    if (room.IsBossRoom) room.HandleBossClearReward();
+                    else room.UnsealRoom();
+                }
+            }
         }
 
         private void OnDestroy() {

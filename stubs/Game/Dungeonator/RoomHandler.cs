@@ -18,6 +18,8 @@ namespace Dungeonator {
         public SecretRoomManager secretRoomManager;
         public bool RevealedOnMap;
         public bool IsSecretRoom;
+        /// <summary>The floor's last room, where its boss fights.</summary>
+        public bool IsBossRoom;
         public bool HasChest;
         public readonly int index;
         private readonly string roomName;

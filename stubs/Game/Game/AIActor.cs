@@ -64,6 +64,7 @@ public class AIActor : GameActor
         BehaviorSpeculator behaviour = behaviorSpeculator;
         SpeculativeRigidbody body = specRigidbody;
         if (body == null) return;
+        if (!HasBeenEngaged) Engage();
         if (behaviour == null || !behaviour.enabled || !HasBeenEngaged || (healthHaver != null && healthHaver.IsDead)) { body.Velocity = Vector2.zero; return; }
         PlayerController target = CanTargetPlayers ? NearestPlayer() : null;
         PlayerTarget = target;
@@ -84,6 +85,20 @@ public class AIActor : GameActor
     public void HandleLootPinata(int amount)
     {
         if (amount > 0) LootEngine.SpawnCurrency(CenterPosition, amount);
+    }
+
+    /// <summary>An enemy waits until a player enters its room; a boss then shows its health bar.</summary>
+    private void Engage()
+    {
+        if (ParentRoom == null || !GameManager.HasInstance) return;
+        foreach (PlayerController player in GameManager.Instance.AllPlayers)
+        {
+            if (player == null || player.CurrentRoom != ParentRoom) continue;
+            HasBeenEngaged = true;
+            if (healthHaver != null && healthHaver.IsBoss && GameUIRoot.Instance != null)
+                GameUIRoot.Instance.bossController.RegisterBossHealthHaver(healthHaver, ActorName);
+            return;
+        }
     }
 
     private PlayerController NearestPlayer()

@@ -7,7 +7,6 @@ public static class BraveTime
     private static readonly Dictionary<GameObject, float> multipliers = new Dictionary<GameObject, float>();
 
     public static float DeltaTime { get { return Time.deltaTime; } }
-    public static float ScaledTimeSinceStartup { get { return Time.time; } }
 
     public static void SetTimeScaleMultiplier(float multiplier, GameObject source)
     {
@@ -15,10 +14,6 @@ public static class BraveTime
         multipliers[source] = multiplier;
         Apply();
     }
-
-    public static void ClearMultiplier(GameObject source) { multipliers.Remove(source); Apply(); }
-
-    public static void ClearAllMultipliers() { multipliers.Clear(); Apply(); }
 
     private static void Apply()
     {

@@ -5,8 +5,6 @@ public static class BraveUtility
 {
     /// <summary>True while the level loader is between scenes.</summary>
     public static bool isLoadingLevel;
-
-    public static T RandomElement<T>(System.Collections.Generic.IList<T> list) { return list[Random.Range(0, list.Count)]; }
 }
 
 public static class BraveCameraUtility

@@ -215,11 +215,14 @@ public class GameManager : MonoBehaviour
         LoadNextLevel();
     }
 
-    /// <summary>Back to the foyer: the run ends and the foyer floor is built again.</summary>
+    /// <summary>Back to the foyer: the run ends, the players are let go and the foyer is built again with a fresh primary player.</summary>
     public void LoadCharacterSelect(bool flattenQueue = false, bool skipFade = false)
     {
         m_nextLevelIndex = 0;
         CurrentRunSeed = 0;
+        IsReturningToBreach = true;
+        ClearPlayers();
+        CurrentGameType = GameType.SINGLE_PLAYER;
         StartCoroutine(LoadNextLevelAsync_CR(new GameLevelDefinition(FoyerSceneName)));
     }
 
@@ -244,6 +247,8 @@ public class GameManager : MonoBehaviour
         if (!foyer) FurnishFloor(m_dungeon);
         SpawnPlayers();
         PlacePlayers();
+        // Out of the foyer the players hold their guns again.
+        if (!foyer) foreach (PlayerController player in AllPlayers) if (player != null && player.inventory != null) player.inventory.ForceNoGun = false;
         GameStatsManager stats = GameStatsManager.Instance;
         if (foyer && stats.IsInSession) stats.EndSession(true);
         else if (!foyer && !stats.IsInSession && PrimaryPlayer != null) stats.BeginNewSession(PrimaryPlayer);
@@ -251,6 +256,7 @@ public class GameManager : MonoBehaviour
         yield return null;
         IsLoadingLevel = false;
         BraveUtility.isLoadingLevel = false;
+        if (foyer) IsReturningToBreach = false;
         if (foyer && Foyer.DoMainMenu && FindObjectOfType<MainMenuFoyerController>() == null) new GameObject("MainMenuFoyerController").AddComponent<MainMenuFoyerController>();
         if (foyer) FrameDelayedEnteredFoyer(PrimaryPlayer);
         GameStatsManager.Save();
@@ -309,22 +315,39 @@ public class GameManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Puts the floor's objects in: a chest in each room the layout marks for one and in the middle room,
-    /// and a shop in the room before the exit, stocked from the floor's seed.
+    /// Puts the floor's objects in from the floor's seed: enemies in the rooms past the entrance (the boss in
+    /// the boss room) that wait for a player, a chest in each room the layout marks for one and in the
+    /// middle room, and a shop in the room before the exit.
     /// </summary>
     private void FurnishFloor(Dungeon dungeon)
     {
         if (dungeon == null || dungeon.data == null) return;
-        List<RoomHandler> rooms = dungeon.data.rooms;
-        foreach (RoomHandler room in rooms)
+        List<RoomHandler> path = new List<RoomHandler>();
+        foreach (RoomHandler room in dungeon.data.rooms) if (!room.IsSecretRoom) path.Add(room);
+        foreach (RoomHandler room in path)
             if (room.HasChest) Chest.Spawn(Chest.Prefab, room.area.Center, room, true);
-        if (rooms.Count < 3) return;
-        RoomHandler middle = rooms[rooms.Count / 2];
-        if (!middle.HasChest) Chest.Spawn(Chest.Prefab, middle.area.Center, middle, true);
-        RoomHandler shopRoom = rooms[rooms.Count - 2];
+        int exit = Mathf.Max(0, path.IndexOf(dungeon.data.Exit));
+        RoomHandler shopRoom = exit >= 2 ? path[exit - 1] : null;
+        System.Random spawns = new System.Random(dungeon.GeneratedSeed ^ 0x5EED);
+        string[] regulars = EnemyDatabase.RegularGuids;
+        for (int i = 1; i < path.Count; i++)
+        {
+            RoomHandler room = path[i];
+            if (room.IsBossRoom) { AIActor.Spawn(EnemyDatabase.GetOrLoadByGuid(EnemyDatabase.BossGuid), room.area.Center, room, true, AIActor.AwakenAnimationType.Spawn, false); continue; }
+            if (room == shopRoom) continue;
+            int count = 1 + spawns.Next(3);
+            for (int n = 0; n < count; n++)
+            {
+                Vector2 at = room.area.basePosition.ToVector2() + new Vector2(2f + spawns.Next(Mathf.Max(1, room.area.dimensions.x - 4)), 2f + spawns.Next(Mathf.Max(1, room.area.dimensions.y - 4)));
+                AIActor.Spawn(EnemyDatabase.GetOrLoadByGuid(regulars[spawns.Next(regulars.Length)]), at, room, true, AIActor.AwakenAnimationType.Spawn, false);
+            }
+        }
+        if (shopRoom == null) return;
+        RoomHandler middle = path[exit / 2];
+        if (!middle.HasChest && middle != shopRoom) Chest.Spawn(Chest.Prefab, middle.area.Center, middle, true);
         GameObject shop = new GameObject("Shop_" + shopRoom.GetRoomName());
-        Vector2 corner = shopRoom.area.basePosition.ToVector2() + new Vector2(2f, shopRoom.area.dimensions.y - 2f);
-        shop.transform.position = new Vector3(corner.x, corner.y, 0f);
+        Vector2 corner = shopRoom.area.basePosition.ToVector2() + new Vector2(3f, shopRoom.area.dimensions.y - 2f);
+        shop.transform.position = new Vector3(corner.x, corner.y, corner.y);
         BaseShopController controller = shop.AddComponent<BaseShopController>();
         controller.room = shopRoom;
         System.Random stock = new System.Random(dungeon.GeneratedSeed);
@@ -338,13 +361,6 @@ public class GameManager : MonoBehaviour
             if (player != null) { player.gameObject.SetActive(false); Destroy(player.gameObject); }
         m_player = null;
         m_secondaryPlayer = null;
-    }
-
-    public void ClearSecondaryPlayer()
-    {
-        if (m_secondaryPlayer != null) Destroy(m_secondaryPlayer.gameObject);
-        m_secondaryPlayer = null;
-        CurrentGameType = GameType.SINGLE_PLAYER;
     }
 
     public PlayerController GetOtherPlayer(PlayerController player)

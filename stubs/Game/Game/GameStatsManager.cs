@@ -87,12 +87,6 @@ public class GameStatsManager
 
     public float GetSessionStatValue(TrackedStats stat) { return m_sessionStats == null ? 0f : m_sessionStats.GetStatValue(stat); }
 
-    public float GetCharacterStatValue(PlayableCharacters character, TrackedStats stat)
-    {
-        GameStats stats;
-        return m_characterStats.TryGetValue(character, out stats) ? stats.GetStatValue(stat) : 0f;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool GetFlag(GungeonFlags flag) { return m_flags.Contains(flag); }
     public void SetFlag(GungeonFlags flag, bool value) { if (value) m_flags.Add(flag); else m_flags.Remove(flag); }
@@ -143,6 +137,4 @@ public class GameStatsManager
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int QueryEncounterable(EncounterDatabaseEntry encounteredEntry) { return encounteredEntry == null ? 0 : CountOf(m_encounteredTrackables, encounteredEntry.myGuid); }
-
-    public void RegisterSynergy(int index) { if (m_sessionSynergies != null) m_sessionSynergies.Add(index); }
 }

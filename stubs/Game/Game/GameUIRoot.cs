@@ -30,6 +30,7 @@ public class GameUIRoot : MonoBehaviour
     private string[] m_responses;
     private PlayerController m_respondingPlayer;
     private int m_chosenResponse = -1;
+    private int m_conversationClosedFrame = -1;
     private int m_consumablesCurrency, m_consumablesKeys;
     private bool m_infiniteKeys;
 
@@ -37,6 +38,8 @@ public class GameUIRoot : MonoBehaviour
     public bool LowerPanelsVisible { get { return m_lowerHidden.Count == 0; } }
     public bool DefaultLabelsVisible { get { return m_labelsHidden.Count == 0; } }
     public bool IsCoopMode { get { return m_coopMode; } }
+    /// <summary>True in the frame a response was confirmed, so that press does nothing else.</summary>
+    public bool ConversationClosedThisFrame { get { return m_conversationClosedFrame == Time.frameCount; } }
     public bool DisplayingConversationBar { get { return ConversationBar != null && ConversationBar.IsShowing; } }
     public int DisplayedCurrency { get { return m_consumablesCurrency; } }
     public int DisplayedKeys { get { return m_consumablesKeys; } }
@@ -106,12 +109,6 @@ public class GameUIRoot : MonoBehaviour
     {
         m_coopMode = true;
         SetSlotVisible(1, true);
-    }
-
-    public void ConvertCoreUIToSinglePlayerMode()
-    {
-        m_coopMode = false;
-        SetSlotVisible(1, false);
     }
 
     public void ShowCoreUI(string reason = "") { m_coreHidden.Remove(reason ?? ""); }
@@ -218,6 +215,8 @@ public class GameUIRoot : MonoBehaviour
     private void Update()
     {
         if (!GameManager.HasInstance) return;
+        // Back to one player (the co-op player left): the second slot is put away.
+        if (m_coopMode && GameManager.Instance.SecondaryPlayer == null) { m_coopMode = false; SetSlotVisible(1, false); }
         foreach (PlayerController player in GameManager.Instance.AllPlayers)
         {
             if (player == null || (SlotOf(player) == 1 && !m_coopMode)) continue;
@@ -249,6 +248,7 @@ public class GameUIRoot : MonoBehaviour
         if (actions.GetActionFromType(GungeonActions.GungeonActionType.MenuInteract).WasPressed || actions.InteractAction.WasPressed)
         {
             m_chosenResponse = selectedResponse;
+            m_conversationClosedFrame = Time.frameCount;
             ConversationBar.HideBar();
         }
     }
@@ -380,7 +380,7 @@ public class GameUIItemController : MonoBehaviour
     public string Describe()
     {
         if (string.IsNullOrEmpty(DisplayedItemName)) return "no item";
-        return DisplayedItemName + (DisplayedReady ? " ready" : " " + Mathf.RoundToInt(DisplayedCooldown * 100f) + "%");
+        return DisplayedItemName + (DisplayedReady ? " ready" : " " + Mathf.CeilToInt(DisplayedCooldown * 10f) * 10 + "%");
     }
 }
 

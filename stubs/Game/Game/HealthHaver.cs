@@ -35,8 +35,7 @@ public class HealthHaver : BraveBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxHealth() { return maximumHealth; }
 
-    public void SetHealthMaximum(float value) { maximumHealth = value; currentHealth = Mathf.Min(currentHealth, value); }
-
+    /// <summary>Sets health outright (kept within 0 and the maximum), as networked co-op does for remote bodies.</summary>
     public void ForceSetCurrentHealth(float value) { currentHealth = Mathf.Clamp(value, 0f, maximumHealth); }
 
     public void ApplyHealing(float amount)

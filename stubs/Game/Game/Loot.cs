@@ -238,6 +238,22 @@ public class HealthPickup : TouchPickup
 
 public class AmmoPickup : TouchPickup
 {
+    private static AmmoPickup m_prefab;
+
+    /// <summary>The ammo box prefab.</summary>
+    public static AmmoPickup Prefab
+    {
+        get
+        {
+            if (m_prefab != null) return m_prefab;
+            GameObject prefab = StandInPrefabs.Create("AmmoBox");
+            tk2dSprite.AddComponent(prefab, StandInArt.Collection("PickupCollection"), 0);
+            m_prefab = prefab.AddComponent<AmmoPickup>();
+            m_prefab.itemName = "Ammo";
+            return m_prefab;
+        }
+    }
+
     private void Start() { if (specRigidbody != null) specRigidbody.OnPreRigidbodyCollision += OnPreCollision; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

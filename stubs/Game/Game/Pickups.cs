@@ -60,6 +60,8 @@ public class PlayerItem : PickupObject
 {
     public float damageCooldown = 6f;
     public float activeDuration = 0f;
+    /// <summary>What using the item does: "heal" restores a heart, "fire" leaves burning goop, "supply" drops ammo.</summary>
+    public string effect = "";
     public PlayerController LastOwner;
     private float m_cooldownRemaining;
     private float m_activeRemaining;
@@ -84,7 +86,23 @@ public class PlayerItem : PickupObject
         LastOwner = user;
         m_activeRemaining = activeDuration;
         m_cooldownRemaining = damageCooldown;
+        DoEffect(user);
         user.DidUsePlayerItem(this);
+    }
+
+    private void DoEffect(PlayerController user)
+    {
+        Vector2 at = user.CenterPosition + user.AimDirection * 1.5f;
+        if (effect == "heal") user.healthHaver.ApplyHealing(1f);
+        else if (effect == "supply") LootEngine.SpewLoot(AmmoPickup.Prefab.gameObject, at);
+        else if (effect == "fire")
+            foreach (GoopDefinition goop in ResourceManager.LoadAssetBundle("shared_auto_001").LoadAllAssets<GoopDefinition>())
+            {
+                if (goop.name != "fire goop") continue;
+                DeadlyDeadlyGoopManager manager = DeadlyDeadlyGoopManager.GetGoopManagerForGoopType(goop);
+                manager.AddGoopCircle(at, 1.5f);
+                manager.IgniteGoopCircle(at, 1.5f);
+            }
     }
 
     /// <summary>Uses the item; false when it cannot be used now. destroyTime is -1: the item stays.</summary>

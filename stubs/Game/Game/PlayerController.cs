@@ -15,8 +15,6 @@ public class OverridableBool
     private readonly Dictionary<string, bool> m_overrides = new Dictionary<string, bool>();
     public bool Value { get { foreach (bool held in m_overrides.Values) if (held) return true; return false; } }
     public void SetOverride(string key, bool value) { if (value) m_overrides[key] = true; else m_overrides.Remove(key); }
-    public bool HasOverride(string key) { return m_overrides.ContainsKey(key); }
-    public void ClearOverrides() { m_overrides.Clear(); }
 }
 
 /// <summary>The player's money, keys and blanks-independent consumables.</summary>
@@ -190,8 +188,6 @@ public partial class PlayerController : GameActor
 
     public void ClearInputOverride(string reason) { m_disableInput.SetOverride(reason, false); }
 
-    public bool HasInputOverride(string reason) { return m_disableInput.HasOverride(reason); }
-
     /// <summary>Moves the player into a room and marks the room as the one the player stands in.</summary>
     public void ForceChangeRoom(RoomHandler newRoom)
     {
@@ -274,10 +270,10 @@ public partial class PlayerController : GameActor
         if (actions.CycleGunDownAction.WasPressed) inventory.ChangeGun(-1);
         if (actions.UseItemAction.WasPressed && CurrentItem != null && CurrentItem.CanBeUsed(this)) CurrentItem.Use(this);
         if (actions.BlankAction.WasPressed && Blanks > 0) DoBlank();
-        if (actions.InteractAction.WasPressed && m_currentRoom != null)
+        bool talking = GameUIRoot.Instance != null && (GameUIRoot.Instance.DisplayingConversationBar || GameUIRoot.Instance.ConversationClosedThisFrame);
+        if (actions.InteractAction.WasPressed && m_currentRoom != null && !talking)
         {
             IPlayerInteractable nearest = m_currentRoom.GetNearestInteractable(CenterPosition, InteractRange, this);
-            System.Console.WriteLine("DBG interact " + name + " idx=" + PlayerIDX + " nearest=" + (nearest == null ? "null" : nearest.GetType().Name + ((UnityEngine.Component)nearest).name));
             if (nearest != null) nearest.Interact(this);
         }
         if (actions.GetActionFromType(GungeonActions.GungeonActionType.EquipmentMenu).WasPressed)
@@ -365,3 +361,4 @@ public partial class PlayerController : GameActor
         if (specRigidbody != null) specRigidbody.MovementRestrictor -= CameraBoundsMovementRestrictor;
     }
 }
+

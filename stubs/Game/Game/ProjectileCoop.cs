@@ -17,6 +17,16 @@ public partial class Projectile
     public event Action<Projectile> OnDestruction;
 
     public float baseDamage { get { return baseData.damage; } set { baseData.damage = value; } }
+
+    /// <summary>A projectile prefab (a small body on the projectile layer) that guns and bullet banks fire copies of.</summary>
+    internal static Projectile CreatePrefab(string name)
+    {
+        GameObject prefab = StandInPrefabs.Create(name);
+        tk2dSprite.AddComponent(prefab, StandInArt.Collection("ProjectileCollection"), 0);
+        SpeculativeRigidbody body = prefab.AddComponent<SpeculativeRigidbody>();
+        body.PrimaryPixelCollider = new PixelCollider { ManualWidth = 4, ManualHeight = 4, CollisionLayer = CollisionLayer.Projectile };
+        return prefab.AddComponent<Projectile>();
+    }
     public float ModifiedDamage { get { return baseData.damage; } }
 
     /// <summary>The heading of the body's velocity; setting it keeps the speed.</summary>

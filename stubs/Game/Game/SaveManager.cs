@@ -19,7 +19,6 @@ public class SaveManager
 
     public static SaveType GameSave = new SaveType("Slot{0}.save");
     public static SaveType OptionsSave = new SaveType("Slot{0}.options");
-    public static SaveType MidGameSave = new SaveType("Active{0}.game");
     public static SaveSlot CurrentSaveSlot = SaveSlot.A;
     public static string SavePath;
     public static string OldSavePath;
@@ -66,12 +65,5 @@ public class SaveManager
             catch (Exception e) { Debug.LogWarning("Load failed: " + e.Message); return false; }
         }
         return false;
-    }
-
-    public static void DeleteMidGameSave()
-    {
-        if (PreventMidgameSaveDeletionOnExit) return;
-        string path = PathFor(MidGameSave);
-        if (File.Exists(path)) File.Delete(path);
     }
 }

@@ -92,9 +92,13 @@ public class BaseShopController : BraveBehaviour
     public RoomHandler room;
     public int ItemsSold { get; private set; }
 
-    /// <summary>Fills the shop's shelf from the pickup ids, in a row from its position.</summary>
+    /// <summary>Fills the shop's shelf from the pickup ids, in a row from its position, with the shopkeeper beside it.</summary>
     public void StockShop(IList<int> ids)
     {
+        GameObject keeper = new GameObject("Shopkeeper");
+        keeper.transform.SetParent(transform, false);
+        keeper.transform.localPosition = new Vector3(-1.5f, 0f, 0f);
+        keeper.AddComponent<Shopkeeper>();
         for (int i = 0; i < ids.Count; i++)
         {
             PickupObject stock = PickupObjectDatabase.GetById(ids[i]);
@@ -124,5 +128,29 @@ public class ShopController : BaseShopController
     public override void PurchaseItem(ShopItemController item, bool actualPurchase = true, bool allowSign = true)
     {
         if (!item.item.PersistsOnPurchase) { m_itemControllers.Remove(item); item.RemoveFromShelf(); }
+    }
+}
+
+/// <summary>The shop's keeper: talking to it shows a greeting and asks what the player wants.</summary>
+public class Shopkeeper : BraveBehaviour, IPlayerInteractable
+{
+    private static readonly string[] Responses = { "Browse", "Leave" };
+    private bool m_asking;
+
+    public float GetDistanceToPoint(Vector2 point) { return m_asking ? float.MaxValue : Vector2.Distance(transform.position.XY(), point); }
+
+    public void Interact(PlayerController player)
+    {
+        TextBoxManager.ShowTextBox(transform.position + new Vector3(0f, 1.5f, 0f), transform, -1f, "Welcome! Take a look around.");
+        m_asking = GameUIRoot.Instance != null && GameUIRoot.Instance.DisplayPlayerConversationOptions(player, Responses);
+    }
+
+    /// <summary>Answers the response the player picked, then the greeting goes away.</summary>
+    private void Update()
+    {
+        int response;
+        if (!m_asking || GameUIRoot.Instance == null || !GameUIRoot.Instance.GetPlayerConversationResponse(out response)) return;
+        m_asking = false;
+        TextBoxManager.ShowTextBox(transform.position + new Vector3(0f, 1.5f, 0f), transform, 2f, response == 0 ? "Pick anything you like." : "Come back soon!");
     }
 }

@@ -15,7 +15,7 @@ public static class StandInArt
     {
         foreach (string name in new[] { "PlayerCoopCultist", "PlayerRogue", "PlayerMarine", "PlayerConvict", "PlayerGuide", "PlayerRobot", "PlayerBullet", "PlayerGunslinger", "PlayerEevee" })
             Collection(name + "Collection");
-        foreach (string name in new[] { "GunCollection", "ProjectileCollection", "BulletSoldierCollection", "ShotgunSoldierCollection", "BatCollection", "PickupCollection", "ChestCollection", "ShopCollection" })
+        foreach (string name in new[] { "GunCollection", "ProjectileCollection", "BulletSoldierCollection", "ShotgunSoldierCollection", "BatCollection", "GatlingWardenCollection", "PickupCollection", "ChestCollection", "ShopCollection" })
             Collection(name);
     }
 }
@@ -147,6 +147,7 @@ public static class PickupObjectDatabase
             gun.PickupObjectId = id;
             gun.itemName = guns[id];
             gun.singleModule = new ProjectileModule { numberOfShotsInClip = 6 + (id % 4) * 2, cooldownTime = 0.12f + (id % 3) * 0.06f, projectileDamage = 4f + id % 5 };
+            gun.singleModule.projectiles.Add(Projectile.CreatePrefab("Bullet_" + id));
             gun.infiniteAmmo = id < 10;
             gun.maxAmmo = gun.ammo = 100 + id * 20;
             gun.gunSwitchGroup = "gun_" + id;
@@ -160,6 +161,7 @@ public static class PickupObjectDatabase
             item.itemName = actives[i];
             item.damageCooldown = 5f + i * 2f;
             item.activeDuration = i == 2 ? 1f : 0f;
+            item.effect = new[] { "supply", "heal", "fire" }[i];
             m_objects[item.PickupObjectId] = item;
         }
         string[] passives = { "Scope", "Armor Plate", "Ammo Belt" };
@@ -180,25 +182,22 @@ public static class PickupObjectDatabase
         return m_objects.TryGetValue(id, out pickup) ? pickup : null;
     }
 
-    public static PickupObject GetByName(string name)
-    {
-        if (m_objects == null) Build();
-        foreach (PickupObject pickup in m_objects.Values) if (pickup.itemName == name) return pickup;
-        return null;
-    }
-
-    public static int Count { get { if (m_objects == null) Build(); return m_objects.Count; } }
 }
 
 public static class EnemyDatabase
 {
-    private sealed class Entry { public string Guid; public string Name; public float Health; }
+    private sealed class Entry { public string Guid; public string Name; public float Health; public bool Boss; }
 
     private static readonly Entry[] entries = {
         new Entry { Guid = "01972dee89fc4404a5c408d50007dad5", Name = "Bullet Soldier", Health = 15f },
         new Entry { Guid = tk2dSpriteCollectionData.GuidFor("Shotgun Soldier"), Name = "Shotgun Soldier", Health = 25f },
         new Entry { Guid = tk2dSpriteCollectionData.GuidFor("Bat"), Name = "Bat", Health = 10f },
+        new Entry { Guid = tk2dSpriteCollectionData.GuidFor("Gatling Warden"), Name = "Gatling Warden", Health = 120f, Boss = true },
     };
+
+    /// <summary>The GUIDs of the regular enemies and of the boss.</summary>
+    public static string[] RegularGuids { get { return new[] { entries[0].Guid, entries[1].Guid, entries[2].Guid }; } }
+    public static string BossGuid { get { return entries[3].Guid; } }
     private static readonly Dictionary<string, AIActor> loaded = new Dictionary<string, AIActor>();
 
     /// <summary>The enemy prefab with that GUID, or null when the database has none.</summary>
@@ -213,7 +212,10 @@ public static class EnemyDatabase
             StandInPrefabs.AddBody(prefab, entry.Name.Replace(" ", "") + "Collection", entry.Health, CollisionLayer.EnemyCollider);
             prefab.AddComponent<BehaviorSpeculator>();
             actor = prefab.AddComponent<AIActor>();
+            prefab.AddComponent<AIBulletBank>().Bullets.Add(new AIBulletBank.Entry { Name = AIBulletBank.DefaultBulletName, BulletObject = Projectile.CreatePrefab("EnemyBullet").gameObject });
             actor.EnemyGuid = entry.Guid;
+            prefab.GetComponent<HealthHaver>().IsBoss = entry.Boss;
+            if (entry.Boss) { actor.ShootCooldown = 0.6f; actor.CurrencyDrop = 0; }
             actor.ActorName = entry.Name;
             loaded[guid] = actor;
             return actor;

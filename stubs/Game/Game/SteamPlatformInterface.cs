@@ -9,8 +9,6 @@ public class SteamPlatformInterface
     private readonly HashSet<string> m_storedAchievements = new HashSet<string>();
     public int StoreCount { get; private set; }
 
-    public bool IsUnlocked(string achievement) { return m_storedAchievements.Contains(achievement); }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetAchievement(string achievement) { m_achievements.Add(achievement); }
 

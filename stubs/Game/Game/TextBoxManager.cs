@@ -22,11 +22,6 @@ public class TextBoxManager : MonoBehaviour
         ShowBoxInternal(worldPosition, parent, duration, text, "TextBox", 0.5f, overrideAudioTag, instant, BoxSlideOrientation.NO_ADJUSTMENT, false, false);
     }
 
-    public static void ShowInfoBox(Vector3 worldPosition, Transform parent, float duration, string text, bool instant = true)
-    {
-        ShowBoxInternal(worldPosition, parent, duration, text, "InfoBox", 0.25f, "", instant, BoxSlideOrientation.NO_ADJUSTMENT, false, false);
-    }
-
     /// <summary>Shows (or replaces) the box of the speaker; a positive duration clears it after that time.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void ShowBoxInternal(Vector3 worldPosition, Transform parent, float duration, string text, string prefabName, float padding, string audioTag, bool instant, BoxSlideOrientation slideOrientation, bool showContinueText, bool useAlienLanguage)
