@@ -19,10 +19,12 @@ namespace GungeonTogether.Lan.Tests
         private readonly Process process;
         private readonly List<string> lines = new List<string>();
         private int mark;
+        private readonly bool own;
         public readonly string Root;
 
         public Game(string root, params string[] flags)
         {
+            own = root == null;
             Root = root ?? Path.Combine(Path.GetTempPath(), "gt003-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = Repo };
             foreach (string a in new[] { HostDll, "003_GungeonTogetherLan", "--game-root", Root }.Concat(flags)) psi.ArgumentList.Add(a);
@@ -77,14 +79,18 @@ namespace GungeonTogether.Lan.Tests
         private static float F(string s) { return float.Parse(s, System.Globalization.CultureInfo.InvariantCulture); }
         public (string Name, float X, float Y) Find(string pattern) { return Objects().First(o => Regex.IsMatch(o.Name, pattern)); }
 
-        public bool Exited => process.HasExited;
-        public void Dispose() { try { process.Kill(true); process.WaitForExit(5000); } catch (Exception) { } }
+        public void Dispose()
+        {
+            try { process.Kill(true); process.WaitForExit(5000); } catch (Exception) { }
+            if (own) try { Directory.Delete(Root, true); } catch (Exception) { }
+        }
 
         public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
         /// <summary>Host creates a room through the menu and the guest joins it by IP, port and code.</summary>
-        public static void Meet(Game host, Game guest, string code = "room-code")
+        public static void Meet(Game host, Game guest)
         {
+            const string code = "room-code";
             int port = FreePort();
             host.Ready().Send("type 2 " + port, "type 3 " + code, "click CREATE ROOM");
             host.Expect(@"WAITING FOR CONNECTION");
@@ -303,12 +309,13 @@ namespace GungeonTogether.Lan.Tests
         }
 
         [Fact]
-        public void TheHostsCameraStaysOnPlayerOneAndItsSoundsPlayOnTheGuest()
+        public void TheUnfocusedHostsCameraStaysOnPlayerOneAndItsSoundsPlayOnTheGuest()
         {
             using (var host = new Game(null, "--gt-lan-profile"))
             using (var guest = new Game(null, "--gt-lan-profile"))
             {
                 Game.StartRun(host, guest);
+                host.Send("focus off");   // the host keeps simulating while its window is in the background
                 guest.Send(Enumerable.Repeat("key D", 40).Concat(Enumerable.Repeat("key Space", 10)).ToArray());
                 Thread.Sleep(2000);
                 var world = host.Objects();

@@ -80,4 +80,16 @@ public class PacketTests
         byte[] bytes = PacketSerializer.Serialize(packet);
         Assert.Throws<InvalidDataException>(() => PacketSerializer.Deserialize(bytes));
     }
+
+    [Fact]
+    public void ProgressProfileOverItsCapIsRejected()
+    {
+        var stream = new MemoryStream();
+        var writer = new BinaryWriter(stream);
+        writer.Write((byte)PacketType.ProgressProfile);
+        writer.Write(7UL);
+        writer.Write(false);
+        writer.Write(4 * 1024 * 1024 + 1);
+        Assert.Throws<InvalidDataException>(() => PacketSerializer.Deserialize(stream.ToArray()));
+    }
 }

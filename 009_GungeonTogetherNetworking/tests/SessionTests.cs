@@ -98,5 +98,32 @@ public class SessionTests
             host.WaitFor("[OBJ] Bullet_", 2);
         }
         Assert.Matches(@"\[OBJ\] Bullet_\d+\(Clone\)", host.Output);
+
+        // The co-op HUD: in the dungeon the client shows a panel for the host (its vitals); F8 turns it off.
+        Assert.True(client.WaitFor("[GUI] Label: Player " + hostId), client.Output);
+        client.Send("key F8");
+        Assert.True(client.WaitFor("Isaac-style HUD disabled"), client.Output);
+
+        // The host walks; the client's body of the host follows it there.
+        float startX = LastX(host, "PlayerRogue(Clone)");
+        for (int i = 0; i < 30; i++) host.Send("key D");
+        System.Threading.Thread.Sleep(2000);
+        float hostX = LastX(host, "PlayerRogue(Clone)");
+        Assert.True(hostX > startX + 1f, "host did not walk: " + startX + " -> " + hostX);
+        float bodyX = LastX(client, "GT_RemotePlayer_" + hostId);
+        Assert.True(Math.Abs(bodyX - hostX) < 0.5f, "body at " + bodyX + ", host at " + hostX);
+    }
+
+    /// <summary>Prints the objects and reads the x of the last line naming the object.</summary>
+    private static float LastX(Instance instance, string objectName)
+    {
+        int before = Regex.Matches(instance.Output, @"\[OBJ\] \d+ live GameObjects").Count;
+        instance.Send("objects");
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (Regex.Matches(instance.Output, @"\[OBJ\] \d+ live GameObjects").Count == before && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(50);
+        System.Threading.Thread.Sleep(300);
+        MatchCollection found = Regex.Matches(instance.Output, @"\[OBJ\] " + Regex.Escape(objectName) + @" \((-?[\d.]+), ");
+        Assert.True(found.Count > 0, objectName + " not listed:\n" + instance.Output);
+        return float.Parse(found[found.Count - 1].Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
     }
 }

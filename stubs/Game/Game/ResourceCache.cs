@@ -1,4 +1,4 @@
-// Stand-in for the game's resource cache: resources by name, loaded once.
+// Stand-in for the game's resource cache: resources by name, as the game's loader holds them.
 using UnityEngine;
 
 public static class ResourceCache

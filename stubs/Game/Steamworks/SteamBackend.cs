@@ -1,5 +1,4 @@
-// Stand-in for the Steam client and its servers: this machine's users, their names and P2P
-// delivery between processes over TCP on loopback.
+// Stand-in for the Steam client and its servers: this machine's users, their names and P2P delivery between processes over TCP on loopback.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
