@@ -98,8 +98,9 @@ namespace GungeonTogether.Lan
                 AudioListener.volume = 0;
                 string smokePath = Path.Combine(Paths.GameRootPath, "BepInEx/GungeonTogetherLAN/dungeon-profile");
                 // Smoke runs always use the LAN profile folder, even when the profile policy chose
-                // normal saves, so test runs never write to the player's own saves.
-                Directory.CreateDirectory(smokePath); SaveManager.SavePath = smokePath; SaveManager.OldSavePath = smokePath;
+                // normal saves, so test runs never write to the player's own saves. A profile check
+                // keeps the policy's path, which it checks, and then saves to its own fixture folder.
+                if (smokeRole != null) { Directory.CreateDirectory(smokePath); SaveManager.SavePath = smokePath; SaveManager.OldSavePath = smokePath; }
                 desktopSmoke = gameObject.AddComponent<DesktopSmoke>();
             }
             if (smokeRole != null) {

@@ -83,13 +83,15 @@ namespace GungeonTogether.Lan {
 			MovementBlock = s.BlockReason;
 			foreach (KeyValuePair<IntVector2, DeadlyDeadlyGoopManager> pair in DeadlyDeadlyGoopManager.allGoopPositionMap) {
 				if (pair.Value == null) continue;
+				if (s.Cells.Count >= EffectsState.MaxCells) break;   // Encode refuses more, which would stop the run
 				// Grid cells are a quarter unit wide; 1600 is 40 squared, so only goop within 40
 				// units of the second player is sent.
 				if ((pair.Key.ToVector2() * 0.25f - player.CenterPosition).sqrMagnitude > 1600f) continue;
 				string key = Key(pair.Value.goopDefinition);
 				int kind = s.Kinds.IndexOf(key);
 				// Kinds is a per-snapshot string table, and each cell stores a byte index into it.
-				// More than 256 distinct kinds in range would wrap that byte.
+				// Kinds past MaxKinds (32) are left out, since Encode refuses more.
+				if (kind < 0 && s.Kinds.Count >= EffectsState.MaxKinds) continue;
 				if (kind < 0) { kind = s.Kinds.Count; s.Kinds.Add(key); }
 				object value = ((System.Collections.IDictionary)GoopCells.GetValue(pair.Value))[pair.Key];
 				// Flag bits are 1 = fire, 2 = electrified, 4 = frozen; Apply and ApplySurfaces
@@ -325,7 +327,7 @@ namespace GungeonTogether.Lan {
 		}
 
 		[HarmonyPatch(typeof(TextBoxManager), "ShowBoxInternal")]
-		private static class TextCreated { static void Prefix(Vector3 worldPosition, Transform parent, string text, string prefabName) { if (Host && parent != null) hostBoxes[parent.GetInstanceID()] = new DialogueBox { Id = parent.GetInstanceID(), Style = prefabName, Text = text, X = worldPosition.x, Y = worldPosition.y, Z = worldPosition.z }; } }
+		private static class TextCreated { static void Prefix(Vector3 worldPosition, Transform parent, string text, string prefabName) { if (Host && parent != null && EffectsState.ValidStyle(prefabName)) hostBoxes[parent.GetInstanceID()] = new DialogueBox { Id = parent.GetInstanceID(), Style = prefabName, Text = text, X = worldPosition.x, Y = worldPosition.y, Z = worldPosition.z }; } }
 		[HarmonyPatch(typeof(GameUIRoot), nameof(GameUIRoot.DisplayPlayerConversationOptions), new Type[] { typeof(PlayerController), typeof(string[]) })]
 		private static class ResponsesCreated { static void Postfix(PlayerController interactingPlayer, string[] responses, bool __result) { if (Host && __result) { hostResponses = responses == null ? new string[0] : (string[])responses.Clone(); hostSpeaker = interactingPlayer.PlayerIDX; } } }
 		[HarmonyPatch(typeof(HealthHaver), nameof(HealthHaver.ApplyDamageDirectional))]

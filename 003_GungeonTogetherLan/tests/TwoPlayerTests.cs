@@ -85,6 +85,15 @@ namespace GungeonTogether.Lan.Tests
             if (own) try { Directory.Delete(Root, true); } catch (Exception) { }
         }
 
+        /// <summary>A new game root holding one file, e.g. a config the plugin reads.</summary>
+        public static string NewRoot(string file, string text)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "gt003-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
+            File.WriteAllText(Path.Combine(root, file), text);
+            return root;
+        }
+
         public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
         /// <summary>Host creates a room through the menu and the guest joins it by IP, port and code.</summary>
@@ -117,17 +126,19 @@ namespace GungeonTogether.Lan.Tests
         [Fact]
         public void HostingRefusesTooEarlyAndBadPortAndTheWrongCodeThenTheGuestJoins()
         {
-            using (var host = new Game(null, "--gt-lan-profile"))
-            using (var guest = new Game(null, "--gt-lan-profile"))
+            int port = Game.FreePort();
+            const string config = "BepInEx/config/com.gungeontogether.lan.cfg";
+            using (var host = new Game(Game.NewRoot(config, "[LAN]\nBindIP = 127.0.0.1\nPort = " + port + "\n"), "--gt-lan-profile"))
+            using (var guest = new Game(Game.NewRoot(config, "[LAN]\nHostIP = 127.0.0.1\nPort = " + port + "\n"), "--gt-lan-profile"))
             {
                 host.Send("click CREATE ROOM");
+                host.Expect("TextField #1: 127.0.0.1");   // LAN.BindIP
                 host.Expect("Choose a character in the foyer before connecting.");
                 host.Ready().Send("type 2 70000", "click CREATE ROOM");
                 host.Expect("Invalid TCP port.");
-                int port = Game.FreePort();
                 host.Send("type 2 " + port, "type 3 right-code", "click CREATE ROOM");
                 host.Expect("WAITING FOR CONNECTION");
-                guest.Ready().Send("click JOIN", "type 2 " + port, "type 3 wrong-code", "click JOIN BY IP");
+                guest.Ready().Send("click JOIN", "type 3 wrong-code", "click JOIN BY IP");
                 host.Expect("Disconnected: Wrong session code. Waiting for another connection.");
                 guest.Expect("Disconnected: Wrong session code.");
                 guest.Send("type 3 right-code", "click JOIN BY IP");
@@ -150,7 +161,7 @@ namespace GungeonTogether.Lan.Tests
                 host.Ready().Send("type 2 " + port, "type 3 room-code", "click CREATE ROOM");
                 guest.Ready().Send("click JOIN", "type 2 " + port, "type 3 room-code", "click JOIN BY IP");
                 host.Expect("Disconnected: Game files differ; use the same game build.");
-                Assert.DoesNotContain("GT_DUNGEON_CONNECTED", guest.Expect("Disconnected").Value);
+                guest.Expect("Disconnected: Game files differ; use the same game build.");
             }
         }
 
@@ -343,6 +354,16 @@ namespace GungeonTogether.Lan.Tests
                 Thread.Sleep(1000);
                 Assert.Contains(host.Objects(), o => o.Name == "Goop_fire goop");
                 Assert.Contains(guest.Objects(), o => o.Name == "Goop_fire goop");
+            }
+        }
+        [Fact]
+        public void TheProfileCheckFindsTheNormalSavePathAndLoadsASave()
+        {
+            using (var game = new Game(null, "--gt-profile-check"))
+            {
+                game.Expect("GT_PROFILE_GAME_READY");
+                Assert.Equal("GT_PROFILE_PATH_PASS mode=NORMAL\nGT_PROFILE_SAVE_LOAD_PASS\nGT_PROFILE_GAME_READY\n", File.ReadAllText(Path.Combine(game.Root, "profile-check-result.txt")));
+                Assert.Empty(Directory.GetFiles(Path.Combine(game.Root, "persistent")));
             }
         }
     }

@@ -38,6 +38,7 @@ public sealed class Instance : IDisposable
             info.ArgumentList.Add(arg);
         foreach (string flag in flags) info.ArgumentList.Add(flag);
         info.Environment["STEAM_STANDIN_ID"] = steamId.ToString();
+        info.Environment["STEAM_STANDIN_NAME"] = "Player-" + steamId;
         _process = Process.Start(info);
         _process.OutputDataReceived += (s, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
         _process.ErrorDataReceived += (s, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };

@@ -67,7 +67,7 @@ public class SessionTests
         Assert.True(host.WaitFor("Hosting a session as " + hostId), host.Output);
         using var client = new Instance(hostId + 1, "--join", hostId.ToString());
         host.Send("click NEW GAME");
-        client.Send("click NEW GAME");
+        // The client leaves its title screen for the host's foyer by itself.
         Assert.True(client.WaitFor("Client world ready at"), client.Output);
         // The host takes the foyer's elevator (a gun that the join left on the floor may be nearer: press again).
         for (int i = 0; i < 5 && !host.Output.Contains("level=tt_castle"); i++) { host.Send("key E"); host.WaitFor("level=tt_castle", 2); }
@@ -100,7 +100,7 @@ public class SessionTests
         Assert.Matches(@"\[OBJ\] Bullet_\d+\(Clone\)", host.Output);
 
         // The co-op HUD: in the dungeon the client shows a panel for the host (its vitals); F8 turns it off.
-        Assert.True(client.WaitFor("[GUI] Label: Player " + hostId), client.Output);
+        Assert.True(client.WaitFor("[GUI] Label: Player-" + hostId), client.Output);
         client.Send("key F8");
         Assert.True(client.WaitFor("Isaac-style HUD disabled"), client.Output);
 

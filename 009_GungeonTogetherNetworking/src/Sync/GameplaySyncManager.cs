@@ -52,6 +52,8 @@ namespace GungeonTogether.Networking.Sync
         private const float GiveRetrySeconds = 3f;
         private readonly Dictionary<string, KeyValuePair<uint, int>> _removalVotes = new Dictionary<string, KeyValuePair<uint, int>>();
         private readonly Dictionary<string, float> _giveRetryAt = new Dictionary<string, float>();
+        // Items that a player's own snapshots listed: only those are dropped by the host when they go (a body's starting kit is not).
+        private readonly HashSet<string> _heldItems = new HashSet<string>();
         private readonly Dictionary<ulong, PlayerVitalsPacket> _vitals = new Dictionary<ulong, PlayerVitalsPacket>();
         private readonly Dictionary<ulong, float> _vitalsTime = new Dictionary<ulong, float>();
         private readonly Dictionary<ulong, float> _reviveProgress = new Dictionary<ulong, float>();
@@ -447,7 +449,7 @@ namespace GungeonTogether.Networking.Sync
             _pendingPickupClaims.Clear();
             _nextGroundPickupId = 1;
             _inventorySnapshots.Clear(); _inventoryRevisions.Clear();
-            _removalVotes.Clear(); _giveRetryAt.Clear();
+            _removalVotes.Clear(); _giveRetryAt.Clear(); _heldItems.Clear();
             _lastInventoryFingerprint = "";
             _lastInventoryHeartbeat = 0f;
             _inventoryConfirmationDue = -1f;
@@ -720,6 +722,8 @@ namespace GungeonTogether.Networking.Sync
             if (_inventoryRevisions.TryGetValue(packet.PlayerId, out uint revision) && packet.Revision <= revision) return false;
             _inventoryRevisions[packet.PlayerId] = packet.Revision;
             _inventorySnapshots[packet.PlayerId] = packet;
+            foreach (var list in new[] { packet.Guns, packet.PassiveItems, packet.ActiveItems })
+                foreach (var entry in list) _heldItems.Add(packet.PlayerId + "|" + (list == packet.Guns ? "G:" : list == packet.PassiveItems ? "P:" : "A:") + ItemIdentity(entry));
             ApplyInventorySnapshot(packet);
             return true;
         }
@@ -783,7 +787,7 @@ namespace GungeonTogether.Networking.Sync
                     if (gun != null) stillEvaluatedIdentities.Add(identity);
                     if (gun != null && ConfirmRemoval(packet, identity))
                     {
-                        if (NetworkManager.Instance.IsHost) player.ForceDropGun(gun);
+                        if (NetworkManager.Instance.IsHost && _heldItems.Contains(packet.PlayerId + "|" + identity)) player.ForceDropGun(gun);
                         else player.inventory.DestroyGun(gun);
                     }
                 }
@@ -822,7 +826,7 @@ namespace GungeonTogether.Networking.Sync
                     stillEvaluatedIdentities.Add(identity);
                     if (ConfirmRemoval(packet, identity))
                     {
-                        if (NetworkManager.Instance.IsHost) player.DropPassiveItem(item);
+                        if (NetworkManager.Instance.IsHost && _heldItems.Contains(packet.PlayerId + "|" + identity)) player.DropPassiveItem(item);
                         else player.RemovePassiveItem(item.PickupObjectId);
                     }
                 }
@@ -847,7 +851,7 @@ namespace GungeonTogether.Networking.Sync
                     stillEvaluatedIdentities.Add(identity);
                     if (ConfirmRemoval(packet, identity))
                     {
-                        if (NetworkManager.Instance.IsHost) player.DropActiveItem(item, 0f, false);
+                        if (NetworkManager.Instance.IsHost && _heldItems.Contains(packet.PlayerId + "|" + identity)) player.DropActiveItem(item, 0f, false);
                         else player.RemoveActiveItem(item.PickupObjectId);
                     }
                 }

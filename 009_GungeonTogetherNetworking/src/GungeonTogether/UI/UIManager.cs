@@ -14,6 +14,8 @@ namespace GungeonTogether.UI
         {
             Foyer.DoIntroSequence = false;
             Foyer.DoMainMenu = false;
+            var menu = UnityEngine.Object.FindObjectOfType<MainMenuFoyerController>();
+            if (menu != null) UnityEngine.Object.Destroy(menu.gameObject);
             var gm = GameManager.Instance;
             if (gm == null) return;
             Debug.Log("[UI] Leaving the main menu for the host's foyer.");
