@@ -1,4 +1,4 @@
-// Stand-in for the game's room doors: a door on an exit that opens when a player walks into it, unless it is locked or sealed.
+// Stand-in for the game's room doors: a door on an exit that blocks bodies while closed and opens when a player walks into it, unless it is locked or sealed.
 using System.Runtime.CompilerServices;
 using Dungeonator;
 using UnityEngine;
@@ -74,15 +74,6 @@ public class DungeonDoorController : BraveBehaviour
         Open(northSouth ? normal.y < 0f : normal.x < 0f);
     }
 
-    private void Update()
-    {
-        if (m_open || !GameManager.HasInstance || specRigidbody == null) return;
-        Vector2 min = specRigidbody.UnitBottomLeft - new Vector2(0.1f, 0.1f), max = specRigidbody.UnitTopRight + new Vector2(0.1f, 0.1f);
-        foreach (PlayerController player in GameManager.Instance.AllPlayers)
-        {
-            if (player == null || player.specRigidbody == null || !player.specRigidbody.Overlaps(min, max)) continue;
-            Vector2 normal = (player.CenterPosition - specRigidbody.UnitCenter).normalized;
-            CheckForPlayerCollision(player.specRigidbody, normal);
-        }
-    }
+    /// <summary>Called by the physics step when a player's body pushes into this closed door; the normal points from the door to the player.</summary>
+    internal void PlayerContact(SpeculativeRigidbody otherRigidbody, Vector2 normal) { CheckForPlayerCollision(otherRigidbody, normal); }
 }

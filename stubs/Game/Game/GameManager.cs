@@ -40,6 +40,7 @@ public class GameManager : MonoBehaviour
     private string m_injectedLevelName;
     private int m_nextLevelIndex;
     private bool m_paused;
+    private bool m_pausedForFocus;
     private readonly AdvancedSynergyDatabase m_synergyManager = new AdvancedSynergyDatabase();
 
     public GameType CurrentGameType = GameType.SINGLE_PLAYER;
@@ -121,9 +122,27 @@ public class GameManager : MonoBehaviour
 
     private void OnDestroy() { if (m_instance == this) m_instance = null; }
 
+    /// <summary>The game's menu keys: a player's equipment-menu button opens the inventory book on that player's equipment page; the same button or pause closes it.</summary>
+    private void Update()
+    {
+        if (IsLoadingLevel) return;
+        bool open = AmmonomiconController.HasInstance && (AmmonomiconController.Instance.IsOpen || AmmonomiconController.Instance.IsOpening);
+        for (int id = 0; id < 2; id++)
+        {
+            if ((id == 0 ? m_player : SecondaryPlayer) == null) continue;
+            GungeonActions actions = BraveInput.GetInstanceForPlayer(id).ActiveActions;
+            if (actions == null) continue;
+            if (actions.GetActionFromType(GungeonActions.GungeonActionType.EquipmentMenu).WasPressed && !open) { LastPausingPlayerID = id; AmmonomiconController.Instance.OpenAmmonomicon(false, false); return; }
+            if (open && (actions.GetActionFromType(GungeonActions.GungeonActionType.EquipmentMenu).WasPressed || actions.PauseAction.WasPressed)) { AmmonomiconController.Instance.CloseAmmonomicon(); return; }
+        }
+    }
+
+    /// <summary>Losing focus during a run pauses the game; it resumes when focus returns.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnApplicationFocus(bool focusStatus)
     {
+        if (!focusStatus && m_applicationHasFocus && !IsFoyer && !m_paused && m_player != null) { Pause(); m_pausedForFocus = true; }
+        else if (focusStatus && m_pausedForFocus) { m_pausedForFocus = false; Unpause(); }
         m_applicationHasFocus = focusStatus;
     }
 

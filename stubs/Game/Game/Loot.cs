@@ -162,6 +162,7 @@ public class CurrencyPickup : TouchPickup
         coin = prefab.AddComponent<CurrencyPickup>();
         coin.currencyValue = value;
         coin.itemName = value + " casings";
+        coin.PickupObjectId = PickupObjectDatabase.CoinIdBase + System.Array.IndexOf(PickupObjectDatabase.CoinValues, value);
         prefabs[value] = coin;
         return coin;
     }
@@ -250,6 +251,7 @@ public class AmmoPickup : TouchPickup
             tk2dSprite.AddComponent(prefab, StandInArt.Collection("PickupCollection"), 0);
             m_prefab = prefab.AddComponent<AmmoPickup>();
             m_prefab.itemName = "Ammo";
+            m_prefab.PickupObjectId = PickupObjectDatabase.AmmoId;
             return m_prefab;
         }
     }

@@ -123,8 +123,8 @@ public class PhysicsEngine : MonoBehaviour
             if (projectile != null && !projectile.enabled) continue;
             if (projectile != null) { MoveProjectile(body, projectile, step, bodies); continue; }
             // Each axis moves on its own, so a body slides along a wall.
-            TryMove(body, new Vector2(step.x, 0f));
-            TryMove(body, new Vector2(0f, step.y));
+            TryMove(body, new Vector2(step.x, 0f), bodies);
+            TryMove(body, new Vector2(0f, step.y), bodies);
         }
         TouchPickups();
     }
@@ -150,11 +150,19 @@ public class PhysicsEngine : MonoBehaviour
         SkipCollision = false;
     }
 
-    private void TryMove(SpeculativeRigidbody body, Vector2 step)
+    private void TryMove(SpeculativeRigidbody body, Vector2 step, SpeculativeRigidbody[] bodies)
     {
         if (step.sqrMagnitude < 1e-10f) return;
         Vector2 min = body.UnitBottomLeft + step, max = body.UnitTopRight + step;
         if (body.CollideWithTileMap && !IsOpen(min, max)) return;
+        SpeculativeRigidbody obstacle = Obstacle(body, min, max, bodies);
+        if (obstacle != null)
+        {
+            // A player pushing into a closed door tells the door, which may open for it.
+            DungeonDoorController door = obstacle.GetComponent<DungeonDoorController>();
+            if (door != null && body.GetComponent<PlayerController>() != null) door.PlayerContact(body, (body.UnitCenter - obstacle.UnitCenter).normalized);
+            return;
+        }
         bool valid = true;
         if (body.MovementRestrictor != null)
             body.MovementRestrictor(body, IntVector2.Zero, new IntVector2(Mathf.RoundToInt(step.x * PixelsPerUnit), Mathf.RoundToInt(step.y * PixelsPerUnit)), ref valid);
@@ -162,9 +170,28 @@ public class PhysicsEngine : MonoBehaviour
         body.transform.position += new Vector3(step.x, step.y, 0f);
     }
 
+    /// <summary>A closed obstacle (a door, a secret wall) that a box would enter and that the body is not already inside.</summary>
+    private static SpeculativeRigidbody Obstacle(SpeculativeRigidbody body, Vector2 min, Vector2 max, SpeculativeRigidbody[] bodies)
+    {
+        if (!body.CollideWithOthers) return null;
+        foreach (SpeculativeRigidbody other in bodies)
+            if (other != null && other != body && other.enabled && other.CollideWithOthers && other.PrimaryPixelCollider.CollisionLayer == CollisionLayer.HighObstacle
+                && other.Overlaps(min, max) && !other.Overlaps(body.UnitBottomLeft, body.UnitTopRight)) return other;
+        return null;
+    }
+
     private void MoveProjectile(SpeculativeRigidbody body, Projectile projectile, Vector2 step, SpeculativeRigidbody[] bodies)
     {
         body.transform.position += new Vector3(step.x, step.y, 0f);
+        // A closed door or secret wall stops the shot; a player's shot breaks a secret wall open.
+        SpeculativeRigidbody obstacle = Obstacle(body, body.UnitBottomLeft, body.UnitTopRight, bodies);
+        if (obstacle != null)
+        {
+            SecretRoomDoorBeer secret = obstacle.GetComponent<SecretRoomDoorBeer>();
+            if (secret != null && projectile.Owner is PlayerController) secret.BreakOpen();
+            projectile.HandleWall();
+            return;
+        }
         // An actor the projectile reaches this step is hit before the wall behind it.
         foreach (SpeculativeRigidbody other in bodies)
         {

@@ -123,6 +123,7 @@ public partial class PlayerController : GameActor
     public const float DodgeDuration = 0.5f;
     public const float InteractRange = 1.5f;
     public const float DodgeSpeedMultiplier = 1.6f;
+    public const float BlankSecretRadius = 6f;
 
     public bool IsOnFire { get { return m_isOnFire; } set { m_isOnFire = value; } }
     public RoomHandler CurrentRoom { get { return m_currentRoom; } }
@@ -276,12 +277,6 @@ public partial class PlayerController : GameActor
             IPlayerInteractable nearest = m_currentRoom.GetNearestInteractable(CenterPosition, InteractRange, this);
             if (nearest != null) nearest.Interact(this);
         }
-        if (actions.GetActionFromType(GungeonActions.GungeonActionType.EquipmentMenu).WasPressed)
-        {
-            AmmonomiconController book = AmmonomiconController.Instance;
-            if (book.IsOpen || book.IsOpening) book.CloseAmmonomicon();
-            else { GameManager.Instance.LastPausingPlayerID = PlayerIDX; book.OpenAmmonomicon(false, false); }
-        }
     }
 
     /// <summary>Called when this player's shot damaged something.</summary>
@@ -306,12 +301,14 @@ public partial class PlayerController : GameActor
         if (item != null && item.parentShop != null) item.parentShop.PurchaseItem(item, false, false);
     }
 
-    /// <summary>Spends a blank: every enemy projectile in the player's room is removed.</summary>
+    /// <summary>Spends a blank: every enemy projectile in the player's room is removed, and secret walls near the player break open.</summary>
     public void DoBlank()
     {
         Blanks--;
         foreach (Projectile projectile in FindObjectsOfType<Projectile>())
             if (projectile != null && !(projectile.Owner is PlayerController)) Destroy(projectile.gameObject);
+        foreach (SecretRoomDoorBeer wall in FindObjectsOfType<SecretRoomDoorBeer>())
+            if (wall.collider.colliderObject != null && (wall.collider.colliderObject.transform.position.XY() + Vector2.one - CenterPosition).magnitude < BlankSecretRadius) wall.BreakOpen();
         DidUseBlank();
     }
 

@@ -18,7 +18,7 @@ public class SecretRoomDoorBeer : MonoBehaviour
     public SecretRoomExitData collider = new SecretRoomExitData();
     public SecretRoomManager manager;
 
-    /// <summary>A hit on the wall breaks it open.</summary>
+    /// <summary>A player's shot or a blank nearby breaks the wall open.</summary>
     public void BreakOpen() { if (manager != null) manager.HandleDoorBrokenOpen(this); }
 }
 
@@ -59,7 +59,10 @@ public class SecretRoomManager : MonoBehaviour
             beer.linkedRoom = exit.upstreamRoom == room ? exit.downstreamRoom : exit.upstreamRoom;
             beer.manager = manager;
             beer.collider.colliderObject = door;
-            door.AddComponent<SpeculativeRigidbody>().PrimaryPixelCollider.CollisionLayer = CollisionLayer.HighObstacle;
+            // The wall closes the corridor where it meets the secret room (two cells wide, as doors are).
+            if (exit.downstreamCells.Count >= 2) door.transform.position = exit.downstreamCells[exit.downstreamCells.Count - 2].ToVector2();
+            SpeculativeRigidbody body = door.AddComponent<SpeculativeRigidbody>();
+            body.PrimaryPixelCollider = new PixelCollider { ManualWidth = 32, ManualHeight = 32, CollisionLayer = CollisionLayer.HighObstacle };
             manager.doorObjects.Add(beer);
         }
         room.secretRoomManager = manager;

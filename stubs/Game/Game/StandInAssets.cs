@@ -172,7 +172,13 @@ public static class PickupObjectDatabase
             item.itemName = passives[i];
             m_objects[item.PickupObjectId] = item;
         }
+        // Floor loot (coins, the ammo box) has database ids too, so a peer can spawn it by id.
+        foreach (int value in CoinValues) m_objects[CoinIdBase + System.Array.IndexOf(CoinValues, value)] = CurrencyPickup.Prefab(value);
+        m_objects[AmmoId] = AmmoPickup.Prefab;
     }
+
+    public static readonly int[] CoinValues = { 1, 5, 10, 50 };
+    public const int CoinIdBase = 40, AmmoId = 44;
 
     /// <summary>The pickup prefab with that id, or null.</summary>
     public static PickupObject GetById(int id)

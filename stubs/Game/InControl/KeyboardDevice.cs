@@ -1,4 +1,4 @@
-// Stand-in for the keyboard-and-mouse device: maps engine keys onto pad controls (WASD stick, arrow aim, Space/left mouse fire, Shift/right mouse dodge, E interact, R reload, Q item, F blank, 1/2 cycle guns, Tab map, Escape pause).
+// Stand-in for the keyboard-and-mouse device: maps engine keys onto pad controls (WASD stick, arrow aim, Space/left mouse fire, Shift/right mouse dodge, E interact, R reload, Q item, F blank, 1/2 cycle guns, Tab map, Escape pause, I equipment menu).
 using UnityEngine;
 
 namespace InControl {
@@ -8,7 +8,7 @@ namespace InControl {
             InputControlType.RightStickUp, InputControlType.RightStickDown, InputControlType.RightStickLeft, InputControlType.RightStickRight,
             InputControlType.RightTrigger, InputControlType.LeftTrigger, InputControlType.Action1, InputControlType.Action2,
             InputControlType.Action3, InputControlType.Action4, InputControlType.Back, InputControlType.Start,
-            InputControlType.LeftBumper, InputControlType.RightBumper
+            InputControlType.LeftBumper, InputControlType.RightBumper, InputControlType.Select
         };
 
         public KeyboardDevice() : base("Keyboard/Mouse") {
@@ -37,6 +37,7 @@ namespace InControl {
             UpdateWithValue(InputControlType.Start, Key(KeyCode.Escape), updateTick, deltaTime);
             UpdateWithValue(InputControlType.LeftBumper, Key(KeyCode.Alpha1), updateTick, deltaTime);
             UpdateWithValue(InputControlType.RightBumper, Key(KeyCode.Alpha2), updateTick, deltaTime);
+            UpdateWithValue(InputControlType.Select, Key(KeyCode.I), updateTick, deltaTime);
         }
     }
 }

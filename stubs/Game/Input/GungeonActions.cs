@@ -62,6 +62,7 @@ public class GungeonActions : PlayerActionSet {
         Bind(GungeonActionType.CycleGunUp, InputControlType.RightBumper);
         Bind(GungeonActionType.Map, InputControlType.Back);
         Bind(GungeonActionType.Pause, InputControlType.Start);
+        Bind(GungeonActionType.EquipmentMenu, InputControlType.Select);
         ReinitializeMenuDefaults();
     }
 

@@ -38,9 +38,11 @@ namespace UnityEngine.StandIn
             foreach (MonoBehaviour mb in behaviours.ToArray()) if (mb.isActiveAndEnabled) Send(mb, "OnApplicationFocus", focused);
         }
 
-        /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, then destruction.</summary>
+        /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, then destruction.
+        /// An unfocused player that may not run in the background does not tick at all until focus returns.</summary>
         public static void Frame()
         {
+            if (!Application.focused && !Application.runInBackground) return;
             Time.BeginFrame();
             Input.BeginFrame();
             SceneManagement.SceneManager.BeginFrame();

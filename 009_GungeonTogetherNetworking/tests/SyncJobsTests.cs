@@ -1,0 +1,79 @@
+using System;
+using System.Reflection;
+using GungeonTogether.Networking;
+using GungeonTogether.Networking.Packets;
+using GungeonTogether.Networking.Sync;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>Sync jobs that no other test reaches, in one process with the stand-in's game booted.</summary>
+public class SyncJobsTests
+{
+    private static PlayerController BootedPlayer()
+    {
+        if (GameManager.Instance.PrimaryPlayer == null) GameBootstrap.Boot();
+        for (int i = 0; i < 20 && (GameManager.Instance.PrimaryPlayer == null || GameManager.Instance.IsLoadingLevel); i++) EngineLoop.Frame();
+        Assert.NotNull(GameManager.Instance.PrimaryPlayer);
+        return GameManager.Instance.PrimaryPlayer;
+    }
+
+    [Fact]
+    public void ClientOnAnotherMapThanTheHostIsWarnedAndDisconnected()
+    {
+        BootedPlayer();
+        var net = NetworkManager.Instance;
+        net.StartClient(76561190000000999UL);
+        try
+        {
+            // The host's floor, with a layout hash that this side's build of it does not give.
+            WorldSyncManager.Instance.ApplyWorldState(new WorldStatePacket { IsFoyer = false, FloorIndex = 1, LevelName = "tt_castle", RunSeed = 4242, LayoutHash = 1 });
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            bool onHostFloor = false;
+            while (net.IsClient && DateTime.UtcNow < deadline)
+            {
+                EngineLoop.Frame();
+                onHostFloor |= ETGReflectionHelper.GetCurrentLevelName() == "tt_castle" && ETGReflectionHelper.GetCurrentRunSeed() == 4242;
+                System.Threading.Thread.Sleep(5);
+            }
+            Assert.True(onHostFloor);
+            Assert.False(net.IsClient);
+            string warning = (string)typeof(WorldSyncManager).GetField("_warning", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(WorldSyncManager.Instance);
+            Assert.Contains("Harita host ile aynı değil", warning);
+        }
+        finally { net.Shutdown(); }
+    }
+
+    [Fact]
+    public void RemoteBlankAndActiveItemAreReplayedOnTheOtherPlayersBody()
+    {
+        PlayerController player = BootedPlayer();
+        const ulong other = 76561190000000888UL;
+        try
+        {
+            PlayerManager.Instance.ApplyJoin(new PlayerJoinPacket { PlayerId = other, PlayerIndex = 1, Position = player.CenterPosition });
+            for (int i = 0; i < 60 && PlayerManager.Instance.GetRemotePlayerController(other) == null; i++) EngineLoop.Frame();
+            PlayerController body = PlayerManager.Instance.GetRemotePlayerController(other);
+            Assert.NotNull(body);
+            int usedBlanks = 0, usedItems = 0;
+            body.OnUsedBlank += (p, left) => usedBlanks++;
+            body.OnUsedPlayerItem += (p, item) => usedItems++;
+
+            GameplaySyncManager.Instance.ApplyRemoteBlankUsed(new PlayerBlankUsedPacket { PlayerId = other, RemainingBlanks = 1 });
+            Assert.Equal(1, usedBlanks);
+            Assert.Equal(1, body.Blanks);
+
+            LootEngine.GivePrefabToPlayer(PickupObjectDatabase.GetById(20).gameObject, body);
+            PlayerItem item = body.activeItems.Find(i => i != null && i.PickupObjectId == 20);
+            Assert.NotNull(item);
+            GameplaySyncManager.Instance.ApplyRemoteItemUsed(new PlayerItemUsedPacket { PlayerId = other, PickupId = item.PickupObjectId });
+            Assert.Equal(1, usedItems);
+        }
+        finally
+        {
+            PlayerManager.Instance.RemoveRemotePlayer(other);
+            GameplaySyncManager.Instance.RemovePlayer(other);
+            EngineLoop.Frame();
+        }
+    }
+}
