@@ -357,6 +357,22 @@ namespace GungeonTogether.Lan.Tests
             }
         }
         [Fact]
+        public void TheGuestsInventoryBookShowsPlayerTwosEquipment()
+        {
+            using (var host = new Game(null, "--gt-lan-profile"))
+            using (var guest = new Game(null, "--gt-lan-profile"))
+            {
+                Game.StartRun(host, guest);
+                Thread.Sleep(500);   // the host's inventory state reaches the guest
+                guest.Send("key I");   // the equipment menu
+                guest.Expect("Label: PLAYER TWO · Cultist");
+                guest.Expect("Label: Book: gun Dart Gun");   // player two's gun, as the host holds it
+                guest.Send("key Escape");
+                guest.Send("wait 0.5", "gui");
+                Assert.Throws<TimeoutException>(() => guest.Expect("PLAYER TWO", 2));
+            }
+        }
+        [Fact]
         public void TheProfileCheckFindsTheNormalSavePathAndLoadsASave()
         {
             using (var game = new Game(null, "--gt-profile-check"))
