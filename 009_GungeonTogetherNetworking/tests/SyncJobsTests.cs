@@ -45,6 +45,72 @@ public class SyncJobsTests
     }
 
     [Fact]
+    public void InteractionAndBreakFromTheHostAreAppliedHere()
+    {
+        BootedPlayer();
+        // Interactions are synchronised on a floor, not in the foyer.
+        GameManager.Instance.LoadCustomLevel("tt_castle");
+        for (int i = 0; i < 200 && (GameManager.Instance.IsLoadingLevel || ETGReflectionHelper.IsInFoyer() || GameManager.Instance.PrimaryPlayer == null); i++) EngineLoop.Frame();
+        PlayerController player = GameManager.Instance.PrimaryPlayer;
+        Assert.False(ETGReflectionHelper.IsInFoyer());
+        Chest opened = Chest.Spawn(Chest.Prefab, player.CenterPosition + new Vector2(2f, 0f), player.CurrentRoom, true);
+        Chest broken = Chest.Spawn(Chest.Prefab, player.CenterPosition + new Vector2(-2f, 0f), player.CurrentRoom, true);
+        var events = WorldEventSyncManager.Instance;
+        events.ApplyInteraction(new InteractableUsedPacket { PlayerId = GungeonTogether.Networking.Steam.SteamReflectionHelper.GetLocalSteamId(), ObjectType = typeof(Chest).FullName, Position = opened.transform.position });
+        Assert.True(opened.IsOpen);
+        Assert.False(broken.IsOpen);
+        events.ApplyBreak(new BreakableStatePacket { ObjectType = typeof(MajorBreakable).FullName, Position = broken.transform.position });
+        Assert.True(broken.majorBreakable.IsDestroyed);
+    }
+
+    [Fact]
+    public void HostsGroundItemsAppearHereOneForEachAndLeaveWithIt()
+    {
+        PlayerController player = BootedPlayer();
+        Vector2 at = player.CenterPosition + new Vector2(4f, 0f);
+        var gameplay = GameplaySyncManager.Instance;
+        int Coins() => Array.FindAll(UnityEngine.Object.FindObjectsOfType<CurrencyPickup>(), c => c.GetComponent<DebrisObject>() != null).Length;
+        int before = Coins();
+        try
+        {
+            // Three coins of one kind dropped close together stay three here.
+            for (int id = 1; id <= 3; id++)
+                gameplay.ApplyGroundPickupSpawn(new GroundPickupSpawnPacket { WorldObjectId = 900 + id, PickupId = PickupObjectDatabase.CoinIdBase, Position = at + new Vector2(0.2f * id, 0f), Present = true });
+            EngineLoop.Frame();
+            Assert.Equal(before + 3, Coins());
+            gameplay.ApplyGroundPickupSpawn(new GroundPickupSpawnPacket { WorldObjectId = 902, Present = false });
+            EngineLoop.Frame();
+            Assert.Equal(before + 2, Coins());
+        }
+        finally
+        {
+            gameplay.ClearNetworkState();
+            foreach (var coin in UnityEngine.Object.FindObjectsOfType<CurrencyPickup>()) if (coin.GetComponent<DebrisObject>() != null) UnityEngine.Object.Destroy(coin.gameObject);
+            EngineLoop.Frame();
+        }
+    }
+
+    [Fact]
+    public void ModdedItemsTravelByAKeyThatBothSidesResolve()
+    {
+        PickupObject scope = PickupObjectDatabase.GetById(30);
+        ETGMod.Databases.Items.Add("zz_mod:scope", scope);
+        ETGMod.Databases.Items.Add("aa_mod:scope", scope);
+        try
+        {
+            // Several keys for one item: the ordinally smallest is sent, and it resolves whatever the id.
+            Assert.Equal("aa_mod:scope", ModCompatibility.GetPickupKey(scope));
+            Assert.Same(scope, ModCompatibility.ResolvePickup("aa_mod:scope", 999));
+            Assert.Same(PickupObjectDatabase.GetById(20), ModCompatibility.ResolvePickup("", 20));
+        }
+        finally
+        {
+            ETGMod.Databases.Items.ModItemMap.Remove("zz_mod:scope");
+            ETGMod.Databases.Items.ModItemMap.Remove("aa_mod:scope");
+        }
+    }
+
+    [Fact]
     public void RemoteBlankAndActiveItemAreReplayedOnTheOtherPlayersBody()
     {
         PlayerController player = BootedPlayer();

@@ -91,6 +91,7 @@ namespace GungeonTogether.Networking
                     break;
                 case LoadingStatePacket p:
                     LoadingSyncManager.Instance.SetPeerLoading(senderId, p.IsLoading);
+                    if (!p.IsLoading) host.SendFloorSnapshotsTo(senderId);
                     break;
                 default:
                     Debug.Log("[Network] Host ignores " + packet.Type + " from a client.");

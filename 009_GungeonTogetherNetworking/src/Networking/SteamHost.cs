@@ -105,12 +105,22 @@ namespace GungeonTogether.Networking
 
             PlayerManager.Instance.OnHostAccepted(playerId, slot);
             WorldSyncManager.Instance.SendWorldStateTo(playerId);
-            GameplaySyncManager.Instance.SendGroundPickupSnapshotTo(playerId);
-            GameplaySyncManager.Instance.SendPickupSnapshotTo(playerId);
+            SendFloorSnapshotsTo(playerId);
             GameplaySyncManager.Instance.SendInventorySnapshotsTo(playerId);
-            WorldEventSyncManager.Instance.SendSnapshotTo(playerId);
             NetworkEntityManager.Instance.SendSnapshotTo(playerId);
             EnemyProjectileSyncManager.Instance.SendSnapshotTo(playerId);
+        }
+
+        /// <summary>
+        /// The floor's ground items, pickups, interactions and breaks. Sent on join and again when the
+        /// player has loaded a level (what came before found no floor to apply to; repeats are ignored).
+        /// </summary>
+        public void SendFloorSnapshotsTo(ulong playerId)
+        {
+            if (!_clients.ContainsKey(playerId)) return;
+            GameplaySyncManager.Instance.SendGroundPickupSnapshotTo(playerId);
+            GameplaySyncManager.Instance.SendPickupSnapshotTo(playerId);
+            WorldEventSyncManager.Instance.SendSnapshotTo(playerId);
         }
 
         public void RemoveClient(ulong playerId, string why)

@@ -589,7 +589,7 @@ namespace GungeonTogether.Networking.Sync
                 bool matches = !string.IsNullOrEmpty(packet.PickupKey)
                     ? string.Equals(ModCompatibility.GetPickupKey(pickup), packet.PickupKey, StringComparison.Ordinal)
                     : pickup.PickupObjectId == packet.PickupId;
-                if (!matches || Vector2.Distance(pickup.transform.position, packet.Position) > ReviveDistance) continue;
+                if (!matches || Vector2.Distance(pickup.transform.position, packet.Position) > ReviveDistance || _clientGroundPickups.ContainsValue(pickup)) continue;
                 _clientGroundPickups[packet.WorldObjectId] = pickup;
                 return;
             }
