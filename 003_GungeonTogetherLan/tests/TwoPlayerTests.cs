@@ -36,17 +36,18 @@ namespace GungeonTogether.Lan.Tests
         public static readonly string Repo = Up(Source(), d => File.Exists(Path.Combine(d, "GungeonTogether.sln")));
         private static string Source([System.Runtime.CompilerServices.CallerFilePath] string file = "") { return Path.GetDirectoryName(file); }
         // The host example built beside this test (artifacts layout) or in its own bin folder.
-        private static readonly string HostDll = new[] { Path.Combine(AppContext.BaseDirectory, "../../Host/debug/Host.dll"), Path.Combine(Repo, "stubs/Host/bin/Debug/net10.0/Host.dll") }.First(File.Exists);
+        internal static readonly string HostDll = new[] { Path.Combine(AppContext.BaseDirectory, "../../Host/debug/Host.dll"), Path.Combine(Repo, "stubs/Host/bin/Debug/net10.0/Host.dll") }.First(File.Exists);
         private static string Up(string dir, Func<string, bool> found) { while (!found(dir)) dir = Path.GetDirectoryName(dir); return dir; }
 
         public void Send(params string[] commands) { foreach (string c in commands) process.StandardInput.WriteLine(c); process.StandardInput.Flush(); }
 
         /// <summary>The first line after the last match that matches the pattern, waiting up to the given seconds.</summary>
-        public Match Expect(string pattern, double seconds = 20)
+        public Match Expect(string pattern, double seconds = 20, Action idle = null)
         {
             var regex = new Regex(pattern);
-            for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(20))
+            for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); ; idle?.Invoke())
             {
+                if (idle == null) Thread.Sleep(20);
                 lock (lines)
                     for (int i = mark; i < lines.Count; i++)
                     {

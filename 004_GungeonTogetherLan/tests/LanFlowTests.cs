@@ -213,6 +213,22 @@ namespace GungeonTogether.Lan.Tests
             mirror.Dispose();
             Passed.Add("doors");
 
+            // The door rule as two players meet it: player one pushes into the shut door alone, then the guest walks player two up.
+            door.Close();
+            foreach (AIActor quiet in UnityEngine.Object.FindObjectsOfType<AIActor>()) quiet.behaviorSpeculator.enabled = false;   // no fire through the shut door
+            Vector2 along = door.northSouth ? Vector2.up : Vector2.right, across = new Vector2(along.y, along.x), at = door.transform.position;
+            KeyCode push = door.northSouth ? KeyCode.W : KeyCode.D;
+            one.transform.position = at + across * 0.2f - along * 1.5f; two.transform.position = at + across * 1.1f - along * 11f;   // one lane each
+            for (int i = 0; i < 20; i++) { EngineLoop.PressKeys(push); Tick(); }
+            Check(!door.IsOpen && (one.CenterPosition - at).magnitude < 2f, "door stays shut while only player one is at it");
+            guest.Send(Enumerable.Repeat("key " + push, 150).ToArray());
+            for (DateTime until = DateTime.UtcNow.AddSeconds(10); !door.IsOpen && DateTime.UtcNow < until; Tick()) EngineLoop.PressKeys(push);
+            Check(door.IsOpen, "door opens once the guest brings player two: " + one.CenterPosition + " " + two.CenterPosition + " door " + at);
+            Check(door.GetDistanceToPlayer(two.specRigidbody) <= 0.8f, "player two was at the door");
+            one.transform.position = start.area.Center; two.transform.position = start.area.Center + Vector2.right;
+            one.ForceChangeRoom(start); two.ForceChangeRoom(start);
+            Passed.Add("door-walk");
+
             // Separate wallets: the last attacker gets an enemy's coins, boss coins are split, keys are each player's own.
             PlayerConsumables hostWallet = one.carriedConsumables, guestWallet = two.carriedConsumables;
             Check(!ReferenceEquals(hostWallet, guestWallet), "separate wallets");
@@ -244,6 +260,33 @@ namespace GungeonTogether.Lan.Tests
             Check(!chest.IsOpen, "the host cannot open the guest's chest");
             Passed.Add("loot");
 
+            // The inventory book on the guest (key I) lists player two's equipment as the host holds it.
+            guest.Send("key I");
+            Check(GuestScreen().Any(l => l.Contains("PLAYER TWO")) && GuestScreen().Any(l => l.Contains(two.CurrentGun.gunName)), "guest's book shows player two's gun");
+            guest.Send("key Escape");
+            Passed.Add("book");
+
+            // Next floor: the host's player takes the exit room's elevator (E); a new epoch and seed reach the guest, which follows.
+            if (Gui("Window 27631")) { EngineLoop.PressKeys(KeyCode.LeftControl, KeyCode.P); Frames(2); }
+            int firstSeed = Session.Seed;
+            one.transform.position = UnityEngine.Object.FindObjectOfType<ElevatorDepartureController>().transform.position; one.ForceChangeRoom(Game.Dungeon.data.Exit);
+            EngineLoop.PressKeys(KeyCode.E);
+            Until(() => Session.Epoch == 2 && Session.Phase == DungeonSession.RunPhase.Running, "both on the next floor", 60);
+            Check(Session.Seed != firstSeed && Game.GetLastLoadedLevelDefinition().dungeonSceneName != "tt_castle", "new seed and floor");
+            Check(guest.WaitFor("GT_DUNGEON_LAYOUT epoch=2", idle: Tick).EndsWith("hash=" + NativeWorld.LayoutHash(Game.Dungeon)), "guest built the next floor");
+            guest.WaitFor("GT_DUNGEON_CLIENT_READY epoch=2", idle: Tick);
+            Passed.Add("floor");
+
+            // Dialogue: the host talks to the shopkeeper; its text box and the response bar show on the guest.
+            one = Game.PrimaryPlayer;
+            Shopkeeper keeper = UnityEngine.Object.FindObjectOfType<Shopkeeper>();
+            one.transform.position = keeper.transform.position + new Vector3(0.5f, 0f, 0f); one.ForceChangeRoom(keeper.GetComponentInParent<BaseShopController>().room);
+            Frames(2);
+            EngineLoop.PressKeys(KeyCode.E); Frames(20);
+            string[] talk = GuestScreen();
+            Check(talk.Any(l => l.Contains("TextBox: Welcome! Take a look around.")) && talk.Any(l => l.Contains("Responses: [Browse] | Leave")), "dialogue on the guest:\n" + string.Join("\n", talk));
+            Passed.Add("dialogue");
+
             // Background: focus loss during a live run keeps the game running.
             EngineLoop.SetFocus(false); Frames(2);
             bool kept = Game.ApplicationHasFocus;
@@ -259,6 +302,23 @@ namespace GungeonTogether.Lan.Tests
             Until(() => Session == null && Game.IsFoyer && !Game.IsLoadingLevel, "host back in the foyer", 30);
             Check(GuestScreen().Any(l => l.Contains("HUD P1") && l.Contains("no gun")), "guest back in its foyer");
             Passed.Add("disconnect");
+
+            // This side now joins another player's room as the guest: the game's own next-level load is refused there.
+            guest.Dispose();
+            guest = new HostProcess("--gt-lan-profile");
+            port = HostProcess.FreePort().ToString();
+            guest.WaitFor("Button [NETWORK CO-OP]", 60, idle: Tick);
+            guest.Send("click NETWORK CO-OP", "type 2 " + port, "type 3 room-code", "click CREATE ROOM");
+            guest.WaitFor("WAITING FOR CONNECTION", idle: Tick);
+            if (!Gui("Button [JOIN]")) { EngineLoop.PressKeys(KeyCode.LeftControl, KeyCode.P); Frames(2); }
+            Click("JOIN"); EngineLoop.Type(2, port); EngineLoop.Type(3, "room-code"); Click("JOIN BY IP");
+            guest.WaitFor("GT_GUEST_CHARACTER", idle: Tick);
+            guest.Send("click START RUN");
+            Until(() => Session != null && Session.Mirroring, "this side runs the other host's floor", 60);
+            Game.LoadNextLevel();   // what an elevator on the guest would call
+            Frames(30);
+            Check(!Game.IsLoadingLevel && Game.GetLastLoadedLevelDefinition().dungeonSceneName == "tt_castle" && Session.Epoch == 1 && Session.Mirroring, "the guest's own level load is refused");
+            Passed.Add("guest-load");
         }
 
         public void Dispose()
@@ -292,9 +352,14 @@ namespace GungeonTogether.Lan.Tests
         [Fact] public void SecretRoomsAndSoundsReachGuest() => Job("presentation");
         [Fact] public void DoorsAndMapRoomsTravelInSceneEffects() => Job("doors");
         [Fact] public void HostCameraDoorsAndSealsArePerPlayer() => Job("camera");
+        [Fact] public void DoorWaitsUntilTheGuestBringsPlayerTwo() => Job("door-walk");
         [Fact] public void MoneyAndKeysAreSeparate() => Job("economy");
         [Fact] public void ChestsArePersonal() => Job("loot");
+        [Fact] public void GuestBookShowsPlayerTwosEquipment() => Job("book");
+        [Fact] public void GuestFollowsTheHostsElevatorToTheNextFloor() => Job("floor");
+        [Fact] public void DialogueAndResponsesReachGuest() => Job("dialogue");
         [Fact] public void RunKeepsGoingInBackground() => Job("background");
         [Fact] public void DisconnectReturnsToFoyer() => Job("disconnect");
+        [Fact] public void GuestCannotLoadALevelOnItsOwn() => Job("guest-load");
     }
 }

@@ -180,11 +180,11 @@ public static class PickupObjectDatabase
     public static readonly int[] CoinValues = { 1, 5, 10, 50 };
     public const int CoinIdBase = 40, AmmoId = 44;
 
-    /// <summary>The pickup prefab with that id, or null.</summary>
+    /// <summary>The pickup prefab with that id, or null; prefabs destroyed with the world are made again, as the other databases do.</summary>
     public static PickupObject GetById(int id)
     {
-        if (m_objects == null) Build();
         PickupObject pickup;
+        if (m_objects == null || (m_objects.TryGetValue(id, out pickup) && pickup == null)) Build();
         return m_objects.TryGetValue(id, out pickup) ? pickup : null;
     }
 
