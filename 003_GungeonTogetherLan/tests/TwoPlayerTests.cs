@@ -47,7 +47,6 @@ namespace GungeonTogether.Lan.Tests
             var regex = new Regex(pattern);
             for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); ; idle?.Invoke())
             {
-                if (idle == null) Thread.Sleep(20);
                 lock (lines)
                     for (int i = mark; i < lines.Count; i++)
                     {
@@ -55,6 +54,7 @@ namespace GungeonTogether.Lan.Tests
                         if (m.Success) { mark = i + 1; return m; }
                     }
                 if (DateTime.UtcNow > until) lock (lines) throw new TimeoutException("No '" + pattern + "' in:\n" + string.Join("\n", lines.Skip(Math.Max(0, lines.Count - 40))));
+                if (idle == null) Thread.Sleep(20);   // only when nothing matched yet, so reading many lines costs no wait each
             }
         }
 
@@ -355,6 +355,13 @@ namespace GungeonTogether.Lan.Tests
                 Thread.Sleep(1000);
                 Assert.Contains(host.Objects(), o => o.Name == "Goop_fire goop");
                 Assert.Contains(guest.Objects(), o => o.Name == "Goop_fire goop");
+                // Player two spends a blank and walks into the fire (thrown toward the mouse, at the screen's corner): burns, meter and hurt show on the guest.
+                guest.Send(new[] { "key F" }.Concat(Enumerable.Repeat("key A", 5)).ToArray());
+                guest.Expect(@"Label: HUD P1 hp 3/3 blanks 1 .* burning fire [1-9]\d*%");
+                guest.Expect("Label: Vignette 0.00 · damage flash", 10);
+                guest.Expect(@"Label: HUD P1 hp 2.5/3 ");
+                guest.Send("key LeftControl+P", "click DETAILS");
+                guest.Expect("Player two controls: AllInput");
             }
         }
         [Fact]

@@ -142,4 +142,34 @@ public class SyncJobsTests
             EngineLoop.Frame();
         }
     }
+
+    [Fact]
+    public void BeamHeldByThePlayerEndsOnReleaseAndARemoteBeamIsShownWithoutDamage()
+    {
+        PlayerController player = BootedPlayer();
+        Gun rifle = player.inventory.AllGuns.Find(g => g.PickupObjectId == PickupObjectDatabase.BeamGunId);
+        BeamController held = null;
+        Action<BeamController> seen = b => held = b;
+        player.PostProcessBeam += seen;
+        try
+        {
+            Assert.True(rifle.Attack(Vector2.right));
+            Assert.Same(rifle, held.Gun);
+            // The trigger is let go: the beam ends on its own.
+            for (var until = DateTime.UtcNow.AddSeconds(0.5); DateTime.UtcNow < until; System.Threading.Thread.Sleep(5)) EngineLoop.Frame();
+            Assert.True(held == null);
+        }
+        finally { player.PostProcessBeam -= seen; }
+
+        var packet = new PlayerBeamStatePacket { PlayerId = 76561190000000777UL, BeamId = 1, GunId = PickupObjectDatabase.BeamGunId, ProjectileName = "BeamRay", Origin = player.CenterPosition, Direction = Vector2.up, DamageModifier = 1f, Active = true };
+        GameplaySyncManager.Instance.ApplyRemoteBeam(packet, false);
+        BeamController shown = UnityEngine.Object.FindObjectOfType<BeamController>();
+        Assert.Equal(packet.Origin, shown.Origin);
+        Assert.Equal(0f, shown.DamageModifier);
+        Assert.False(shown.HitsEnemies);
+        packet.Active = false;
+        GameplaySyncManager.Instance.ApplyRemoteBeam(packet, false);
+        EngineLoop.Frame();
+        Assert.Null(UnityEngine.Object.FindObjectOfType<BeamController>());
+    }
 }

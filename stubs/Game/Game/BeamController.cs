@@ -26,10 +26,14 @@ public class BeamController : BraveBehaviour
         beam.Owner = source;
         beam.Gun = source.CurrentGun;
         beam.Origin = source.CenterPosition;
+        go.transform.position = beam.Origin;
         beam.Direction = new Vector2(Mathf.Cos(targetAngle * Mathf.Deg2Rad), Mathf.Sin(targetAngle * Mathf.Deg2Rad));
         beam.m_remaining = duration;
         return beam;
     }
+
+    /// <summary>Keeps the beam out for at least that many more seconds.</summary>
+    public void HoldFor(float seconds) { m_remaining = Mathf.Max(m_remaining, seconds); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyBeam() { Destroy(gameObject); }
@@ -38,6 +42,7 @@ public class BeamController : BraveBehaviour
     {
         m_remaining -= BraveTime.DeltaTime;
         if (m_remaining <= 0f) { DestroyBeam(); return; }
+        transform.position = Origin;
         float damage = (projectile != null ? projectile.baseDamage : 0f) * DamageModifier * BraveTime.DeltaTime;
         if (damage <= 0f) return;
         Vector2 dir = Direction.normalized;

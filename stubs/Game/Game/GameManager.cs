@@ -336,7 +336,7 @@ public class GameManager : MonoBehaviour
     /// <summary>
     /// Puts the floor's objects in from the floor's seed: enemies in the rooms past the entrance (the boss in
     /// the boss room) that wait for a player, a chest in each room the layout marks for one and in the
-    /// middle room, and a shop in the room before the exit.
+    /// middle room, a few pots in every room, and a shop in the room before the exit.
     /// </summary>
     private void FurnishFloor(Dungeon dungeon)
     {
@@ -345,6 +345,11 @@ public class GameManager : MonoBehaviour
         foreach (RoomHandler room in dungeon.data.rooms) if (!room.IsSecretRoom) path.Add(room);
         foreach (RoomHandler room in path)
             if (room.HasChest) Chest.Spawn(Chest.Prefab, room.area.Center, room, true);
+        // Two or three pots along the bottom and top rows of each room (never on a pillar, which stands further in).
+        System.Random props = new System.Random(dungeon.GeneratedSeed ^ 0x9075);
+        foreach (RoomHandler room in path)
+            for (int n = 2 + props.Next(2); n > 0; n--)
+                MinorBreakable.Spawn(room.area.basePosition.ToVector2() + new Vector2(1 + props.Next(Mathf.Max(1, room.area.dimensions.x - 2)), props.Next(2) == 0 ? 1 : room.area.dimensions.y - 2), dungeon.transform);
         int exit = Mathf.Max(0, path.IndexOf(dungeon.data.Exit));
         RoomHandler shopRoom = exit >= 2 ? path[exit - 1] : null;
         System.Random spawns = new System.Random(dungeon.GeneratedSeed ^ 0x5EED);

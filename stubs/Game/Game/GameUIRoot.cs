@@ -263,6 +263,7 @@ public class GameUIRoot : MonoBehaviour
             string line = "HUD P" + (slot + 1) + " " + heartControllers[slot].Describe() + " " + blankControllers[slot].Describe();
             if (slot == 0) line += " $" + m_consumablesCurrency + " keys " + (m_infiniteKeys ? "inf" : m_consumablesKeys.ToString());
             if (LowerPanelsVisible) line += " " + ammoControllers[slot].Describe() + " " + itemControllers[slot].Describe();
+            if (slot == 0) line += p_playerReloadBar.DescribeStatus();
             GUI.Label(new Rect(8, Screen.height - 24 - slot * 20, 900, 20), line);
         }
         foreach (GameUIBossHealthController boss in new[] { bossController, bossController2, bossControllerSide })
@@ -391,6 +392,9 @@ public class GameUIReloadBarController : MonoBehaviour
     public float DisplayedCurse { get; private set; }
     public float DisplayedDrain { get; private set; }
     public bool DisplayedBurning { get; private set; }
+    /// <summary>The burning mark and the meters that are filling, as text (empty when none).</summary>
+    public string DescribeStatus() { return (DisplayedBurning ? " burning" : "") + Meter(" fire ", DisplayedFire) + Meter(" poison ", DisplayedPoison) + Meter(" curse ", DisplayedCurse) + Meter(" drain ", DisplayedDrain); }
+    private static string Meter(string name, float value) { return value > 0f ? name + Mathf.CeilToInt(value * 10f) * 10 + "%" : ""; }
     private readonly HashSet<string> m_invisibleReasons = new HashSet<string>();
     /// <summary>Hidden while any reason holds it invisible.</summary>
     public bool IsInvisible { get { return m_invisibleReasons.Count > 0; } }

@@ -1,4 +1,4 @@
-// Stand-in for the game's guns: modules with clips and cooldowns, ammo, reloading, and firing projectiles that the gun's owner owns.
+// Stand-in for the game's guns: modules with clips and cooldowns, ammo, reloading, and firing projectiles that the gun's owner owns, or a beam held out while the trigger is.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -7,6 +7,10 @@ using UnityEngine;
 [Serializable]
 public class ProjectileModule
 {
+    /// <summary>How the module fires: a shot per cooldown while the trigger is held, or one beam held out while it is.</summary>
+    public enum ShootStyle { Automatic, Beam }
+
+    public ShootStyle shootStyle;
     public int numberOfShotsInClip = 6;
     public float cooldownTime = 0.15f;
     public float angleVariance = 3f;
@@ -60,6 +64,9 @@ public class Gun : PickupObject
     private GameActor m_owner;
     private Dictionary<ProjectileModule, ModuleShootData> m_moduleData;
     private float m_reloadRemaining;
+    private BeamController m_beam;
+    /// <summary>How long a beam stays out after the last frame its trigger was held.</summary>
+    public const float BeamHoldTime = 0.15f;
 
     public ProjectileVolleyData Volley { get { return rawVolley; } }
     public Dictionary<ProjectileModule, ModuleShootData> RuntimeModuleData { get { return m_moduleData; } }
@@ -118,6 +125,7 @@ public class Gun : PickupObject
     {
         if (IsReloading || m_owner == null || (ammo <= 0 && !infiniteAmmo)) return false;
         if (ClipShotsRemaining <= 0) { Reload(); return false; }
+        if (DefaultModule.shootStyle == ProjectileModule.ShootStyle.Beam) return FireBeam(DefaultModule, direction);
         bool fired = false;
         foreach (ProjectileModule module in Modules)
         {
@@ -150,6 +158,37 @@ public class Gun : PickupObject
         shot.PossibleSourceGun = this;
         if (module.projectiles.Count > 0) { shot.baseDamage = module.projectileDamage; shot.range = module.projectileRange; shot.Speed = module.projectileSpeed; shot.SendInDirection(heading, true); }
         if (m_owner is PlayerController player) player.DoPostProcessProjectile(shot);
+    }
+
+    /// <summary>
+    /// Holds the beam out from the owner in the direction for a moment more, firing it (and telling the
+    /// player) when none is out; ammo is spent once per cooldown.
+    /// </summary>
+    private bool FireBeam(ProjectileModule module, Vector2 direction)
+    {
+        PlayerController player = m_owner as PlayerController;
+        if (module.projectiles.Count == 0 || module.projectiles[0] == null) return false;
+        float angle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
+        if (m_beam == null)
+        {
+            if (player == null) return false;
+            m_beam = BeamController.FreeFireBeam(module.projectiles[0], player, angle, BeamHoldTime);
+            if (m_beam == null) return false;
+            m_beam.Gun = this;
+            player.DoPostProcessBeam(m_beam);
+        }
+        m_beam.Origin = m_owner.CenterPosition;
+        m_beam.Direction = direction.normalized;
+        m_beam.HoldFor(BeamHoldTime);
+        ModuleShootData data;
+        if (!m_moduleData.TryGetValue(module, out data)) { data = new ModuleShootData(); m_moduleData[module] = data; }
+        if (!data.onCooldown)
+        {
+            data.onCooldown = true;
+            data.cooldownTime = module.cooldownTime;
+            if (!infiniteAmmo) ammo = Mathf.Max(0, ammo - module.ammoCost);
+        }
+        return true;
     }
 
     /// <summary>Starts a reload when the clip is not full and ammo is left.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the game's pixel physics: rigidbodies with box colliders moved by their velocity each LateUpdate, stopped by walls, with projectile hits.
+// Stand-in for the game's pixel physics: rigidbodies with box colliders moved by their velocity each LateUpdate, stopped by walls, with projectile hits; shots and players' bodies break the small props they touch.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Dungeonator;
@@ -115,6 +115,7 @@ public class PhysicsEngine : MonoBehaviour
         float delta = BraveTime.DeltaTime;
         if (delta <= 0f) return;
         SpeculativeRigidbody[] bodies = FindObjectsOfType<SpeculativeRigidbody>();
+        m_props = FindObjectsOfType<MinorBreakable>();
         foreach (SpeculativeRigidbody body in bodies)
         {
             if (body == null || !body.enabled || body.Velocity.sqrMagnitude < 1e-8f) continue;
@@ -127,6 +128,22 @@ public class PhysicsEngine : MonoBehaviour
             TryMove(body, new Vector2(0f, step.y), bodies);
         }
         TouchPickups();
+        BreakTouchedProps();
+    }
+
+    private MinorBreakable[] m_props = new MinorBreakable[0];
+
+    /// <summary>A player whose body touches a small prop breaks it.</summary>
+    private void BreakTouchedProps()
+    {
+        if (m_props.Length == 0 || !GameManager.HasInstance) return;
+        foreach (PlayerController player in GameManager.Instance.AllPlayers)
+        {
+            SpeculativeRigidbody body = player == null ? null : player.specRigidbody;
+            if (body == null || !body.enabled) continue;
+            foreach (MinorBreakable prop in m_props)
+                if (prop != null && prop.Overlaps(body.UnitBottomLeft, body.UnitTopRight)) prop.Break();
+        }
     }
 
     /// <summary>Players touching a pickup's body hand it their body; the pickup decides whether it is taken.</summary>
@@ -192,6 +209,9 @@ public class PhysicsEngine : MonoBehaviour
             projectile.HandleWall();
             return;
         }
+        // A shot breaks the small props it passes over and flies on.
+        foreach (MinorBreakable prop in m_props)
+            if (prop != null && prop.Overlaps(Vector2.Min(body.UnitBottomLeft - step, body.UnitBottomLeft), Vector2.Max(body.UnitTopRight - step, body.UnitTopRight))) prop.Break();
         // An actor the projectile reaches this step is hit before the wall behind it.
         foreach (SpeculativeRigidbody other in bodies)
         {

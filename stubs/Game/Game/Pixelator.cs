@@ -34,6 +34,9 @@ public class Pixelator : MonoBehaviour
 
     public float CurrentVignettePower { get { return vignettePower + (m_damageFlash > 0f ? damagedVignettePower * m_damageFlash * 2f : 0f); } }
 
+    /// <summary>The vignette as text while it shows: its set power, and the flash of a hit.</summary>
+    private void OnGUI() { if (CurrentVignettePower > 0f) GUI.Label(new Rect(0, 0, 300, 20), "Vignette " + vignettePower.ToString("0.00") + (m_damageFlash > 0f ? " · damage flash" : "")); }
+
     /// <summary>Records the room's new reveal level around a position.</summary>
     public void ProcessOcclusionChange(IntVector2 startPosition, float targetOcclusion, RoomHandler room, bool useFloodFill = true)
     {

@@ -15,7 +15,7 @@ public static class StandInArt
     {
         foreach (string name in new[] { "PlayerCoopCultist", "PlayerRogue", "PlayerMarine", "PlayerConvict", "PlayerGuide", "PlayerRobot", "PlayerBullet", "PlayerGunslinger", "PlayerEevee" })
             Collection(name + "Collection");
-        foreach (string name in new[] { "GunCollection", "ProjectileCollection", "BulletSoldierCollection", "ShotgunSoldierCollection", "BatCollection", "GatlingWardenCollection", "PickupCollection", "ChestCollection", "ShopCollection" })
+        foreach (string name in new[] { "GunCollection", "ProjectileCollection", "BulletSoldierCollection", "ShotgunSoldierCollection", "BatCollection", "GatlingWardenCollection", "PickupCollection", "ChestCollection", "ShopCollection", "BreakableCollection" })
             Collection(name);
     }
 }
@@ -57,7 +57,8 @@ public static class BraveResources
     }
 
     private static readonly Dictionary<string, Character> characters = new Dictionary<string, Character> {
-        { "PlayerRogue", new Character { Identity = PlayableCharacters.Pilot, Guns = new[] { 1 }, Items = new[] { 20 }, Health = 3f } },
+        // The pilot also carries the beam gun, added first so that the sidearm is the gun held at the start.
+        { "PlayerRogue", new Character { Identity = PlayableCharacters.Pilot, Guns = new[] { PickupObjectDatabase.BeamGunId, 1 }, Items = new[] { 20 }, Health = 3f } },
         { "PlayerMarine", new Character { Identity = PlayableCharacters.Soldier, Guns = new[] { 0 }, Items = new[] { 21 }, Health = 3f, Armor = 1f } },
         { "PlayerConvict", new Character { Identity = PlayableCharacters.Convict, Guns = new[] { 2, 3 }, Items = new[] { 22 }, Health = 3f } },
         { "PlayerGuide", new Character { Identity = PlayableCharacters.Guide, Guns = new[] { 4 }, Items = new int[0], Health = 3f } },
@@ -153,6 +154,19 @@ public static class PickupObjectDatabase
             gun.gunSwitchGroup = "gun_" + id;
             m_objects[id] = gun;
         }
+        // The beam gun: one beam held out while its trigger is, hurting by the second.
+        GameObject beamPrefab = StandInPrefabs.Create("Beam Rifle");
+        tk2dSprite.AddComponent(beamPrefab, StandInArt.Collection("GunCollection"), 0);
+        Gun beamGun = beamPrefab.AddComponent<Gun>();
+        beamGun.PickupObjectId = BeamGunId;
+        beamGun.itemName = "Beam Rifle";
+        beamGun.singleModule = new ProjectileModule { shootStyle = ProjectileModule.ShootStyle.Beam, numberOfShotsInClip = -1, cooldownTime = 0.1f, projectileDamage = 10f };
+        Projectile ray = Projectile.CreatePrefab("BeamRay");
+        ray.baseDamage = beamGun.singleModule.projectileDamage;
+        beamGun.singleModule.projectiles.Add(ray);
+        beamGun.maxAmmo = beamGun.ammo = 300;
+        beamGun.gunSwitchGroup = "gun_beam";
+        m_objects[BeamGunId] = beamGun;
         string[] actives = { "Supply Drop", "Medkit", "Molotov" };
         for (int i = 0; i < actives.Length; i++)
         {
@@ -178,7 +192,7 @@ public static class PickupObjectDatabase
     }
 
     public static readonly int[] CoinValues = { 1, 5, 10, 50 };
-    public const int CoinIdBase = 40, AmmoId = 44;
+    public const int CoinIdBase = 40, AmmoId = 44, BeamGunId = 13;
 
     /// <summary>The pickup prefab with that id, or null; prefabs destroyed with the world are made again, as the other databases do.</summary>
     public static PickupObject GetById(int id)
