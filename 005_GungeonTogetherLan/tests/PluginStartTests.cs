@@ -29,9 +29,12 @@ namespace GungeonTogether.Lan.Tests
                 Assert.NotNull(DungeonPlugin.Instance);
                 Assert.True(DungeonPlugin.Instance.UsesSeparateProfile);
                 Assert.EndsWith("dungeon-profile", SaveManager.SavePath);
-                var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
-                foreach (string target in new[] { "GameManager.LoadCustomLevel", "GameManager.LoadNextLevel", "GameManager.DelayedLoadNextLevel", "GameManager.LoadNextLevelAsync_CR", "RoomHandler.WriteRoomData" })
-                    Assert.Contains(target, patched);
+                // Every patch class of the plugin, its own and the joined ones, has patched its target.
+                var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+                    .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers)).Select(p => p.PatchMethod.DeclaringType).ToHashSet();
+                var declared = typeof(DungeonPlugin).Assembly.GetTypes().Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0).ToList();
+                Assert.NotEmpty(declared);
+                Assert.DoesNotContain(declared, t => !applied.Contains(t));
                 Assert.Contains(EngineLoop.GuiLines, l => l.Contains("HOST"));
                 EngineLoop.Type(3, "70000"); EngineLoop.Frame();
                 EngineLoop.Click("HOST"); EngineLoop.Frame(); EngineLoop.Frame();
