@@ -17,25 +17,10 @@ namespace GungeonTogether.Lan.Tests
     /// </summary>
     public class GuestFlowTests
     {
-        private static bool FramesUntil(Func<bool> done, LanTransport host, double seconds = 20)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < until)
-            {
-                EngineLoop.Frame(); host.Poll();
-                if (done()) return true;
-                Thread.Sleep(5);
-            }
-            return false;
-        }
-
         [Fact]
         public void GuestJoinsChoosesFollowsTheLevelAndStopsOnADifferentLayout()
         {
-            string root = Path.Combine(Path.GetTempPath(), "gt-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(Path.Combine(root, "EtG_Data", "Managed"));
-            foreach (string f in new[] { "Assembly-CSharp.dll", "Assembly-CSharp-firstpass.dll", "UnityEngine.CoreModule.dll" })
-                File.WriteAllText(Path.Combine(root, "EtG_Data", "Managed", f), f);
+            string root = HostWorldTests.NewGameRoot();
             Paths.SetGameRoot(root, Path.Combine(root, "lan-profile", "BepInEx"));
             var received = new List<byte[]>();
             using (var host = new LanTransport())
@@ -43,7 +28,7 @@ namespace GungeonTogether.Lan.Tests
             {
                 Chainloader.LoadPlugins(typeof(DungeonPlugin).Assembly);
                 GameBootstrap.Boot();
-                Assert.True(FramesUntil(() => GameManager.Instance.PrimaryPlayer != null && !GameManager.Instance.IsLoadingLevel, host));
+                Assert.True(HostWorldTests.FramesUntil(() => GameManager.Instance.PrimaryPlayer != null && !GameManager.Instance.IsLoadingLevel, host));
                 string game = (string)typeof(DungeonPlugin).GetMethod("GameFingerprint", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
                 host.PacketReceived += received.Add;
                 host.Host("127.0.0.1", 0, "room-code", game);
@@ -52,16 +37,16 @@ namespace GungeonTogether.Lan.Tests
                 EngineLoop.Click(">"); EngineLoop.Frame();
                 EngineLoop.Click("JOIN BY IP"); EngineLoop.Frame();
                 // Character choice: the guest sends its pick as soon as the link is up.
-                Assert.True(FramesUntil(() => received.Count > 0, host));
+                Assert.True(HostWorldTests.FramesUntil(() => received.Count > 0, host));
                 Assert.Equal(1, LobbyChoice.Decode(received[0]).Character);
                 DungeonSession session = DungeonPlugin.Instance.Session;
                 Assert.False(session.IsHost);
                 // The host's level command: the guest builds the floor from the seed and checks the layout.
                 host.Send(new LevelCommand { Epoch = 1, Seed = 12345, Scene = "tt_castle", LayoutHash = new string('0', 64), HostCharacter = 2, GuestCharacter = 1 }.Encode());
-                Assert.True(FramesUntil(() => session.Phase == DungeonSession.RunPhase.Fault, host));
+                Assert.True(HostWorldTests.FramesUntil(() => session.Phase == DungeonSession.RunPhase.Fault, host));
                 Assert.Equal("tt_castle", GameManager.Instance.GetLastLoadedLevelDefinition().dungeonSceneName);
                 Assert.StartsWith("Dungeon layouts differ.", session.Status);
-                Assert.True(FramesUntil(() => received.Exists(b => b[0] == (byte)DungeonMessage.Stop), host));
+                Assert.True(HostWorldTests.FramesUntil(() => received.Exists(b => b[0] == (byte)DungeonMessage.Stop), host));
                 // Load gate: in a run, the guest cannot load a level on its own.
                 Assert.False(session.CanClientLoadLevel);
                 GameManager.Instance.LoadNextLevel();

@@ -19,18 +19,6 @@ namespace GungeonTogether.Lan.Tests
     /// </summary>
     public class HostFlowTests
     {
-        private static bool FramesUntil(Func<bool> done, LanTransport guest, double seconds = 20)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < until)
-            {
-                EngineLoop.Frame(); guest.Poll();
-                if (done()) return true;
-                Thread.Sleep(5);
-            }
-            return false;
-        }
-
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -41,10 +29,7 @@ namespace GungeonTogether.Lan.Tests
         [Fact]
         public void HostStartsTheRunStreamsTakesInputAndAnnouncesTheNextFloor()
         {
-            string root = Path.Combine(Path.GetTempPath(), "gt-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(Path.Combine(root, "EtG_Data", "Managed"));
-            foreach (string f in new[] { "Assembly-CSharp.dll", "Assembly-CSharp-firstpass.dll", "UnityEngine.CoreModule.dll" })
-                File.WriteAllText(Path.Combine(root, "EtG_Data", "Managed", f), f);
+            string root = HostWorldTests.NewGameRoot();
             Paths.SetGameRoot(root, Path.Combine(root, "lan-profile", "BepInEx"));
             var received = new List<byte[]>();
             using (var guest = new LanTransport())
@@ -52,7 +37,7 @@ namespace GungeonTogether.Lan.Tests
             {
                 Chainloader.LoadPlugins(typeof(DungeonPlugin).Assembly);
                 GameBootstrap.Boot();
-                Assert.True(FramesUntil(() => GameManager.Instance.PrimaryPlayer != null && !GameManager.Instance.IsLoadingLevel, guest));
+                Assert.True(HostWorldTests.FramesUntil(() => GameManager.Instance.PrimaryPlayer != null && !GameManager.Instance.IsLoadingLevel, guest));
                 string game = (string)typeof(DungeonPlugin).GetMethod("GameFingerprint", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
                 int port = FreePort();
                 EngineLoop.Type(3, port.ToString()); EngineLoop.Frame();
@@ -62,20 +47,20 @@ namespace GungeonTogether.Lan.Tests
                 guest.ConnectedEvent += () => guest.Send(new LobbyChoice { Character = 3 }.Encode());
                 guest.Join("127.0.0.1", port, "room-code", game);
                 DungeonPlugin plugin = DungeonPlugin.Instance;
-                Assert.True(FramesUntil(() => plugin.Session != null && plugin.Session.GuestChoiceReceived, guest));
+                Assert.True(HostWorldTests.FramesUntil(() => plugin.Session != null && plugin.Session.GuestChoiceReceived, guest));
                 DungeonSession session = plugin.Session;
                 Assert.Equal(3, session.GuestCharacter);
                 // Start: player two is made from the guest's pick and the first floor is built from the seed.
                 EngineLoop.Click("START SYNCHRONIZED DUNGEON (host only)");
-                Assert.True(FramesUntil(() => received.Exists(b => b[0] == (byte)DungeonMessage.Level), guest, 30));
+                Assert.True(HostWorldTests.FramesUntil(() => received.Exists(b => b[0] == (byte)DungeonMessage.Level), guest, 30));
                 LevelCommand level = LevelCommand.Decode(received.Find(b => b[0] == (byte)DungeonMessage.Level));
                 Assert.Equal(1, level.Epoch); Assert.Equal(3, level.GuestCharacter); Assert.Equal("tt_castle", level.Scene);
                 Assert.Equal(DungeonSession.RunPhase.AwaitingClient, session.Phase);
                 Assert.Equal(3, CharacterCatalog.FromIdentity(GameManager.Instance.SecondaryPlayer.characterIdentity.ToString()));
                 guest.Send(Wire.Write(DungeonMessage.Ready, w => { w.Write(1); w.Write(level.LayoutHash); }));
-                Assert.True(FramesUntil(() => session.Phase == DungeonSession.RunPhase.Running, guest));
+                Assert.True(HostWorldTests.FramesUntil(() => session.Phase == DungeonSession.RunPhase.Running, guest));
                 // The host streams its world, each sprite collection defined before the snapshot that uses it.
-                Assert.True(FramesUntil(() => received.Exists(b => b[0] == (byte)DungeonMessage.Snapshot), guest));
+                Assert.True(HostWorldTests.FramesUntil(() => received.Exists(b => b[0] == (byte)DungeonMessage.Snapshot), guest));
                 int firstSnapshot = received.FindIndex(b => b[0] == (byte)DungeonMessage.Snapshot);
                 WorldSnapshot snapshot = WorldSnapshot.Decode(received[firstSnapshot]);
                 Assert.NotEmpty(snapshot.Sprites);
@@ -83,16 +68,16 @@ namespace GungeonTogether.Lan.Tests
                 // The guest's input drives player two on the host.
                 PlayerController two = GameManager.Instance.SecondaryPlayer;
                 float start = two.transform.position.x; uint sequence = 0;
-                Assert.True(FramesUntil(() => { guest.Send(new RemoteInput { Epoch = 1, Sequence = ++sequence, MoveX = 1, AimX = 1 }.Encode()); return two.transform.position.x > start + 1; }, guest, 5));
+                Assert.True(HostWorldTests.FramesUntil(() => { guest.Send(new RemoteInput { Epoch = 1, Sequence = ++sequence, MoveX = 1, AimX = 1 }.Encode()); return two.transform.position.x > start + 1; }, guest, 5));
                 // The next floor: a new epoch and seed are announced once it is built.
                 int before = received.Count;
                 GameManager.Instance.LoadNextLevel();
-                Assert.True(FramesUntil(() => received.FindIndex(before, b => b[0] == (byte)DungeonMessage.Level) >= 0, guest, 30));
+                Assert.True(HostWorldTests.FramesUntil(() => received.FindIndex(before, b => b[0] == (byte)DungeonMessage.Level) >= 0, guest, 30));
                 LevelCommand next = LevelCommand.Decode(received[received.FindIndex(before, b => b[0] == (byte)DungeonMessage.Level)]);
                 Assert.Equal(2, next.Epoch); Assert.NotEqual(level.Seed, next.Seed); Assert.Equal(2, session.Epoch);
                 // The guest stopping ends the run on the host.
                 guest.Send(Wire.Write(DungeonMessage.Stop, w => w.Write("bye")));
-                Assert.True(FramesUntil(() => session.Phase == DungeonSession.RunPhase.Fault, guest));
+                Assert.True(HostWorldTests.FramesUntil(() => session.Phase == DungeonSession.RunPhase.Fault, guest));
                 Assert.Equal("Friend stopped: bye", session.Status);
             }
             finally { EngineLoop.Shutdown(); }

@@ -19,6 +19,19 @@ namespace GungeonTogether.Lan.Tests
             Assert.True(Frames(() => GameManager.Instance.PrimaryPlayer != null && !GameManager.Instance.IsLoadingLevel));
         }
 
+        /// <summary>A game root with the three managed files that the fingerprint reads.</summary>
+        internal static string NewGameRoot()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "gt-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Path.Combine(root, "EtG_Data", "Managed"));
+            foreach (string f in new[] { "Assembly-CSharp.dll", "Assembly-CSharp-firstpass.dll", "UnityEngine.CoreModule.dll" })
+                File.WriteAllText(Path.Combine(root, "EtG_Data", "Managed", f), f);
+            return root;
+        }
+
+        /// <summary>Runs frames, polling the test's own transport, until done or the time is up.</summary>
+        internal static bool FramesUntil(Func<bool> done, LanTransport link, double seconds = 20) { return Frames(() => { link.Poll(); return done(); }, seconds); }
+
         internal static bool Frames(Func<bool> done, double seconds = 20)
         {
             DateTime until = DateTime.UtcNow.AddSeconds(seconds);

@@ -15,10 +15,7 @@ namespace GungeonTogether.Lan.Tests
         [Fact]
         public void PluginStartsPatchesLoadsAndRefusesABadPort()
         {
-            string root = Path.Combine(Path.GetTempPath(), "gt-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(Path.Combine(root, "EtG_Data", "Managed"));
-            foreach (string f in new[] { "Assembly-CSharp.dll", "Assembly-CSharp-firstpass.dll", "UnityEngine.CoreModule.dll" })
-                File.WriteAllText(Path.Combine(root, "EtG_Data", "Managed", f), f);
+            string root = HostWorldTests.NewGameRoot();
             // A BepInEx folder outside the game root is the LAN manager's install: Auto picks the separate profile.
             Paths.SetGameRoot(root, Path.Combine(root, "lan-profile", "BepInEx"));
             try
