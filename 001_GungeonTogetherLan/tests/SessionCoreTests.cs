@@ -8,17 +8,6 @@ namespace GungeonTogether.Lan.Tests
 {
     public class SessionCoreTests
     {
-        private static void Connect(Loopback link, List<string> log, out Func<DungeonSession> host, out Func<DungeonSession> guest, int choice)
-        {
-            DungeonSession h = null, g = null;
-            link.Host.ConnectedEvent += () => h = new DungeonSession(link.Host, null, log.Add);
-            link.Guest.ConnectedEvent += () => { g = new DungeonSession(link.Guest, null, log.Add); g.ChooseGuest(choice); };
-            link.Host.PacketReceived += b => h.Receive(b);
-            link.Guest.PacketReceived += b => g.Receive(b);
-            Assert.True(link.PollUntil(() => h != null && g != null));
-            host = () => h; guest = () => g;
-        }
-
         [Fact]
         public void GuestCharacterChoiceReachesHost()
         {
@@ -26,7 +15,7 @@ namespace GungeonTogether.Lan.Tests
             using (var link = new Loopback())
             {
                 Func<DungeonSession> host, guest;
-                Connect(link, log, out host, out guest, 4);
+                SessionLink.Connect(link, log, out host, out guest, 4);
                 Assert.True(link.PollUntil(() => host().GuestChoiceReceived));
                 Assert.Equal(4, host().GuestCharacter);
                 Assert.Contains("GT_GUEST_CHARACTER PlayerGuide", log);
@@ -43,7 +32,7 @@ namespace GungeonTogether.Lan.Tests
             using (var link = new Loopback())
             {
                 Func<DungeonSession> host, guest;
-                Connect(link, log, out host, out guest, 0);
+                SessionLink.Connect(link, log, out host, out guest, 0);
                 Assert.Equal("Client sent a host-only packet.", Assert.Throws<IOException>(() => host().Receive(new CollectionInfo { Epoch = 1, Id = 1 }.Encode())).Message);
                 Assert.Equal("Host sent an unsupported packet.", Assert.Throws<IOException>(() => guest().Receive(new RemoteInput { Epoch = 1 }.Encode())).Message);
                 Assert.Equal("Empty dungeon packet.", Assert.Throws<IOException>(() => guest().Receive(new byte[0])).Message);

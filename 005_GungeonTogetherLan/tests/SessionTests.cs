@@ -8,17 +8,6 @@ namespace GungeonTogether.Lan.Tests
     /// <summary>Both sides' sessions of this folder, each on its own end of one loopback link.</summary>
     public class SessionTests
     {
-        private static void Connect(Loopback link, List<string> log, out System.Func<DungeonSession> host, out System.Func<DungeonSession> guest, int choice = 3)
-        {
-            DungeonSession h = null, g = null;
-            link.Host.ConnectedEvent += () => h = new DungeonSession(link.Host, null, log.Add);
-            link.Guest.ConnectedEvent += () => { g = new DungeonSession(link.Guest, null, log.Add); g.ChooseGuest(choice); };
-            link.Host.PacketReceived += b => h.Receive(b);
-            link.Guest.PacketReceived += b => g.Receive(b);
-            Assert.True(link.PollUntil(() => h != null && g != null));
-            host = () => h; guest = () => g;
-        }
-
         [Fact]
         public void GuestCharacterChoiceReachesHost()
         {
@@ -26,7 +15,7 @@ namespace GungeonTogether.Lan.Tests
             using (var link = new Loopback())
             {
                 System.Func<DungeonSession> host, guest;
-                Connect(link, log, out host, out guest);
+                SessionLink.Connect(link, log, out host, out guest, 3);
                 Assert.True(link.PollUntil(() => host().GuestChoiceReceived));
                 Assert.Equal(3, host().GuestCharacter);
                 Assert.Equal(3, guest().GuestCharacter);
@@ -53,7 +42,7 @@ namespace GungeonTogether.Lan.Tests
             using (var link = new Loopback())
             {
                 System.Func<DungeonSession> host, guest;
-                Connect(link, log, out host, out guest);
+                SessionLink.Connect(link, log, out host, out guest, 3);
                 byte[] level = new LevelCommand { Epoch = 1, Seed = 1, LayoutHash = new string('0', 64) }.Encode();
                 Assert.Equal("Client sent a host-only packet.", Assert.Throws<IOException>(() => host().Receive(level)).Message);
                 Assert.Equal("Host sent an unsupported packet.", Assert.Throws<IOException>(() => guest().Receive(new RemoteInput { Epoch = 1 }.Encode())).Message);
