@@ -26,10 +26,7 @@ namespace GungeonTogether.Lan.Tests
             using (var host = new LanTransport())
             try
             {
-                Chainloader.LoadPlugins(typeof(DungeonPlugin).Assembly);
-                GameBootstrap.Boot();
-                Assert.True(HostWorldTests.FramesUntil(() => GameManager.Instance.PrimaryPlayer != null && !GameManager.Instance.IsLoadingLevel, host));
-                string game = (string)typeof(DungeonPlugin).GetMethod("GameFingerprint", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                string game = HostWorldTests.StartLanPlugin(host);
                 host.PacketReceived += received.Add;
                 host.Host("127.0.0.1", 0, "room-code", game);
                 EngineLoop.Type(3, host.BoundPort.ToString()); EngineLoop.Frame();

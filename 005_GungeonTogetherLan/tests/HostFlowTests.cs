@@ -35,10 +35,7 @@ namespace GungeonTogether.Lan.Tests
             using (var guest = new LanTransport())
             try
             {
-                Chainloader.LoadPlugins(typeof(DungeonPlugin).Assembly);
-                GameBootstrap.Boot();
-                Assert.True(HostWorldTests.FramesUntil(() => GameManager.Instance.PrimaryPlayer != null && !GameManager.Instance.IsLoadingLevel, guest));
-                string game = (string)typeof(DungeonPlugin).GetMethod("GameFingerprint", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                string game = HostWorldTests.StartLanPlugin(guest);
                 int port = FreePort();
                 EngineLoop.Type(3, port.ToString()); EngineLoop.Frame();
                 EngineLoop.Type(4, "room-code"); EngineLoop.Frame();

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using BepInEx;
+using BepInEx.Bootstrap;
 using GungeonTogether.Lan;
 using UnityEngine.StandIn;
 using Xunit;
@@ -27,6 +29,18 @@ namespace GungeonTogether.Lan.Tests
             foreach (string f in new[] { "Assembly-CSharp.dll", "Assembly-CSharp-firstpass.dll", "UnityEngine.CoreModule.dll" })
                 File.WriteAllText(Path.Combine(root, "EtG_Data", "Managed", f), f);
             return root;
+        }
+
+        /// <summary>
+        /// Loads the plugin as the plugin host does, on a game root whose plugin host lies outside it (so the LAN
+        /// profile is chosen), boots the game into the foyer and returns the game fingerprint the plugin sends.
+        /// </summary>
+        internal static string StartLanPlugin(LanTransport link)
+        {
+            Chainloader.LoadPlugins(typeof(DungeonPlugin).Assembly);
+            GameBootstrap.Boot();
+            Assert.True(FramesUntil(() => GameManager.Instance.PrimaryPlayer != null && !GameManager.Instance.IsLoadingLevel, link));
+            return (string)typeof(DungeonPlugin).GetMethod("GameFingerprint", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
         }
 
         /// <summary>Runs frames, polling the test's own transport, until done or the time is up.</summary>
