@@ -8,7 +8,8 @@ using Xunit;
 /// <summary>The apply side of the sync jobs, in one process with the stand-in's game booted.</summary>
 public class GameplayRulesTests
 {
-    private static PlayerController BootedPlayer()
+    /// <summary>The stand-in's game booted into the foyer (once per test process), and its player.</summary>
+    internal static PlayerController BootedPlayer()
     {
         if (GameManager.Instance.PrimaryPlayer == null) GameBootstrap.Boot();
         for (int i = 0; i < 20 && (GameManager.Instance.PrimaryPlayer == null || GameManager.Instance.IsLoadingLevel); i++) EngineLoop.Frame();

@@ -10,18 +10,10 @@ using Xunit;
 /// <summary>Sync jobs that no other test reaches, in one process with the stand-in's game booted.</summary>
 public class SyncJobsTests
 {
-    private static PlayerController BootedPlayer()
-    {
-        if (GameManager.Instance.PrimaryPlayer == null) GameBootstrap.Boot();
-        for (int i = 0; i < 20 && (GameManager.Instance.PrimaryPlayer == null || GameManager.Instance.IsLoadingLevel); i++) EngineLoop.Frame();
-        Assert.NotNull(GameManager.Instance.PrimaryPlayer);
-        return GameManager.Instance.PrimaryPlayer;
-    }
-
     [Fact]
     public void ClientOnAnotherMapThanTheHostIsWarnedAndDisconnected()
     {
-        BootedPlayer();
+        GameplayRulesTests.BootedPlayer();
         var net = NetworkManager.Instance;
         net.StartClient(76561190000000999UL);
         try
@@ -47,7 +39,7 @@ public class SyncJobsTests
     [Fact]
     public void InteractionAndBreakFromTheHostAreAppliedHere()
     {
-        BootedPlayer();
+        GameplayRulesTests.BootedPlayer();
         // Interactions are synchronised on a floor, not in the foyer.
         GameManager.Instance.LoadCustomLevel("tt_castle");
         for (int i = 0; i < 200 && (GameManager.Instance.IsLoadingLevel || ETGReflectionHelper.IsInFoyer() || GameManager.Instance.PrimaryPlayer == null); i++) EngineLoop.Frame();
@@ -66,7 +58,7 @@ public class SyncJobsTests
     [Fact]
     public void HostsGroundItemsAppearHereOneForEachAndLeaveWithIt()
     {
-        PlayerController player = BootedPlayer();
+        PlayerController player = GameplayRulesTests.BootedPlayer();
         Vector2 at = player.CenterPosition + new Vector2(4f, 0f);
         var gameplay = GameplaySyncManager.Instance;
         int Coins() => Array.FindAll(UnityEngine.Object.FindObjectsOfType<CurrencyPickup>(), c => c.GetComponent<DebrisObject>() != null).Length;
@@ -113,7 +105,7 @@ public class SyncJobsTests
     [Fact]
     public void RemoteBlankAndActiveItemAreReplayedOnTheOtherPlayersBody()
     {
-        PlayerController player = BootedPlayer();
+        PlayerController player = GameplayRulesTests.BootedPlayer();
         const ulong other = 76561190000000888UL;
         try
         {
@@ -146,7 +138,7 @@ public class SyncJobsTests
     [Fact]
     public void BeamHeldByThePlayerEndsOnReleaseAndARemoteBeamIsShownWithoutDamage()
     {
-        PlayerController player = BootedPlayer();
+        PlayerController player = GameplayRulesTests.BootedPlayer();
         Gun rifle = player.inventory.AllGuns.Find(g => g.PickupObjectId == PickupObjectDatabase.BeamGunId);
         BeamController held = null;
         Action<BeamController> seen = b => held = b;
