@@ -138,11 +138,6 @@ namespace GungeonTogether.Networking
 
         public void SendPacket(ulong targetId, INetworkPacket packet, bool reliable = true)
         {
-            SendTo(targetId, packet, reliable);
-        }
-
-        private void SendTo(ulong targetId, INetworkPacket packet, bool reliable)
-        {
             if (packet == null || !_clients.ContainsKey(targetId)) return;
             NetworkManager.Instance.PrepareOutboundPacket(packet);
             Send(targetId, packet, reliable);
@@ -154,7 +149,7 @@ namespace GungeonTogether.Networking
         /// </summary>
         public void SendPacket(ulong targetId, INetworkPacket packet, bool includeCompanions, bool reliable = true)
         {
-            SendTo(targetId, packet, reliable);
+            SendPacket(targetId, packet, reliable);
         }
 
         public void Broadcast(INetworkPacket packet, ulong excludeId = 0, bool reliable = true)
