@@ -36,15 +36,20 @@ public class SyncJobsTests
         finally { net.Shutdown(); }
     }
 
+    /// <summary>The booted player on the first floor: interactions are synchronised there, not in the foyer.</summary>
+    private static PlayerController FloorPlayer()
+    {
+        GameplayRulesTests.BootedPlayer();
+        if (ETGReflectionHelper.IsInFoyer()) GameManager.Instance.LoadCustomLevel("tt_castle");
+        for (int i = 0; i < 200 && (GameManager.Instance.IsLoadingLevel || ETGReflectionHelper.IsInFoyer() || GameManager.Instance.PrimaryPlayer == null); i++) EngineLoop.Frame();
+        Assert.False(ETGReflectionHelper.IsInFoyer());
+        return GameManager.Instance.PrimaryPlayer;
+    }
+
     [Fact]
     public void InteractionAndBreakFromTheHostAreAppliedHere()
     {
-        GameplayRulesTests.BootedPlayer();
-        // Interactions are synchronised on a floor, not in the foyer.
-        GameManager.Instance.LoadCustomLevel("tt_castle");
-        for (int i = 0; i < 200 && (GameManager.Instance.IsLoadingLevel || ETGReflectionHelper.IsInFoyer() || GameManager.Instance.PrimaryPlayer == null); i++) EngineLoop.Frame();
-        PlayerController player = GameManager.Instance.PrimaryPlayer;
-        Assert.False(ETGReflectionHelper.IsInFoyer());
+        PlayerController player = FloorPlayer();
         Chest opened = Chest.Spawn(Chest.Prefab, player.CenterPosition + new Vector2(2f, 0f), player.CurrentRoom, true);
         Chest broken = Chest.Spawn(Chest.Prefab, player.CenterPosition + new Vector2(-2f, 0f), player.CurrentRoom, true);
         var events = WorldEventSyncManager.Instance;
@@ -53,6 +58,64 @@ public class SyncJobsTests
         Assert.False(broken.IsOpen);
         events.ApplyBreak(new BreakableStatePacket { ObjectType = typeof(MajorBreakable).FullName, Position = broken.transform.position });
         Assert.True(broken.majorBreakable.IsDestroyed);
+    }
+
+    [Fact]
+    public void ClientsChestOpenedThroughTheHostTakesTheSharedKeyAndKeepsTheMoney()
+    {
+        PlayerController player = FloorPlayer();
+        const ulong other = 76561190000000666UL;
+        var net = NetworkManager.Instance;
+        net.StartHost();
+        try
+        {
+            PlayerManager.Instance.ApplyJoin(new PlayerJoinPacket { PlayerId = other, PlayerIndex = 1, Position = player.CenterPosition });
+            for (int i = 0; i < 60 && PlayerManager.Instance.GetRemotePlayerController(other) == null; i++) EngineLoop.Frame();
+            PlayerController body = PlayerManager.Instance.GetRemotePlayerController(other);
+            // The shared count is the host's player's; the client's body holds a stale wallet.
+            player.carriedConsumables.Currency = 18;
+            player.carriedConsumables.KeyBullets = 2;
+            body.carriedConsumables.Currency = 0;
+            body.carriedConsumables.KeyBullets = 1;
+            Chest chest = Chest.Spawn(Chest.Prefab, player.CenterPosition + new Vector2(0f, 2f), player.CurrentRoom, true);
+            PacketRouter.OnHostReceive(net.Host, other, new InteractableUsedPacket { PlayerId = other, ObjectType = typeof(Chest).FullName, Position = chest.transform.position });
+            Assert.True(chest.IsOpen);
+            Assert.Equal(18, player.carriedConsumables.Currency);
+            Assert.Equal(1, player.carriedConsumables.KeyBullets);
+            Assert.Equal(1, body.carriedConsumables.KeyBullets);
+        }
+        finally
+        {
+            PlayerManager.Instance.RemoveRemotePlayer(other);
+            net.Shutdown();
+            EngineLoop.Frame();
+        }
+    }
+
+    [Fact]
+    public void OtherPlayersBodyAimsWhereThatPlayerAimsNotWhereItFaces()
+    {
+        PlayerController player = GameplayRulesTests.BootedPlayer();
+        const ulong other = 76561190000000555UL;
+        try
+        {
+            // Standing, facing right, aiming up: what this side sends is read as the other player's.
+            player.specRigidbody.Velocity = Vector2.zero;
+            player.ForceStaticFaceDirection(Vector2.up);
+            var capture = typeof(PlayerManager).GetMethod("CapturePosition", BindingFlags.NonPublic | BindingFlags.Instance);
+            var sent = (PlayerPositionPacket)capture.Invoke(PlayerManager.Instance, new object[] { player });
+            Assert.False(sent.FlipX);
+            sent.PlayerId = other;
+            PlayerManager.Instance.ApplyPosition(sent);
+            for (int i = 0; i < 60 && PlayerManager.Instance.GetRemotePlayerController(other) == null; i++) EngineLoop.Frame();
+            EngineLoop.Frame();
+            Assert.Equal(Vector2.up, PlayerManager.Instance.GetRemotePlayerController(other).AimDirection);
+        }
+        finally
+        {
+            PlayerManager.Instance.RemoveRemotePlayer(other);
+            EngineLoop.Frame();
+        }
     }
 
     [Fact]

@@ -75,8 +75,9 @@ namespace GungeonTogether.Networking
                     break;
                 case InteractableUsedPacket p:
                     // Used through the host, then sent to everyone, the user included (it did not
-                    // use it locally).
+                    // use it locally). The user's body holds the shared wallet first.
                     net.PrepareOutboundPacket(p);
+                    gameplay.SynchronizeSharedEconomyFrom(SteamReflectionHelper.GetLocalSteamId());
                     WorldEventSyncManager.Instance.HandleHostInteraction(p);
                     gameplay.SynchronizeSharedEconomyFrom(p.PlayerId);
                     host.Broadcast(p, 0, true);

@@ -218,8 +218,6 @@ namespace GungeonTogether.Networking
         {
             Vector2 velocity = player.specRigidbody != null ? player.specRigidbody.Velocity : Vector2.zero;
             bool flip = player.sprite != null && player.sprite.FlipX;
-            // The aim follows the motion, and the facing when standing.
-            Vector2 aim = velocity.sqrMagnitude > 0.01f ? velocity.normalized : (flip ? -Vector2.right : Vector2.right);
             return new PlayerPositionPacket
             {
                 PlayerId = SteamReflectionHelper.GetLocalSteamId(),
@@ -231,7 +229,7 @@ namespace GungeonTogether.Networking
                 FlipX = flip,
                 SpriteId = player.sprite != null ? player.sprite.spriteId : -1,
                 IsDodgeRolling = player.IsDodgeRolling,
-                AimDirection = aim
+                AimDirection = player.AimDirection
             };
         }
 
