@@ -279,12 +279,16 @@ namespace GungeonTogether.Lan
 
         /// <summary>
         /// Also clears the static door state, so a later session starts without stale open doors or
-        /// a stale door list.
+        /// a stale door list, and hides the boss bars, which on the guest have no boss of their own.
         /// </summary>
         public void Dispose()
         {
             if (Minimap.HasInstance && Minimap.Instance.IsFullscreen)
                 Minimap.Instance.ToggleMinimap(false, false);
+            if (GameUIRoot.Instance != null)
+                foreach (var boss in Bosses(GameUIRoot.Instance))
+                    if (boss != null && boss.IsActive)
+                        boss.DisableBossHealth();
             foreach (var anchor in labels.Values)
                 if (anchor != null)
                 {

@@ -46,6 +46,15 @@ namespace GungeonTogether.Lan.Tests
         static void Click(string label) { EngineLoop.Click(label); Frames(2); }
         static void Check(bool ok, string what) { if (!ok) throw new Xunit.Sdk.XunitException(what); }
         string[] GuestScreen() { Frames(10); return guest.Screen(Tick); }
+        AIActor BossOnBothScreens(PlayerController one)
+        {
+            AIActor boss = AIActor.Spawn(EnemyDatabase.GetOrLoadByGuid(EnemyDatabase.BossGuid), one.CurrentRoom.area.Center + new Vector2(4, 0), one.CurrentRoom, true, AIActor.AwakenAnimationType.Default, false);
+            boss.behaviorSpeculator.enabled = false;
+            GameUIRoot.Instance.bossController.RegisterBossHealthHaver(boss.healthHaver, "Test Boss");
+            Frames(20);
+            Check(GuestScreen().Any(l => l.Contains("Boss Test Boss")), "boss bar on the guest");
+            return boss;
+        }
 
         void Run()
         {
@@ -161,11 +170,7 @@ namespace GungeonTogether.Lan.Tests
 
             // Labels and boss bars reach the guest through the scene effects.
             GameUIRoot.Instance.RegisterDefaultLabel(two.transform, Vector3.up, "GT label");
-            AIActor boss = AIActor.Spawn(EnemyDatabase.GetOrLoadByGuid(EnemyDatabase.BossGuid), one.CurrentRoom.area.Center + new Vector2(4, 0), one.CurrentRoom, true, AIActor.AwakenAnimationType.Default, false);
-            boss.behaviorSpeculator.enabled = false;
-            GameUIRoot.Instance.bossController.RegisterBossHealthHaver(boss.healthHaver, "Test Boss");
-            Frames(20);
-            Check(GuestScreen().Any(l => l.Contains("Boss Test Boss")), "boss bar on the guest");
+            AIActor boss = BossOnBothScreens(one);
             guest.Send("objects"); guest.WaitFor("GT_WorldLabel", idle: Tick);
             UnityEngine.Object.Destroy(boss.gameObject);
             Passed.Add("interface");
@@ -294,14 +299,18 @@ namespace GungeonTogether.Lan.Tests
             Check(kept, "focus kept during the run");
             Passed.Add("background");
 
-            // Disconnect: the guest leaves; the host's run pauses with a message, then the host returns to the foyer.
+            // Disconnect: the guest leaves in a boss fight; the host's run pauses with a message, then the host returns to the foyer.
+            BossOnBothScreens(one);
             guest.Send("key LeftControl+P", "click DISCONNECT / FOYER");
             Until(() => Session.Phase == DungeonSession.RunPhase.Fault, "host faults on the guest's leaving");
             Until(() => Gui("The host run is paused") && Gui("Window 27631"), "host menu reopens with the reason");
             Click("DISCONNECT / FOYER");
             Until(() => Session == null && Game.IsFoyer && !Game.IsLoadingLevel, "host back in the foyer", 30);
-            Check(GuestScreen().Any(l => l.Contains("HUD P1") && l.Contains("no gun")), "guest back in its foyer");
+            string[] foyer = GuestScreen();
+            Check(foyer.Any(l => l.Contains("HUD P1") && l.Contains("no gun")), "guest back in its foyer");
             Passed.Add("disconnect");
+            Check(!foyer.Any(l => l.Contains("Label: Boss")) && !Gui("Label: Boss"), "no boss bar left in either foyer:\n" + string.Join("\n", foyer));
+            Passed.Add("boss-bar");
 
             // This side now joins another player's room as the guest: the game's own next-level load is refused there.
             guest.Dispose();
@@ -360,6 +369,7 @@ namespace GungeonTogether.Lan.Tests
         [Fact] public void DialogueAndResponsesReachGuest() => Job("dialogue");
         [Fact] public void RunKeepsGoingInBackground() => Job("background");
         [Fact] public void DisconnectReturnsToFoyer() => Job("disconnect");
+        [Fact] public void NoBossBarOutlivesTheRun() => Job("boss-bar");
         [Fact] public void GuestCannotLoadALevelOnItsOwn() => Job("guest-load");
     }
 }
