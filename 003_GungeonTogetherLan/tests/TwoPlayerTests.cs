@@ -355,8 +355,9 @@ namespace GungeonTogether.Lan.Tests
                 Thread.Sleep(1000);
                 Assert.Contains(host.Objects(), o => o.Name == "Goop_fire goop");
                 Assert.Contains(guest.Objects(), o => o.Name == "Goop_fire goop");
-                // Player two spends a blank and walks into the fire (thrown toward the mouse, at the screen's corner): burns, meter and hurt show on the guest.
-                guest.Send(new[] { "key F" }.Concat(Enumerable.Repeat("key A", 5)).ToArray());
+                // Player two spends a blank and walks into the fire (thrown toward the mouse, at the screen's lower left corner): burns, meter and hurt show on the guest.
+                // The keys are held for several frames: the host reads the guest's latest controls each frame, so a one-frame press can be passed over under load.
+                guest.Send(Enumerable.Repeat("key F", 3).Concat(Enumerable.Repeat("key A", 10)).ToArray());
                 guest.Expect(@"Label: HUD P1 hp 3/3 blanks 1 .* burning fire [1-9]\d*%");
                 guest.Expect("Label: Vignette 0.00 · damage flash", 10);
                 guest.Expect(@"Label: HUD P1 hp 2.5/3 ");
