@@ -17,6 +17,16 @@ public class GameplayRulesTests
         return GameManager.Instance.PrimaryPlayer;
     }
 
+    /// <summary>The other player joins beside this one; its body, once the avatar has built it.</summary>
+    internal static PlayerController JoinedBody(ulong other, PlayerController player)
+    {
+        PlayerManager.Instance.ApplyJoin(new PlayerJoinPacket { PlayerId = other, PlayerIndex = 1, Position = player.CenterPosition });
+        for (int i = 0; i < 60 && PlayerManager.Instance.GetRemotePlayerController(other) == null; i++) EngineLoop.Frame();
+        PlayerController body = PlayerManager.Instance.GetRemotePlayerController(other);
+        Assert.NotNull(body);
+        return body;
+    }
+
     [Fact]
     public void ClientTakesTheHostsMoneyAndKeys()
     {
@@ -67,10 +77,7 @@ public class GameplayRulesTests
         const ulong other = 76561190000000777UL;
         try
         {
-            PlayerManager.Instance.ApplyJoin(new PlayerJoinPacket { PlayerId = other, PlayerIndex = 1, Position = player.CenterPosition });
-            for (int i = 0; i < 60 && PlayerManager.Instance.GetRemotePlayerController(other) == null; i++) EngineLoop.Frame();
-            PlayerController body = PlayerManager.Instance.GetRemotePlayerController(other);
-            Assert.NotNull(body);
+            PlayerController body = JoinedBody(other, player);
 
             var snapshot = new PlayerInventoryPacket { PlayerId = other, Revision = 1, CurrentGunId = 3 };
             snapshot.Guns.Add(new InventoryItemState { PickupId = 3, Ammo = 40 });

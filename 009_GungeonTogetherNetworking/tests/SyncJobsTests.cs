@@ -69,9 +69,7 @@ public class SyncJobsTests
         net.StartHost();
         try
         {
-            PlayerManager.Instance.ApplyJoin(new PlayerJoinPacket { PlayerId = other, PlayerIndex = 1, Position = player.CenterPosition });
-            for (int i = 0; i < 60 && PlayerManager.Instance.GetRemotePlayerController(other) == null; i++) EngineLoop.Frame();
-            PlayerController body = PlayerManager.Instance.GetRemotePlayerController(other);
+            PlayerController body = GameplayRulesTests.JoinedBody(other, player);
             // The shared count is the host's player's; the client's body holds a stale wallet.
             player.carriedConsumables.Currency = 18;
             player.carriedConsumables.KeyBullets = 2;
@@ -172,10 +170,7 @@ public class SyncJobsTests
         const ulong other = 76561190000000888UL;
         try
         {
-            PlayerManager.Instance.ApplyJoin(new PlayerJoinPacket { PlayerId = other, PlayerIndex = 1, Position = player.CenterPosition });
-            for (int i = 0; i < 60 && PlayerManager.Instance.GetRemotePlayerController(other) == null; i++) EngineLoop.Frame();
-            PlayerController body = PlayerManager.Instance.GetRemotePlayerController(other);
-            Assert.NotNull(body);
+            PlayerController body = GameplayRulesTests.JoinedBody(other, player);
             int usedBlanks = 0, usedItems = 0;
             body.OnUsedBlank += (p, left) => usedBlanks++;
             body.OnUsedPlayerItem += (p, item) => usedItems++;
