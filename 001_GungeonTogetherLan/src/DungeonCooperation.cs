@@ -467,6 +467,7 @@ namespace GungeonTogether.Lan
                 foreach (PlayerController player in GameManager.Instance.AllPlayers)
                     if (player != null) player.ClearInputOverride("GT_LevelSync");
             Phase = RunPhase.Lobby;
+            epoch = 0;
             transport.InactivityTimeout = 30d;
         }
     }

@@ -539,6 +539,7 @@ namespace GungeonTogether.Lan
                 foreach (var player in GameManager.Instance.AllPlayers)
                     if (player != null) player.ClearInputOverride("GT_LevelSync");
             Phase = RunPhase.Lobby;
+            epoch = 0;
             transport.InactivityTimeout = 30;
         }
     }

@@ -105,7 +105,7 @@ namespace GungeonTogether.Lan.Tests
         {
             using (var link = new Link("other-code"))
             {
-                Assert.True(link.PollUntil(() => link.Guest.Status.Contains("Wrong session code.")));
+                Assert.True(link.PollUntil(() => link.Host.Status.Contains("Wrong session code.") && link.Guest.Status == "Disconnected: Friend closed the connection."));
                 Assert.False(link.Host.Connected || link.Guest.Connected);
             }
         }

@@ -141,7 +141,7 @@ namespace GungeonTogether.Lan.Tests
                 host.Expect("WAITING FOR CONNECTION");
                 guest.Ready().Send("click JOIN", "type 3 wrong-code", "click JOIN BY IP");
                 host.Expect("Disconnected: Wrong session code. Waiting for another connection.");
-                guest.Expect("Disconnected: Wrong session code.");
+                guest.Expect("Disconnected: Friend closed the connection.");
                 guest.Send("type 3 right-code", "click JOIN BY IP");
                 guest.Expect("GT_DUNGEON_CONNECTED");
                 host.Expect("GT_DUNGEON_CONNECTED");
@@ -162,7 +162,7 @@ namespace GungeonTogether.Lan.Tests
                 host.Ready().Send("type 2 " + port, "type 3 room-code", "click CREATE ROOM");
                 guest.Ready().Send("click JOIN", "type 2 " + port, "type 3 room-code", "click JOIN BY IP");
                 host.Expect("Disconnected: Game files differ; use the same game build.");
-                guest.Expect("Disconnected: Game files differ; use the same game build.");
+                guest.Expect("Disconnected: Friend closed the connection.");
             }
         }
 

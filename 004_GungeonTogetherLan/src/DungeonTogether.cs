@@ -526,7 +526,7 @@ public sealed class DungeonSession : IDisposable
         if (GameManager.HasInstance)
             foreach (PlayerController player in GameManager.Instance.AllPlayers)
                 if (player != null) player.ClearInputOverride("GT_LevelSync");
-        Phase = RunPhase.Lobby; transport.InactivityTimeout = 30;
+        Phase = RunPhase.Lobby; epoch = 0; transport.InactivityTimeout = 30;
     }
 }
 public sealed class SurfaceCell { public int X, Y; public byte Kind, Flags; public float Life, FireTime; }

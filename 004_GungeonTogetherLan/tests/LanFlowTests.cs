@@ -105,10 +105,10 @@ namespace GungeonTogether.Lan.Tests
             Check(!Foyer.DoMainMenu && Game.IsFoyer && Game.PrimaryPlayer != null, "host left the title for the foyer");
             Passed.Add("host");
 
-            // Guest, also from its title: a wrong code and a bad port are refused with the code's own messages.
+            // Guest, also from its title: the host closes on a wrong code, and a bad port is refused with the code's own message.
             guest.WaitFor("Button [NETWORK CO-OP]", 60, idle: Tick);
             guest.Send("click NETWORK CO-OP", "click JOIN", "type 2 " + port, "type 3 wrongcode", "click JOIN BY IP");
-            guest.WaitFor("Disconnected: Wrong session code.", 40, idle: Tick);
+            guest.WaitFor("Disconnected: Friend closed the connection.", 40, idle: Tick);
             guest.Send("type 2 70000", "click JOIN BY IP");
             guest.WaitFor("GT_CONNECT_ERROR System.IO.IOException: Invalid TCP port.", idle: Tick);
             Passed.Add("refusals");

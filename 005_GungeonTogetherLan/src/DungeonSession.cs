@@ -434,6 +434,8 @@ namespace GungeonTogether.Lan
                 foreach (PlayerController c in GameManager.Instance.AllPlayers)
                     if (c != null) c.ClearInputOverride("GT_LevelSync");
             Phase = RunPhase.Lobby;
+            // The next run starts again at epoch 1, so the guest must not keep this run's epoch.
+            epoch = 0;
         }
     }
 }

@@ -23,6 +23,7 @@ namespace GungeonTogether.Lan
         private readonly Dictionary<byte, byte[]> latest = new Dictionary<byte, byte[]>();
         private int offset, queued;
         private string code, fingerprint;
+        private byte[] answer;
         private double started, received, sent, pinged;
         private readonly Func<double> clock;
         public bool IsHost { get; private set; }
@@ -127,7 +128,8 @@ namespace GungeonTogether.Lan
                 w.Write(IsHost);
                 w.Write(fingerprint);
                 w.Write(code);
-                Enqueue(ms.ToArray());
+                // The guest speaks first; the host answers only a handshake that checked out, so its code reaches no stranger.
+                if (IsHost) answer = ms.ToArray(); else Enqueue(ms.ToArray());
             }
             Status = "Checking session code and game version";
         }
@@ -260,7 +262,7 @@ namespace GungeonTogether.Lan
 
         private void Read()
         {
-            bool closed = false;   // frames that came before the close are still read, e.g. a refusing handshake
+            bool closed = false;   // frames that came before the close are still read
             for (int packets = 0; packets < 16 && peer != null && peer.Poll(0, SelectMode.SelectRead); packets++)
             {
                 var buf = new byte[16 * 1024];
@@ -314,6 +316,8 @@ namespace GungeonTogether.Lan
                 if (ms.Position != ms.Length)
                     throw new IOException("Malformed handshake.");
             }
+            if (IsHost)
+                Enqueue(answer);
             Connected = true;
             Status = "Connected (2/2): authoritative dungeon preview";
             if (ConnectedEvent != null)

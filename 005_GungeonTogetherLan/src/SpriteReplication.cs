@@ -74,7 +74,7 @@ public sealed class SpriteReplication : IDisposable
             // Color is packed with r in the low byte; ApplyFrame unpacks it in the same order.
             SpriteState state = new SpriteState {Id = sprite.GetInstanceID(), CollectionId = collectionId, SpriteId = sprite.spriteId, SortingOrder = sprite.SortingOrder,
                 X = position.x, Y = position.y, Z = position.z, Rotation = transform.eulerAngles.z,
-                ScaleX = scale.x * sprite.scale.x, ScaleY = scale.y * sprite.scale.y, ScaleZ = scale.z * sprite.scale.z,
+                ScaleX = scale.x * Mathf.Abs(sprite.scale.x), ScaleY = scale.y * Mathf.Abs(sprite.scale.y), ScaleZ = scale.z * sprite.scale.z,
                 Height = sprite.HeightOffGround, Color = c.r | ((uint)c.g << 8) | ((uint)c.b << 16) | ((uint)c.a << 24),
                 Flags = (byte)((sprite.FlipX ? 1 : 0) | (sprite.FlipY ? 2 : 0)), Layer = (byte)sprite.gameObject.layer
             };

@@ -50,6 +50,27 @@ namespace GungeonTogether.Lan.Tests
                 for (int i = 0; i < 10; i++) EngineLoop.Frame();
                 Assert.False(GameManager.Instance.IsLoadingLevel);
                 Assert.Equal("tt_castle", GameManager.Instance.GetLastLoadedLevelDefinition().dungeonSceneName);
+                // Back in the lobby, the guest follows the host's next run, which starts again at epoch 1.
+                session.Dispose();
+                host.Send(new LevelCommand { Epoch = 1, Seed = 777, Scene = "tt_castle", LayoutHash = new string('0', 64), HostCharacter = 2, GuestCharacter = 1 }.Encode());
+                Assert.True(HostWorldTests.FramesUntil(() => session.Phase != DungeonSession.RunPhase.Lobby, host, 5), "the next run's level is loaded");
+            }
+            finally { EngineLoop.Shutdown(); }
+        }
+
+        [Fact]
+        public void AFlippedSpriteIsDrawnFlippedOnTheGuest()
+        {
+            try
+            {
+                HostWorldTests.Boot();
+                tk2dBaseSprite body = GameManager.Instance.PrimaryPlayer.sprite;
+                body.FlipX = true;
+                SpriteReplication host = new SpriteReplication(), guest = new SpriteReplication();
+                guest.Enqueue(host.Capture(1, 1, b => guest.Define(CollectionInfo.Decode(b))));
+                guest.Render(UnityEngine.Time.realtimeSinceStartup + 1);
+                tk2dBaseSprite proxy = Array.Find(UnityEngine.Object.FindObjectsOfType<tk2dBaseSprite>(), s => s.name == "GT_NetworkSprite_" + body.GetInstanceID());
+                Assert.True(proxy.transform.localScale.x * proxy.scale.x < 0, "the proxy faces the way the host's sprite faces");
             }
             finally { EngineLoop.Shutdown(); }
         }

@@ -28,7 +28,8 @@ namespace GungeonTogether.Lan.Tests
         {
             using (var link = new Loopback("room-code", "other-code"))
             {
-                Assert.True(link.PollUntil(() => (link.Host.Status + link.Guest.Status).Contains("Wrong session code.")));
+                // The host answers no handshake of a wrong code, so the guest learns nothing of the host's code.
+                Assert.True(link.PollUntil(() => link.Host.Status.Contains("Wrong session code.") && link.Guest.Status == "Disconnected: Friend closed the connection."));
                 Assert.False(link.Host.Connected); Assert.False(link.Guest.Connected);
             }
         }

@@ -335,6 +335,7 @@ namespace GungeonTogether.Lan
             if (GameManager.HasInstance)
                 foreach (var player in GameManager.Instance.AllPlayers) if (player != null) player.ClearInputOverride("GT_LevelSync");
             Phase = RunPhase.Lobby;
+            epoch = 0;
         }
     }
 }

@@ -91,7 +91,7 @@ namespace GungeonTogether.Lan
                 var state = new SpriteState
                 {
                     Id = sprite.GetInstanceID(), CollectionId = collectionId, SpriteId = sprite.spriteId, SortingOrder = sprite.SortingOrder,
-                    X = position.x, Y = position.y, Z = position.z, Rotation = transform.eulerAngles.z, ScaleX = scale.x * sprite.scale.x, ScaleY = scale.y * sprite.scale.y, ScaleZ = scale.z * sprite.scale.z,
+                    X = position.x, Y = position.y, Z = position.z, Rotation = transform.eulerAngles.z, ScaleX = scale.x * Mathf.Abs(sprite.scale.x), ScaleY = scale.y * Mathf.Abs(sprite.scale.y), ScaleZ = scale.z * sprite.scale.z,
                     Height = sprite.HeightOffGround, Color = ((Color32)sprite.color).r | ((uint)((Color32)sprite.color).g << 8) | ((uint)((Color32)sprite.color).b << 16) | ((uint)((Color32)sprite.color).a << 24),
                     Flags = (byte)((sprite.FlipX ? 1 : 0) | (sprite.FlipY ? 2 : 0)), Layer = (byte)sprite.gameObject.layer
                 };
