@@ -247,8 +247,9 @@ namespace GungeonTogether.Lan {
             // 150 ms, the whole queue is dropped rather than played late.
             if (now - oldest > .25f || transport.OldestPendingMilliseconds > 150) { Dropped += pending.Count; pending.Clear(); return; }
             SoundBatch batch = new SoundBatch { Epoch = epoch, Sequence = ++nextBatch, SentAt = now };
-            // At most 64 cues go per batch; the rest stay queued for the next flush.
+            // At most 64 cues go per batch; the rest stay queued for the next flush, aged from this one.
             int count = Math.Min(SoundBatch.MaxCues, pending.Count); batch.Cues.AddRange(pending.GetRange(0, count)); pending.RemoveRange(0, count);
+            if (pending.Count > 0) oldest = now;
             transport.Send(batch.Encode());
         }
 

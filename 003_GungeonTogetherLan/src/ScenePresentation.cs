@@ -186,7 +186,7 @@ namespace GungeonTogether.Lan {
 			// localBoxes cannot be changed while it is being enumerated.
 			List<int> removed = new List<int>();
 			foreach (int id in localBoxes.Keys) if (!wanted.Contains(id)) removed.Add(id);
-			foreach (int id in removed) { TextBoxManager.ClearTextBox(localBoxes[id]); UnityEngine.Object.Destroy(localBoxes[id].gameObject); localBoxes.Remove(id); boxContents.Remove(id); }
+			foreach (int id in removed) { if (localBoxes[id] != null) { TextBoxManager.ClearTextBox(localBoxes[id]); UnityEngine.Object.Destroy(localBoxes[id].gameObject); } localBoxes.Remove(id); boxContents.Remove(id); }
 			GameUIRoot ui = GameUIRoot.Instance;
 			string signature = string.Join("\n", s.Responses.ToArray());
 			if (s.Responses.Count > 0) {

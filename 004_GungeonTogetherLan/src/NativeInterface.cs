@@ -199,8 +199,11 @@ namespace GungeonTogether.Lan
                     removedLabels.Add(id);
             foreach (var id in removedLabels)
             {
-                ui.DeregisterDefaultLabel(labels[id]);
-                UnityEngine.Object.Destroy(labels[id].gameObject);
+                if (labels[id] != null)
+                {
+                    ui.DeregisterDefaultLabel(labels[id]);
+                    UnityEngine.Object.Destroy(labels[id].gameObject);
+                }
                 labels.Remove(id);
                 texts.Remove(id);
             }
