@@ -515,8 +515,9 @@ namespace GungeonTogether.Networking
                 Debug.LogWarning("[RemotePlayer] Could not load a player prefab for " + _steamId);
                 return false;
             }
+            GameObject go = null;
             try {
-                GameObject go = UnityEngine.Object.Instantiate(prefab, _targetPosition, Quaternion.identity);
+                go = UnityEngine.Object.Instantiate(prefab, _targetPosition, Quaternion.identity);
                 go.name = "GT_RemotePlayer_" + _steamId;
                 // Kept across scene loads like the driver object, so the avatar persists between
                 // levels.
@@ -548,6 +549,8 @@ namespace GungeonTogether.Networking
                 return true;
             } catch (Exception e) {
                 Debug.LogWarning("[RemotePlayer] PlayerController creation failed for " + _steamId + ": " + e);
+                // A body that failed before it was taken as this player's is not left behind for the retry.
+                if (go != null && _player == null) UnityEngine.Object.Destroy(go);
                 return false;
             }
         }

@@ -139,8 +139,9 @@ namespace GungeonTogether.Networking.Sync
             };
 
             // When the bullet is destroyed on the host, clients get a destroy message right away
-            // instead of waiting for the next state pass.
-            projectile.OnDestruction += _ => OnHostProjectileDestroyed(projectileId);
+            // instead of waiting for the next state pass; only while its id still names this
+            // bullet, since ids are reused after Clear.
+            projectile.OnDestruction += _ => { if (_hostProjectiles.TryGetValue(projectileId, out var live) && live.Projectile == projectile) OnHostProjectileDestroyed(projectileId); };
 
             NetworkManager.Instance.Host.Broadcast(new EnemyProjectileSpawnPacket
             {
