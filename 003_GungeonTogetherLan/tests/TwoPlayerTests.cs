@@ -209,7 +209,8 @@ namespace GungeonTogether.Lan.Tests
             {
                 Game.StartRun(host, guest);
                 var two = host.Find(@"^PlayerCoopCultist\(Clone\)$");
-                Assert.Contains(guest.Objects(), o => o.Name.StartsWith("GT_NetworkSprite_") && Math.Abs(o.X - two.X) < .1f && Math.Abs(o.Y - two.Y) < .1f);
+                // The guest draws the host's snapshots a moment after they arrive.
+                Assert.True(Enumerable.Range(0, 20).Any(_ => { Thread.Sleep(250); return guest.Objects().Any(o => o.Name.StartsWith("GT_NetworkSprite_") && Math.Abs(o.X - two.X) < .1f && Math.Abs(o.Y - two.Y) < .1f); }), "the guest draws player two where the host has it");
             }
         }
         [Fact]
