@@ -94,10 +94,10 @@ namespace GungeonTogether.Lan
             {
                 foreach (string arg in Environment.GetCommandLineArgs())
                 {
-                    int smoke;
+                    int smokeSeed;
                     if (arg.StartsWith("--gt-smoke-seed=", StringComparison.Ordinal) &&
-                        int.TryParse(arg.Substring("--gt-smoke-seed=".Length), out smoke) && smoke > 0)
-                        seed = smoke;
+                        int.TryParse(arg.Substring("--gt-smoke-seed=".Length), out smokeSeed) && smokeSeed > 0)
+                        seed = smokeSeed;
                 }
             }
             SetGenerating();
@@ -347,7 +347,7 @@ namespace GungeonTogether.Lan
                     // The layout string is read even when the epoch differs, so the reader
                     // consumes the whole message; a stale epoch then yields an empty string, which
                     // cannot equal a real layout hash.
-                    string confirmed = Wire.Read(bytes, DungeonMessage.Ready, r => { int value = r.ReadInt32(); string layout = Wire.String(r, 64); return value == epoch ? layout : ""; });
+                    string confirmed = Wire.Read(bytes, DungeonMessage.Ready, r => { int readyEpoch = r.ReadInt32(); string layout = Wire.String(r, 64); return readyEpoch == epoch ? layout : ""; });
                     // A Ready message counts only while the host is frozen waiting for it and only
                     // for the current hash, so duplicate or late confirmations do nothing.
                     if (Phase == RunPhase.AwaitingClient && confirmed == hash)

@@ -135,15 +135,15 @@ namespace GungeonTogether.Lan
             {
                 tk2dBaseSprite sprite = nativeSprites[index];
                 if (sprite == null || !sprite.gameObject.activeInHierarchy) continue;
-                Renderer presentation = sprite.GetComponent<Renderer>();
-                if (presentation == null || !presentation.enabled) continue;
+                Renderer renderer = sprite.GetComponent<Renderer>();
+                if (renderer == null || !renderer.enabled) continue;
                 tk2dSpriteCollectionData source = sprite.Collection;
                 int spriteId = sprite.spriteId;
                 if (source == null || spriteId < 0) continue;
                 // Culling uses the guest's frustum, built from the guest camera position and the
                 // guest aspect ratio, not the host's own view. Sprites the guest cannot see are
                 // counted in CulledSprites and never serialized.
-                if (!GeometryUtility.TestPlanesAABB(guestFrustum, presentation.bounds)) { CulledSprites++; continue; }
+                if (!GeometryUtility.TestPlanesAABB(guestFrustum, renderer.bounds)) { CulledSprites++; continue; }
                 tk2dSpriteCollectionData collection = source.inst;
                 int variant = sprite.IsBraveOutlineSprite ? 1 : sprite.IsOutlineSprite ? 2 : 0;
                 // Key packs the host collection's instance ID into the upper bits and the outline
@@ -179,9 +179,9 @@ namespace GungeonTogether.Lan
                 // Outline variants draw with an override colour from the material, so that colour
                 // replaces the sprite tint. The sprite's own alpha is folded in so fades still
                 // carry over.
-                if (variant != 0 && presentation.sharedMaterial != null && presentation.sharedMaterial.HasProperty("_OverrideColor"))
+                if (variant != 0 && renderer.sharedMaterial != null && renderer.sharedMaterial.HasProperty("_OverrideColor"))
                 {
-                    Color overlay = presentation.sharedMaterial.GetColor("_OverrideColor");
+                    Color overlay = renderer.sharedMaterial.GetColor("_OverrideColor");
                     overlay.a *= sprite.color.a;
                     color = overlay;
                 }
@@ -438,11 +438,11 @@ namespace GungeonTogether.Lan
             if (cameraController != null)
             {
                 Disable(cameraController);
-                Vector3 current3 = new Vector3(snapshot.CameraX, snapshot.CameraY, snapshot.CameraZ);
-                Vector3 target3 = new Vector3(next.CameraX, next.CameraY, next.CameraZ);
+                Vector3 currentCamera = new Vector3(snapshot.CameraX, snapshot.CameraY, snapshot.CameraZ);
+                Vector3 targetCamera = new Vector3(next.CameraX, next.CameraY, next.CameraZ);
                 // The camera allows a larger jump, 12 units (sqrMagnitude 144), before it snaps
                 // instead of interpolating.
-                cameraController.Camera.transform.position = (target3 - current3).sqrMagnitude < 144f ? Vector3.Lerp(current3, target3, blend) : current3;
+                cameraController.Camera.transform.position = (targetCamera - currentCamera).sqrMagnitude < 144f ? Vector3.Lerp(currentCamera, targetCamera, blend) : currentCamera;
                 cameraController.Camera.orthographicSize = Mathf.Lerp(snapshot.CameraSize, next.CameraSize, blend);
             }
         }
