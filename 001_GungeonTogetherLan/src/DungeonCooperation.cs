@@ -232,7 +232,7 @@ namespace GungeonTogether.Lan
             var camera = GameManager.Instance.MainCameraController.Camera;
             // The aspect is clamped to 0.25..8 so a degenerate window cannot send an extreme value
             // to the host.
-            if (camera != null) input.ViewAspect = Mathf.Clamp(camera.aspect, 0.25f, 8f);
+            if (camera != null) input.ViewAspect = Mathf.Clamp(camera.aspect, RemoteInput.MinViewAspect, RemoteInput.MaxViewAspect);
             if (SmokeControls)
             {
                 input.MoveX = SmokeMoveX;

@@ -24,7 +24,7 @@ namespace GungeonTogether.Lan
         PlayerController[] localPlayers = new PlayerController[0];
         AIActor[] localEnemies = new AIActor[0];
         Projectile[] localProjectiles = new Projectile[0];
-        readonly SnapshotBuffer<WorldSnapshot> frames = new SnapshotBuffer<WorldSnapshot>(0.06);
+        readonly SnapshotBuffer<WorldSnapshot> frames = new SnapshotBuffer<WorldSnapshot>(SnapshotBuffer<WorldSnapshot>.DefaultDelay);
         readonly Dictionary<int, SpriteState> nextSprites = new Dictionary<int, SpriteState>();
         readonly HashSet<int> present = new HashSet<int>();
         readonly List<int> removed = new List<int>();
@@ -86,7 +86,7 @@ namespace GungeonTogether.Lan
             collectionSignatures[id] = signature;
             return signature;
         }
-        public WorldSnapshot Capture(int epoch, uint sequence, Action<byte[]> send, float guestAspect = 16f / 9f)
+        public WorldSnapshot Capture(int epoch, uint sequence, Action<byte[]> send, float guestAspect = RemoteInput.DefaultViewAspect)
         {
             long captureStart = Stopwatch.GetTimestamp();
             WorldSnapshot frame = new WorldSnapshot { Epoch = epoch, Sequence = sequence, SentAt = Time.realtimeSinceStartup };
@@ -103,13 +103,13 @@ namespace GungeonTogether.Lan
                 frame.Health = Mathf.Max(0f, player.healthHaver.GetCurrentHealth());
                 frame.Armor = Mathf.Max(0f, player.healthHaver.Armor);
                 Gun gun = player.CurrentGun;
-                frame.Ammo = gun != null ? Mathf.Clamp(gun.CurrentAmmo, 0, 1000000) : 0;
+                frame.Ammo = gun != null ? Mathf.Clamp(gun.CurrentAmmo, 0, WorldSnapshot.MaxHudCounter) : 0;
                 frame.GunName = gun != null ? WorldSnapshot.CleanHudName(gun.EncounterNameOrDisplayName) : "";
                 frame.InfiniteAmmo = gun != null && gun.InfiniteAmmo;
-                frame.Blanks = Mathf.Clamp(player.Blanks, 0, 1000000);
+                frame.Blanks = Mathf.Clamp(player.Blanks, 0, WorldSnapshot.MaxHudCounter);
                 if (player.carriedConsumables != null) {
-                    frame.Currency = Mathf.Clamp(player.carriedConsumables.Currency, 0, 1000000);
-                    frame.Keys = Mathf.Clamp(player.carriedConsumables.KeyBullets, 0, 1000000);
+                    frame.Currency = Mathf.Clamp(player.carriedConsumables.Currency, 0, WorldSnapshot.MaxHudCounter);
+                    frame.Keys = Mathf.Clamp(player.carriedConsumables.KeyBullets, 0, WorldSnapshot.MaxHudCounter);
                     frame.InfiniteKeys = player.carriedConsumables.InfiniteKeys;
                 }
                 frame.IsGhost = player.IsGhost; frame.IsDead = player.healthHaver.IsDead;
