@@ -139,7 +139,7 @@ namespace GungeonTogether.Lan
             // level's seed from the previous one. The product is computed in long so it cannot
             // overflow; the modulo keeps it in 0..999999997 and the +1 shifts it into
             // 1..999999998, so the seed is never zero and still fits an int.
-            seed = (int)(((long)seed * 1103515245L + 12345L) % 999999998L) + 1;
+            seed = (int)((seed * 1103515245L + 12345L) % 999999998L) + 1;
             sprites.Dispose();
             sprites = new SpriteReplication();
             hash = "";
