@@ -151,11 +151,11 @@ namespace GungeonTogether.Lan
                 // windowed both expect a non-fullscreen window, FULLSCREEN expects a fullscreen
                 // one. A mismatch means the mode itself differs, so only the size is ever
                 // reapplied here.
-                bool isFullscreen = Screen.fullScreen == (mode == GameOptions.PreferredFullscreenMode.FULLSCREEN);
+                bool fullscreenMatches = Screen.fullScreen == (mode == GameOptions.PreferredFullscreenMode.FULLSCREEN);
                 // Rejects implausible stored sizes outside 51 to 50000 pixels.
                 bool validTarget = targetWidth > 50 && targetHeight > 50
                     && targetWidth <= 50000 && targetHeight <= 50000;
-                bool reapply = isFullscreen && validTarget
+                bool reapply = fullscreenMatches && validTarget
                     && (targetWidth != Screen.width || targetHeight != Screen.height);
                 Write("GT_DISPLAY_RESTORE screen=" + Screen.width + "x" + Screen.height
                     + " fullscreen=" + Screen.fullScreen
