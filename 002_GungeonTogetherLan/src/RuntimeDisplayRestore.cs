@@ -96,9 +96,7 @@ namespace GungeonTogether.Lan
 
             // Returns false when nothing was resized or the attempt failed; the viewport was
             // already refreshed once inside in the first case.
-            bool restored = RestoreOnce();
-
-            if (restored)
+            if (RestoreOnce())
             {
                 // The resize is deliberately requested on one ready frame. Give the OS/driver a
                 // bounded settle window before reading the viewport, so this compatibility path
