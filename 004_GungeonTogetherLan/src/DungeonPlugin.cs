@@ -79,15 +79,15 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
         s.normal.textColor=enabled?(accent?Gold:Paper):Muted;s.hover.textColor=s.active.textColor=s.focused.textColor=s.normal.textColor;
         // The button is drawn with no text and the label is drawn on top, so disabled buttons
         // still show their text in the muted colour instead of Unity's greyed style.
-        bool old2=GUI.enabled;GUI.enabled=enabled;bool pressed=GUI.Button(rect,"",s);GUI.enabled=old2;
+        bool wasEnabled=GUI.enabled;GUI.enabled=enabled;bool pressed=GUI.Button(rect,"",s);GUI.enabled=wasEnabled;
         GUI.Label(rect,text,s);s.normal.textColor=old;return pressed;
     }
     string MenuField(Rect rect,string value,int length,bool enabled){
         Frame(rect,new Color(.055f,.050f,.050f),Border);
         var old=GUI.backgroundColor;GUI.backgroundColor=new Color(.055f,.050f,.050f);
-        bool old2=GUI.enabled;GUI.enabled=enabled;
+        bool wasEnabled=GUI.enabled;GUI.enabled=enabled;
         string result=GUI.TextField(new Rect(rect.x+2,rect.y+2,rect.width-4,rect.height-4),value,length,menuField);
-        GUI.enabled=old2;GUI.backgroundColor=old;return result;
+        GUI.enabled=wasEnabled;GUI.backgroundColor=old;return result;
     }
 
     void OnGUI() {

@@ -183,10 +183,10 @@ namespace GungeonTogether.Lan
         /// <summary>Preloads the character prefabs.</summary>
         public static void WarmAssets()
         {
-            string[] guids = {
+            string[] prefabs = {
                 "PlayerRogue", "PlayerMarine", "PlayerConvict", "PlayerGuide", "PlayerCoopCultist"
             };
-            foreach (var guid in guids) BraveResources.Load(guid, ".prefab");
+            foreach (var prefab in prefabs) BraveResources.Load(prefab, ".prefab");
         }
 
         public static void DepartFoyer()

@@ -19,8 +19,8 @@ namespace GungeonTogether.Lan
             // again.
             if (scheduled || owner == null || !NormalLanStartup()) return;
             scheduled = true;
-            RuntimeDisplayRestore coroutine = owner.AddComponent<RuntimeDisplayRestore>();
-            coroutine.log = logger;
+            RuntimeDisplayRestore restore = owner.AddComponent<RuntimeDisplayRestore>();
+            restore.log = logger;
         }
 
         private static bool NormalLanStartup()

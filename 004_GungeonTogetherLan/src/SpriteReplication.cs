@@ -239,10 +239,10 @@ namespace GungeonTogether.Lan
                 {
                     string name = !string.IsNullOrEmpty(spriteCollection.spriteCollectionName) ? spriteCollection.spriteCollectionName : !string.IsNullOrEmpty(collection.spriteCollectionName) ? collection.spriteCollectionName : spriteCollection.name;
                     string guid = string.IsNullOrEmpty(spriteCollection.spriteCollectionGUID) ? collection.spriteCollectionGUID ?? "" : spriteCollection.spriteCollectionGUID;
-                    string actorPath = string.IsNullOrEmpty(spriteCollection.assetName) ? collection.assetName ?? "" : spriteCollection.assetName;
-                    var info = new CollectionInfo { Epoch = epoch, Id = collectionId, Guid = guid, Name = SpriteCollectionDescriptor.Encode(name,CollectionSignature(collection),outline), Asset = actorPath, EnemyGuid = enemyAssets.Owner(sprite,collection), Shader=material.shader.name,Keywords=hostMaterial.Keywords,Texture=hostMaterial.Texture==null?"":hostMaterial.Texture.name };
-                    foreach (string name2 in MaterialParameter.Colors) if (material.HasProperty(name2)) { Color value=material.GetColor(name2); info.Parameters.Add(new MaterialParameter { Name=name2,Vector=true,X=value.r,Y=value.g,Z=value.b,W=value.a }); }
-                    foreach (string name2 in MaterialParameter.Floats) if (material.HasProperty(name2)) { float value=material.GetFloat(name2);if(!float.IsNaN(value)&&!float.IsInfinity(value))info.Parameters.Add(new MaterialParameter { Name=name2,X=Mathf.Clamp(value,-1000000,1000000)}); }
+                    string assetPath = string.IsNullOrEmpty(spriteCollection.assetName) ? collection.assetName ?? "" : spriteCollection.assetName;
+                    var info = new CollectionInfo { Epoch = epoch, Id = collectionId, Guid = guid, Name = SpriteCollectionDescriptor.Encode(name,CollectionSignature(collection),outline), Asset = assetPath, EnemyGuid = enemyAssets.Owner(sprite,collection), Shader=material.shader.name,Keywords=hostMaterial.Keywords,Texture=hostMaterial.Texture==null?"":hostMaterial.Texture.name };
+                    foreach (string property in MaterialParameter.Colors) if (material.HasProperty(property)) { Color value=material.GetColor(property); info.Parameters.Add(new MaterialParameter { Name=property,Vector=true,X=value.r,Y=value.g,Z=value.b,W=value.a }); }
+                    foreach (string property in MaterialParameter.Floats) if (material.HasProperty(property)) { float value=material.GetFloat(property);if(!float.IsNaN(value)&&!float.IsInfinity(value))info.Parameters.Add(new MaterialParameter { Name=property,X=Mathf.Clamp(value,-1000000,1000000)}); }
                     Vector2 scale=material.mainTextureScale,offset=material.mainTextureOffset;info.Parameters.Add(new MaterialParameter{Name="_MainTex_ST",Vector=true,X=scale.x,Y=scale.y,Z=offset.x,W=offset.y});
                     string identity=info.IdentityKey();
                     // Host ids start at 1 and are handed out only once per distinct identity key,
@@ -567,7 +567,7 @@ namespace GungeonTogether.Lan
                 if(ownsThisSprite)position += new Vector3(localCorrection.x, localCorrection.y, 0f);
                 sprite.transform.position = position;
                 sprite.transform.rotation = Quaternion.Euler(0f, 0f, rotation);
-                Vector3 scale=new Vector3(state.ScaleX,state.ScaleY,state.ScaleZ);bool zScaleChanged=sprite.transform.localScale!=scale;
+                Vector3 scale=new Vector3(state.ScaleX,state.ScaleY,state.ScaleZ);bool scaleChanged=sprite.transform.localScale!=scale;
                 sprite.transform.localScale=scale;
                 sprite.FlipX = (state.Flags & 1) != 0;
                 sprite.FlipY = (state.Flags & 2) != 0;
@@ -576,7 +576,7 @@ namespace GungeonTogether.Lan
                 sprite.color = descriptors[state.CollectionId].MaterialMode == 0 ? new Color32((byte)state.Color,(byte)(state.Color>>8),(byte)(state.Color>>16),(byte)(state.Color>>24)) : Color.white;
                 // A change to scale, tilt or outline needs a full mesh rebuild. Otherwise only a
                 // rotation rebuild is done.
-                if(zScaleChanged||tiltChanged||outlineChanged)sprite.ForceBuild();else sprite.ForceRotationRebuild();
+                if(scaleChanged||tiltChanged||outlineChanged)sprite.ForceBuild();else sprite.ForceRotationRebuild();
                 Renderer renderer = sprite.GetComponent<Renderer>();
                 if (renderer != null) renderer.enabled = true;
             }
