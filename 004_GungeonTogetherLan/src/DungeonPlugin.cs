@@ -232,7 +232,7 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
     void ChangeGuest(int direction){
         // Adding 5 before the modulo keeps the index in 0..4 when stepping left from 0: (0 - 1 +
         // 5) % 5 = 4. The count of 5 must match the five heroes listed in the config description.
-        guestChoice=(guestChoice+direction+5)%5;
+        guestChoice=(guestChoice+direction+CharacterCatalog.GuestCount)%CharacterCatalog.GuestCount;
         Config.Bind("LAN","GuestCharacter",0,"Guest run character: 0 Cultist, 1 Pilot, 2 Marine, 3 Convict, 4 Hunter.").Value=guestChoice;
         if(Session!=null)Session.ChooseGuest(guestChoice);
     }
@@ -438,7 +438,7 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
             return;
         }
         if(Session!=null){
-            if(bytes[0]==3){ClearAvatar();visible=false;}
+            if(bytes[0]==(byte)DungeonMessage.Level){ClearAvatar();visible=false;}
             Session.Receive(bytes);
         }
     }

@@ -279,7 +279,7 @@ public sealed class DungeonSession : IDisposable
         var input = new RemoteInput { Epoch = epoch, Sequence = ++inputSequence };
         Camera camera = GameManager.Instance.MainCameraController.Camera;
         // Aspect is clamped to the range 0.25 to 8 before it is sent.
-        if (camera != null) input.ViewAspect = Mathf.Clamp(camera.aspect, .25f, 8f);
+        if (camera != null) input.ViewAspect = Mathf.Clamp(camera.aspect, RemoteInput.MinViewAspect, RemoteInput.MaxViewAspect);
         if (SmokeControls)
         {
             // Bit 8 is the same bit that action index 8 sets in the loop below.

@@ -122,7 +122,7 @@ namespace GungeonTogether.Lan
             collectionSignatures[id]=signature;return signature;
         }
 
-        public WorldSnapshot Capture(int epoch, uint sequence, Action<byte[]> send, float guestAspect = 16f / 9f)
+        public WorldSnapshot Capture(int epoch, uint sequence, Action<byte[]> send, float guestAspect = RemoteInput.DefaultViewAspect)
         {
             long captureStarted = Stopwatch.GetTimestamp();
             var snapshot = new WorldSnapshot { Epoch = epoch, Sequence = sequence, SentAt = Time.realtimeSinceStartup };
@@ -144,19 +144,19 @@ namespace GungeonTogether.Lan
                 Gun gun = player.CurrentGun;
                 if (gun != null)
                 {
-                    snapshot.GunId = gun.PickupObjectId; snapshot.MaxAmmo = Mathf.Clamp(gun.AdjustedMaxAmmo, 0, 1000000);
-                    snapshot.ClipAmmo = Mathf.Clamp(gun.ClipShotsRemaining, 0, 1000000);
-                    snapshot.ClipCapacity = Mathf.Clamp(gun.ClipCapacity, 0, 1000000);
+                    snapshot.GunId = gun.PickupObjectId; snapshot.MaxAmmo = Mathf.Clamp(gun.AdjustedMaxAmmo, 0, WorldSnapshot.MaxHudCounter);
+                    snapshot.ClipAmmo = Mathf.Clamp(gun.ClipShotsRemaining, 0, WorldSnapshot.MaxHudCounter);
+                    snapshot.ClipCapacity = Mathf.Clamp(gun.ClipCapacity, 0, WorldSnapshot.MaxHudCounter);
                     snapshot.Reloading = gun.IsReloading;
                 }
-                snapshot.Ammo = gun != null ? Mathf.Clamp(gun.CurrentAmmo, 0, 1000000) : 0;
+                snapshot.Ammo = gun != null ? Mathf.Clamp(gun.CurrentAmmo, 0, WorldSnapshot.MaxHudCounter) : 0;
                 snapshot.GunName=gun!=null?WorldSnapshot.CleanHudName(gun.EncounterNameOrDisplayName):"";
                 snapshot.InfiniteAmmo = gun != null && gun.InfiniteAmmo;
-                snapshot.Blanks = Mathf.Clamp(player.Blanks, 0, 1000000);
+                snapshot.Blanks = Mathf.Clamp(player.Blanks, 0, WorldSnapshot.MaxHudCounter);
                 if (player.carriedConsumables != null)
                 {
-                    snapshot.Currency = Mathf.Clamp(player.carriedConsumables.Currency, 0, 1000000);
-                    snapshot.Keys = Mathf.Clamp(player.carriedConsumables.KeyBullets, 0, 1000000);
+                    snapshot.Currency = Mathf.Clamp(player.carriedConsumables.Currency, 0, WorldSnapshot.MaxHudCounter);
+                    snapshot.Keys = Mathf.Clamp(player.carriedConsumables.KeyBullets, 0, WorldSnapshot.MaxHudCounter);
                     snapshot.InfiniteKeys = player.carriedConsumables.InfiniteKeys;
                 }
                 snapshot.IsGhost = player.IsGhost;
