@@ -40,7 +40,7 @@ namespace GungeonTogether.Lan
         {
             string guid;
             if(owners.TryGetValue(collection.GetInstanceID(),out guid)) return guid;
-            var parent=((Component)sprite).GetComponentInParent<AIActor>();
+            var parent=sprite.GetComponentInParent<AIActor>();
             if(parent!=null && EnemyAssetIdentity.Valid(parent.EnemyGuid) && parent.EnemyGuid.Length!=0)
             {
                 owners[collection.GetInstanceID()]=parent.EnemyGuid; return parent.EnemyGuid;
