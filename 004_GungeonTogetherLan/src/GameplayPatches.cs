@@ -50,7 +50,7 @@ namespace GungeonTogether.Lan {
 
     [HarmonyPatch]
     static class SmokeCursor {
-      static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() {
+      static IEnumerable<MethodBase> TargetMethods() {
         foreach (string name in new[] { "Start", "DrawCursor", "ToggleClip", "OnDestroy" })
           yield return AccessTools.Method(typeof(GameCursorController), name);
       }
@@ -96,7 +96,7 @@ namespace GungeonTogether.Lan {
 
     [HarmonyPatch]
     static class ClientActorTicks {
-      static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() {
+      static IEnumerable<MethodBase> TargetMethods() {
         // Only methods with a body are patched, since abstract or external members cannot take a
         // Harmony prefix.
         foreach (Type type in new[] { typeof(PlayerController), typeof(AIActor) })
@@ -125,7 +125,7 @@ namespace GungeonTogether.Lan {
 
     [HarmonyPatch]
     static class NoSteamWritesInSmoke {
-      static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() {
+      static IEnumerable<MethodBase> TargetMethods() {
         // Types are matched by name, so every type with "Steam" in its name that declares these
         // three methods is blocked in smoke mode.
         foreach (Type type in typeof(GameManager).Assembly.GetTypes())
@@ -161,7 +161,7 @@ namespace GungeonTogether.Lan {
 
     [HarmonyPatch]
     static class PreserveRemoteBindings {
-      static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods() {
+      static IEnumerable<MethodBase> TargetMethods() {
         foreach (string name in new[] { "InitializeDefaults", "ReinitializeDefaults", "ReinitializeMenuDefaults",
             "InitializeSwappedTriggersPreset", "PostProcessAdditionalBlankControls" })
           yield return AccessTools.Method(typeof(GungeonActions), name);

@@ -98,7 +98,7 @@ namespace GungeonTogether.Lan
         /// <summary>
         /// Exposes the English source strings, which are also the lookup keys.
         /// </summary>
-        public static System.Collections.Generic.IEnumerable<string> Keys { get { return Texts.Keys; } }
+        public static IEnumerable<string> Keys { get { return Texts.Keys; } }
 
         /// <summary>
         /// A key with no row is returned unchanged, so untranslated text shows in English rather

@@ -44,8 +44,8 @@ namespace GungeonTogether.Lan
             var manager = GameStatsManager.Instance;
             // A serialize-then-deserialize round trip gives a detached copy, so clearing the save
             // fields below leaves the live manager untouched.
-            var copied = SerializationHelpers.DeserializeFromContent<GameStatsManager, FullInspector.FullSerializerSerializer>(
-                SerializationHelpers.SerializeToContent<GameStatsManager, FullInspector.FullSerializerSerializer>(manager));
+            var copied = SerializationHelpers.DeserializeFromContent<GameStatsManager, FullSerializerSerializer>(
+                SerializationHelpers.SerializeToContent<GameStatsManager, FullSerializerSerializer>(manager));
             copied.savedSystemHash = 0;
             copied.midGameSaveGuid = "";
             var state = new GenerationState
@@ -59,7 +59,7 @@ namespace GungeonTogether.Lan
                 ForceEarlyChest = MetaInjectionData.ForceEarlyChest,
                 PrimaryMasteryTokens = GameManager.HasInstance && GameManager.Instance.PrimaryPlayer != null ? GameManager.Instance.PrimaryPlayer.MasteryTokensCollectedThisRun : 0,
             };
-            var result = SerializationHelpers.SerializeToContent<GenerationState, FullInspector.FullSerializerSerializer>(state);
+            var result = SerializationHelpers.SerializeToContent<GenerationState, FullSerializerSerializer>(state);
             // The serialized context is capped at 128 KiB; a larger one throws rather than being
             // sent.
             if (result.Length > 128 * 1024)
@@ -69,7 +69,7 @@ namespace GungeonTogether.Lan
 
         public static void ImportGenerationContext(string context)
         {
-            var state = SerializationHelpers.DeserializeFromContent<GenerationState, FullInspector.FullSerializerSerializer>(context);
+            var state = SerializationHelpers.DeserializeFromContent<GenerationState, FullSerializerSerializer>(context);
             // The envelope is validated before anything is written, so a bad context throws
             // without partly changing the global state.
             if (state == null || state.Version != 2 || state.PrimaryMasteryTokens < 0 || !Enum.IsDefined(typeof(PlayableCharacters), state.SessionCharacter))

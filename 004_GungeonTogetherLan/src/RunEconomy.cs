@@ -265,7 +265,7 @@ namespace GungeonTogether.Lan
                 rewardSource = __instance;
             }
 
-            private static System.Exception Finalizer(System.Exception __exception, AIActor __state)
+            private static Exception Finalizer(Exception __exception, AIActor __state)
             {
                 rewardSource = __state;
                 return __exception;
@@ -285,7 +285,7 @@ namespace GungeonTogether.Lan
                 bossReward = true;
             }
 
-            private static System.Exception Finalizer(System.Exception __exception, bool __state)
+            private static Exception Finalizer(Exception __exception, bool __state)
             {
                 bossReward = __state;
                 return __exception;
