@@ -88,9 +88,9 @@ namespace GungeonTogether.Lan
         }
         public static GameObject CharacterPrefab(int character)
         {
-            GameObject p = BraveResources.Load(CharacterCatalog.Prefab(character), ".prefab") as GameObject;
-            if (p == null || p.GetComponent<PlayerController>() == null) throw new IOException("Native character prefab was not found: " + CharacterCatalog.Prefab(character));
-            return p;
+            GameObject prefab = BraveResources.Load(CharacterCatalog.Prefab(character), ".prefab") as GameObject;
+            if (prefab == null || prefab.GetComponent<PlayerController>() == null) throw new IOException("Native character prefab was not found: " + CharacterCatalog.Prefab(character));
+            return prefab;
         }
         public static void PrepareClientPlayers(int host, int guest)
         {
