@@ -28,7 +28,7 @@ namespace GungeonTogether.Lan
         { if(Active){ __0(__1,__2); return false;} return true; }
 
         internal static UnityEngine.Object AcquireGuestFallback(string path)
-            => Active && path == "PlayerCoopCultist" ? (UnityEngine.Object)SelectedGuest() : ResourceCache.Acquire(path);
+            => Active && path == "PlayerCoopCultist" ? SelectedGuest() : ResourceCache.Acquire(path);
 
         [HarmonyPatch(typeof(Dungeonator.Dungeon), "GeneratePlayerIfNecessary")]
         private static class RegeneratedGuest
