@@ -224,12 +224,12 @@ namespace GungeonTogether.Lan {
             if (pending.Count >= 256) { ++Dropped; return; }
             Source source = GetSource(obj);
             if (source == null) return;
-            Vector3 pos = obj.transform.position; PlayerController local = GameManager.Instance.SecondaryPlayer;
+            Vector3 pos = obj.transform.position; PlayerController guest = GameManager.Instance.SecondaryPlayer;
             // The guest's own hurt sound is skipped here because the guest plays it through
             // PlayHurt.
-            if (local != null && obj == local.gameObject && Id(id) == AkSoundEngine.GetIDFromString("Play_CHR_general_hurt_01")) return;
+            if (guest != null && obj == guest.gameObject && Id(id) == AkSoundEngine.GetIDFromString("Play_CHR_general_hurt_01")) return;
             // Sounds more than 80 units from the guest's player are not sent.
-            if (local != null && Vector2.Distance(pos.XY(), local.CenterPosition) > 80f) return;
+            if (guest != null && Vector2.Distance(pos.XY(), guest.CenterPosition) > 80f) return;
             SoundCue cue = new SoundCue { Event = Id(id), Emitter = source.Id, X = pos.x, Y = pos.y };
             foreach (KeyValuePair<uint, uint> item in source.Switches) cue.Switches.Add(new SoundSwitch { Group = item.Key, Value = item.Value });
             if (pending.Count == 0) oldest = Time.realtimeSinceStartup;

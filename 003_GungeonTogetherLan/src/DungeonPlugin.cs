@@ -576,8 +576,8 @@ namespace GungeonTogether.Lan
                 : Application.persistentDataPath;
             expected = Path.GetFullPath(expected).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             bool matched = string.Equals(profileObservedPath, expected, StringComparison.OrdinalIgnoreCase);
-            string moduleRoot = Path.Combine(Paths.GameRootPath, "BepInEx/GungeonTogetherLAN/profile-check-fixture");
-            Directory.CreateDirectory(moduleRoot); SaveManager.SavePath = moduleRoot; SaveManager.OldSavePath = moduleRoot;
+            string fixturePath = Path.Combine(Paths.GameRootPath, "BepInEx/GungeonTogetherLAN/profile-check-fixture");
+            Directory.CreateDirectory(fixturePath); SaveManager.SavePath = fixturePath; SaveManager.OldSavePath = fixturePath;
             string result = "GT_PROFILE_PATH_" + (matched ? "PASS" : "FAIL") + " mode=" + (UsesSeparateProfile ? "LAN" : "NORMAL");
             File.WriteAllText(Path.Combine(Paths.GameRootPath, "profile-check-result.txt"), result + "\n");
             Logger.LogInfo(result);

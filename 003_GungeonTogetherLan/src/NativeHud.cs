@@ -41,8 +41,8 @@ public sealed class NativeHud : IDisposable
     {
         get
         {
-            DungeonSession next = DungeonPlugin.Instance == null ? null : DungeonPlugin.Instance.Session;
-            return next != null && next.Mirroring;
+            DungeonSession session = DungeonPlugin.Instance == null ? null : DungeonPlugin.Instance.Session;
+            return session != null && session.Mirroring;
         }
     }
 
@@ -103,8 +103,8 @@ public sealed class NativeHud : IDisposable
         /// </summary>
         static bool Prefix()
         {
-            DungeonSession next = DungeonPlugin.Instance == null ? null : DungeonPlugin.Instance.Session;
-            return next == null || next.IsHost || !next.InRun;
+            DungeonSession session = DungeonPlugin.Instance == null ? null : DungeonPlugin.Instance.Session;
+            return session == null || session.IsHost || !session.InRun;
         }
     }
 

@@ -43,9 +43,9 @@ namespace GungeonTogether.Lan {
         /// </summary>
         private static bool ActiveHost {
             get {
-                DungeonSession contract = Session;
+                DungeonSession session = Session;
                 GameManager manager = GameManager.Instance;
-                return contract != null && contract.IsHost && contract.Phase == DungeonSession.RunPhase.Running && !manager.IsLoadingLevel;
+                return session != null && session.IsHost && session.Phase == DungeonSession.RunPhase.Running && !manager.IsLoadingLevel;
             }
         }
 

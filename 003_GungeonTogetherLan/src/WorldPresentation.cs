@@ -54,20 +54,20 @@ namespace GungeonTogether.Lan
         internal void Capture(int epoch, int character, double now, Action<byte[]> send)
         {
             if (!NetworkTiming.Due(ref next, now, 0.25)) return;
-            PlayerController local = GameManager.Instance.SecondaryPlayer;
-            if (local == null) return;
+            PlayerController guest = GameManager.Instance.SecondaryPlayer;
+            if (guest == null) return;
 
             // The inventory is read from the second player, and a player with no inventory still
             // sends its active items, passive items and synergies.
             InventoryState inventory = new InventoryState { Epoch = epoch, Character = character };
-            if (local.inventory != null)
-                foreach (Gun gun in local.inventory.AllGuns)
+            if (guest.inventory != null)
+                foreach (Gun gun in guest.inventory.AllGuns)
                     if (gun != null) inventory.Guns.Add(gun.PickupObjectId);
-            foreach (PlayerItem item in local.activeItems)
+            foreach (PlayerItem item in guest.activeItems)
                 if (item != null) inventory.Active.Add(item.PickupObjectId);
-            foreach (PassiveItem item in local.passiveItems)
+            foreach (PassiveItem item in guest.passiveItems)
                 if (item != null) inventory.Passive.Add(item.PickupObjectId);
-            inventory.Synergies.AddRange(local.ActiveExtraSynergies);
+            inventory.Synergies.AddRange(guest.ActiveExtraSynergies);
             byte[] payload = inventory.Encode();
             if (!StatePayload.Same(payload, lastInventory)) { send(payload); lastInventory = payload; }
 
