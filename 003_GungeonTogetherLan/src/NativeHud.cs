@@ -53,7 +53,7 @@ public sealed class NativeHud : IDisposable
     /// </summary>
     static T Copy<T>(int id) where T : PickupObject
     {
-        PickupObject original = id < 0 ? null : PickupObjectDatabase.GetById(id) as PickupObject;
+        PickupObject original = id < 0 ? null : PickupObjectDatabase.GetById(id);
         if (!(original is T))
             return null;
         GameObject copy = UnityEngine.Object.Instantiate(original.gameObject);

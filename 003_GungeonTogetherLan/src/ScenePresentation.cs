@@ -254,7 +254,7 @@ namespace GungeonTogether.Lan {
 				System.Collections.IDictionary cells = (System.Collections.IDictionary)GoopCells.GetValue(manager);
 				HashSet<IntVector2> positions = (HashSet<IntVector2>)GoopPositions.GetValue(manager);
 				object value = cells[pos];
-				if (value == null) { value = Activator.CreateInstance(CellType, new object[] { pos, cells, (float)cell.Life }); cells.Add(pos, value); positions.Add(pos); }
+				if (value == null) { value = Activator.CreateInstance(CellType, new object[] { pos, cells, cell.Life }); cells.Add(pos, value); positions.Add(pos); }
 				CellFire.SetValue(value, (cell.Flags & 1) != 0);
 				CellElectric.SetValue(value, (cell.Flags & 2) != 0);
 				CellFrozen.SetValue(value, (cell.Flags & 4) != 0);
