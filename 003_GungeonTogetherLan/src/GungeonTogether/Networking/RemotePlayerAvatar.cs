@@ -8,7 +8,7 @@ namespace GungeonTogether.Networking {
         /// Frames are held and played back 0.06 seconds behind their arrival, so each draw can
         /// blend between two received states.
         /// </summary>
-        private readonly SnapshotBuffer<LanPlayerState> frames = new SnapshotBuffer<LanPlayerState>(0.06, false);
+        private readonly SnapshotBuffer<LanPlayerState> frames = new SnapshotBuffer<LanPlayerState>(SnapshotBuffer<LanPlayerState>.DefaultDelay, false);
         private tk2dSprite sprite;
         private string collectionKey;
         private tk2dSpriteCollectionData collection;
