@@ -95,19 +95,19 @@ public sealed class ClientHud : System.IDisposable
         var pickup=PickupObjectDatabase.GetById(id);
         // A failed lookup is not cached, so the same id retries every frame.
         if(pickup==null||pickup.sprite==null)return null;
-        var item=pickup.sprite.GetCurrentSpriteDef();
+        var definition=pickup.sprite.GetCurrentSpriteDef();
         // The four UVs are taken as the sprite's corners, with uv[0] as origin and uv[1] and uv[2]
         // as the column and row axes. Any other shape is rejected.
-        if(item==null||item.uvs==null||item.uvs.Length!=4||item.material==null)return null;
-        var source=item.material.mainTexture;
+        if(definition==null||definition.uvs==null||definition.uvs.Length!=4||definition.material==null)return null;
+        var source=definition.material.mainTexture;
         if(source==null)return null;
         // Output size comes from the sprite's world extent at 16 pixels per unit, clamped to
         // 1..256. For example, 1.5 by 1 units gives 24×16.
         int width=Mathf.Clamp(UnityEngine.Mathf.RoundToInt(
-            UnityEngine.Mathf.Abs(item.position3.x-item.position0.x)*16f),1,256);
+            UnityEngine.Mathf.Abs(definition.position3.x-definition.position0.x)*16f),1,256);
         int height=Mathf.Clamp(UnityEngine.Mathf.RoundToInt(
-            UnityEngine.Mathf.Abs(item.position3.y-item.position0.y)*16f),1,256);
-        var uv=item.uvs;
+            UnityEngine.Mathf.Abs(definition.position3.y-definition.position0.y)*16f),1,256);
+        var uv=definition.uvs;
         float minU=1,minV=1,maxU=0,maxV=0;
         foreach(var point in uv)
         {

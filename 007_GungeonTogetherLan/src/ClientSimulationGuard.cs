@@ -19,8 +19,8 @@ internal static class ClientSimulationGuard
     /// </summary>
     private static bool Mirroring
     {
-        get{var s=DungeonPlugin.Instance==null?null:DungeonPlugin.Instance.Session;
-            return s!=null&&s.Mirroring;}
+        get{var session=DungeonPlugin.Instance==null?null:DungeonPlugin.Instance.Session;
+            return session!=null&&session.Mirroring;}
     }
 
     // Put a local placeholder player at a world position, keeping its depth; physics is skipped
@@ -51,12 +51,12 @@ internal static class ClientSimulationGuard
         room.visibility=Dungeonator.RoomHandler.VisibilityStatus.CURRENT;
         if(Pixelator.Instance!=null)
         {
-            var player_=player.transform.position.IntXY(VectorConversions.Round);
+            var tile=player.transform.position.IntXY(VectorConversions.Round);
             // The old room fades partially, at 0.3, while the new room is fully revealed at 1,
             // both around the player's rounded tile.
-            if(old!=null)Pixelator.Instance.ProcessOcclusionChange(player_,0.3f,old,false);
-            Pixelator.Instance.ProcessOcclusionChange(player_,1f,room,false);
-            Pixelator.Instance.ProcessRoomAdditionalExits(player_,room,false);
+            if(old!=null)Pixelator.Instance.ProcessOcclusionChange(tile,0.3f,old,false);
+            Pixelator.Instance.ProcessOcclusionChange(tile,1f,room,false);
+            Pixelator.Instance.ProcessRoomAdditionalExits(tile,room,false);
         }
     }
 

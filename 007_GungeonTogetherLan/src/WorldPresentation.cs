@@ -12,7 +12,7 @@ namespace GungeonTogether.Lan
     /// </summary>
     internal sealed class WorldPresentation
     {
-        private static bool Mirroring { get { var s = DungeonPlugin.Instance == null ? null : DungeonPlugin.Instance.Session; return s != null && s.Mirroring; } }
+        private static bool Mirroring { get { var session = DungeonPlugin.Instance == null ? null : DungeonPlugin.Instance.Session; return session != null && session.Mirroring; } }
         private byte[] lastInventory, lastSecrets;
         private readonly HashSet<Dungeonator.RoomHandler> revealed = new HashSet<Dungeonator.RoomHandler>();
         private double next;
@@ -49,13 +49,13 @@ namespace GungeonTogether.Lan
             foreach (var room in GameManager.Instance.Dungeon.data.rooms)
             {
                 var manager = room.secretRoomManager; if (manager == null) continue;
-                bool wall = manager.ceilingRenderer != null && manager.ceilingRenderer.enabled;
+                bool ceiling = manager.ceilingRenderer != null && manager.ceilingRenderer.enabled;
                 // Rooms are keyed by their base position, which Apply uses to find the matching
                 // local room.
                 secrets.Rooms.Add(new SecretRoomState
                 {
                     X = room.area.basePosition.x, Y = room.area.basePosition.y,
-                    Flags = (byte)((manager.IsOpen || !wall ? 1 : 0) | (wall ? 2 : 0)
+                    Flags = (byte)((manager.IsOpen || !ceiling ? 1 : 0) | (ceiling ? 2 : 0)
                         | (manager.borderRenderer != null && manager.borderRenderer.enabled ? 4 : 0)
                         | (manager.aoRenderer != null && manager.aoRenderer.enabled ? 8 : 0))
                 });
