@@ -608,7 +608,7 @@ namespace GungeonTogether.Lan
         private bool smokeRunStarted, smokeLayout, smokeSnapshot, smokeMovePassed, smokeShotPassed, smokeCaptureRequested, smokeEnemyCreated, smokeDamagePassed, smokeSecondFloor, smokeComplete;
         private AIActor smokeEnemy;
         private float smokeEnemyHealth;
-        private Vector3 smokeCultistStart;
+        private Vector3 smokeGuestStart;
         private int smokeStartAmmo;
         private DesktopSmoke desktopSmoke;
 #if GT_CLIENT_HUD
@@ -698,7 +698,7 @@ namespace GungeonTogether.Lan
                     if (smokeRole == "host") {
                         // The guest's start position is saved so the later movement check can
                         // measure how far it went.
-                        smokeCultistStart = gm.SecondaryPlayer.transform.position;
+                        smokeGuestStart = gm.SecondaryPlayer.transform.position;
                         smokeStartAmmo = gm.SecondaryPlayer.CurrentGun == null ? 0 : gm.SecondaryPlayer.CurrentGun.CurrentAmmo;
                     }
                     VerifySmokeCharacters(gm);
@@ -734,7 +734,7 @@ namespace GungeonTogether.Lan
                 }
                 if (smokeLayout && smokeRole == "host" && Time.realtimeSinceStartup - smokeStarted > 3) {
                     PlayerController p = gm.SecondaryPlayer;
-                    float distance = Vector3.Distance(smokeCultistStart, p.transform.position);
+                    float distance = Vector3.Distance(smokeGuestStart, p.transform.position);
                     if (distance > .2f && !smokeMovePassed) { smokeMovePassed = true; Log("GT_DUNGEON_SMOKE_REMOTE_MOVE_PASS distance=" + distance); }
                     Projectile[] projectiles = FindObjectsOfType<Projectile>();
                     foreach (Projectile projectile in projectiles)

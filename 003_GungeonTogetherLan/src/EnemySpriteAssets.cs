@@ -22,23 +22,23 @@ namespace GungeonTogether.Lan
             foreach (tk2dBaseSprite sprite in actor.GetComponentsInChildren<tk2dBaseSprite>(true))
             {
                 if (sprite == null || sprite.Collection == null) continue;
-                tk2dSpriteCollectionData d = sprite.Collection.inst;
+                tk2dSpriteCollectionData collection = sprite.Collection.inst;
                 // Collections shared by several enemies end up owned by the most recently scanned
                 // one.
-                if (d != null) owners[d.GetInstanceID()] = actor.EnemyGuid;
+                if (collection != null) owners[collection.GetInstanceID()] = actor.EnemyGuid;
             }
         }
         internal string Owner(tk2dBaseSprite sprite, tk2dSpriteCollectionData collection)
         {
             // A cached owner wins even when the sprite now sits under a different actor.
             if (owners.TryGetValue(collection.GetInstanceID(), out string guid)) return guid;
-            AIActor own = sprite.GetComponentInParent<AIActor>();
-            if (own != null && EnemyAssetIdentity.Valid(own.EnemyGuid) && own.EnemyGuid.Length != 0)
+            AIActor parent = sprite.GetComponentInParent<AIActor>();
+            if (parent != null && EnemyAssetIdentity.Valid(parent.EnemyGuid) && parent.EnemyGuid.Length != 0)
             {
                 // Caches the parent's GUID so later lookups for this collection skip the parent
                 // search.
-                owners[collection.GetInstanceID()] = own.EnemyGuid;
-                return own.EnemyGuid;
+                owners[collection.GetInstanceID()] = parent.EnemyGuid;
+                return parent.EnemyGuid;
             }
             // A miss scans all loaded actors, at most once per frame.
             if (discoveryFrame != Time.frameCount)

@@ -210,8 +210,8 @@ namespace GungeonTogether.Lan {
         /// Loads the listed character prefabs once so later spawns find them ready.
         /// </summary>
         public static void WarmAssets() {
-            string[] scripted = { "PlayerRogue", "PlayerMarine", "PlayerConvict", "PlayerGuide", "PlayerCoopCultist" };
-            foreach (string prefab in scripted) {
+            string[] prefabs = { "PlayerRogue", "PlayerMarine", "PlayerConvict", "PlayerGuide", "PlayerCoopCultist" };
+            foreach (string prefab in prefabs) {
                 BraveResources.Load(prefab, ".prefab");
             }
         }

@@ -68,7 +68,7 @@ namespace GungeonTogether.Lan {
 			if (player == null) return;
 			// Damage is a running counter rather than a flag, so the guest can tell a new hit even
 			// when some snapshots are lost.
-			EffectsState s = new EffectsState { Epoch = epoch, Sequence = ++sent, Damage = damage,
+			EffectsState state = new EffectsState { Epoch = epoch, Sequence = ++sent, Damage = damage,
 				Vignette = Pixelator.Instance.vignettePower,
 				HostX = GameManager.Instance.PrimaryPlayer.transform.position.x,
 				HostY = GameManager.Instance.PrimaryPlayer.transform.position.y,
@@ -79,24 +79,24 @@ namespace GungeonTogether.Lan {
 			};
 			// Caps the text at 256 characters so a long list of override reasons cannot inflate
 			// every packet.
-			if (s.BlockReason.Length > 256) s.BlockReason = s.BlockReason.Substring(0, 256);
-			MovementBlock = s.BlockReason;
+			if (state.BlockReason.Length > 256) state.BlockReason = state.BlockReason.Substring(0, 256);
+			MovementBlock = state.BlockReason;
 			foreach (KeyValuePair<IntVector2, DeadlyDeadlyGoopManager> pair in DeadlyDeadlyGoopManager.allGoopPositionMap) {
 				if (pair.Value == null) continue;
-				if (s.Cells.Count >= EffectsState.MaxCells) break;   // Encode refuses more, which would stop the run
+				if (state.Cells.Count >= EffectsState.MaxCells) break;   // Encode refuses more, which would stop the run
 				// Grid cells are a quarter unit wide; 1600 is 40 squared, so only goop within 40
 				// units of the second player is sent.
 				if ((pair.Key.ToVector2() * 0.25f - player.CenterPosition).sqrMagnitude > 1600f) continue;
 				string key = Key(pair.Value.goopDefinition);
-				int kind = s.Kinds.IndexOf(key);
+				int kind = state.Kinds.IndexOf(key);
 				// Kinds is a per-snapshot string table, and each cell stores a byte index into it.
 				// Kinds past MaxKinds (32) are left out, since Encode refuses more.
-				if (kind < 0 && s.Kinds.Count >= EffectsState.MaxKinds) continue;
-				if (kind < 0) { kind = s.Kinds.Count; s.Kinds.Add(key); }
+				if (kind < 0 && state.Kinds.Count >= EffectsState.MaxKinds) continue;
+				if (kind < 0) { kind = state.Kinds.Count; state.Kinds.Add(key); }
 				object value = ((System.Collections.IDictionary)GoopCells.GetValue(pair.Value))[pair.Key];
 				// Flag bits are 1 = fire, 2 = electrified, 4 = frozen; Apply and ApplySurfaces
 				// decode the same layout.
-				if (value != null) s.Cells.Add(new SurfaceCell { X = pair.Key.x, Y = pair.Key.y, Kind = (byte)kind,
+				if (value != null) state.Cells.Add(new SurfaceCell { X = pair.Key.x, Y = pair.Key.y, Kind = (byte)kind,
 					Flags = (byte)(((bool)CellFire.GetValue(value) ? 1 : 0) | ((bool)CellElectric.GetValue(value) ? 2 : 0) | ((bool)CellFrozen.GetValue(value) ? 4 : 0)),
 					Life = Mathf.Max(-1, (float)CellLife.GetValue(value)), FireTime = (float)CellFireTime.GetValue(value) });
 			}
@@ -108,17 +108,17 @@ namespace GungeonTogether.Lan {
 				DialogueBox description;
 				// Only bubbles recorded by the ShowBoxInternal prefix are sent, and bubbles that
 				// are already shrinking away are dropped.
-				if (box != null && !box.IsScalingDown && hostBoxes.TryGetValue(pair.Key.GetInstanceID(), out description)) { Vector3 p = (Vector3)BoxPosition.GetValue(box); s.Boxes.Add(new DialogueBox { Id = description.Id, Style = description.Style, Text = description.Text, X = p.x, Y = p.y, Z = p.z }); }
+				if (box != null && !box.IsScalingDown && hostBoxes.TryGetValue(pair.Key.GetInstanceID(), out description)) { Vector3 p = (Vector3)BoxPosition.GetValue(box); state.Boxes.Add(new DialogueBox { Id = description.Id, Style = description.Style, Text = description.Text, X = p.x, Y = p.y, Z = p.z }); }
 			}
 			GameUIRoot ui = GameUIRoot.Instance;
 			if (ui != null && ui.DisplayingConversationBar && hostResponses != null) {
-				s.Speaker = hostSpeaker; s.Responses.AddRange(hostResponses);
-				s.Selected = (int)AccessTools.Field(typeof(GameUIRoot), "selectedResponse").GetValue(ui);
+				state.Speaker = hostSpeaker; state.Responses.AddRange(hostResponses);
+				state.Selected = (int)AccessTools.Field(typeof(GameUIRoot), "selectedResponse").GetValue(ui);
 			}
 #if GT_NATIVE_INTERFACE
-			NativeInterface.Capture(s, player);   // 004: labels, boss bars, doors and map rooms
+			NativeInterface.Capture(state, player);   // 004: labels, boss bars, doors and map rooms
 #endif
-			send(s.Encode());
+			send(state.Encode());
 		}
 		/// <summary>
 		/// Lists the keys of the player's private input-override table; if that field cannot be
@@ -136,34 +136,34 @@ namespace GungeonTogether.Lan {
 		}
 		internal void Damaged() { damage++; }
 
-		internal void Apply(EffectsState s) {
+		internal void Apply(EffectsState state) {
 			// Sequence 0 means nothing has been accepted yet, so the first snapshot is always
 			// taken, whatever its number.
-			if (!Wire.Newer(s.Sequence, accepted) && accepted != 0) return;
-			accepted = s.Sequence; MovementBlock = s.BlockReason;
+			if (!Wire.Newer(state.Sequence, accepted) && accepted != 0) return;
+			accepted = state.Sequence; MovementBlock = state.BlockReason;
 			// Hurt effects play once for each change in the host's damage counter, not once for
 			// each packet that carries it.
-			if (Wire.Newer(s.Damage, hurt)) {
+			if (Wire.Newer(state.Damage, hurt)) {
 				if (Pixelator.Instance != null) Pixelator.Instance.HandleDamagedVignette(Vector2.zero);
 				Session.Audio.PlayHurt(GameManager.Instance.PrimaryPlayer, Session.GuestCharacter);
 				HurtEffects++;
 			}
-			hurt = s.Damage; LastState = s;
+			hurt = state.Damage; LastState = state;
 			PlayerController guestBody = GameManager.Instance.SecondaryPlayer;
 			if (guestBody != null) {
-				ClientSimulationGuard.MovePlaceholder(guestBody, new Vector2(s.HostX, s.HostY));
+				ClientSimulationGuard.MovePlaceholder(guestBody, new Vector2(state.HostX, state.HostY));
 				Dungeonator.RoomHandler room = GameManager.Instance.Dungeon.data.GetAbsoluteRoomFromPosition(
-					new IntVector2((int)Math.Floor(s.HostX), (int)Math.Floor(s.HostY)));
+					new IntVector2((int)Math.Floor(state.HostX), (int)Math.Floor(state.HostY)));
 				if (room != null) ClientSimulationGuard.UpdatePlaceholderRoom(guestBody, room);
 			}
 			// The 0.001 threshold keeps the vignette from being pushed again on every snapshot
 			// when the value has not changed.
-			if (Pixelator.Instance != null && Math.Abs(Pixelator.Instance.vignettePower - s.Vignette) > .001f) {
-				Pixelator.Instance.vignettePower = s.Vignette; Pixelator.Instance.SetVignettePower(s.Vignette);
+			if (Pixelator.Instance != null && Math.Abs(Pixelator.Instance.vignettePower - state.Vignette) > .001f) {
+				Pixelator.Instance.vignettePower = state.Vignette; Pixelator.Instance.SetVignettePower(state.Vignette);
 			}
-			ApplySurfaces(s);
+			ApplySurfaces(state);
 			HashSet<int> wanted = new HashSet<int>();
-			foreach (DialogueBox description in s.Boxes) {
+			foreach (DialogueBox description in state.Boxes) {
 				wanted.Add(description.Id);
 				Transform parent;
 				if (!localBoxes.TryGetValue(description.Id, out parent)) {
@@ -188,13 +188,13 @@ namespace GungeonTogether.Lan {
 			foreach (int id in localBoxes.Keys) if (!wanted.Contains(id)) removed.Add(id);
 			foreach (int id in removed) { if (localBoxes[id] != null) { TextBoxManager.ClearTextBox(localBoxes[id]); UnityEngine.Object.Destroy(localBoxes[id].gameObject); } localBoxes.Remove(id); boxContents.Remove(id); }
 			GameUIRoot ui = GameUIRoot.Instance;
-			string signature = string.Join("\n", s.Responses.ToArray());
-			if (s.Responses.Count > 0) {
+			string signature = string.Join("\n", state.Responses.ToArray());
+			if (state.Responses.Count > 0) {
 				// The conversation bar is rebuilt only when the response list changes, but the
 				// highlighted choice is updated every snapshot.
 				if (!responsesVisible || responseSignature != signature)
-					ui.ConversationBar.ShowBar(s.Speaker == 1 ? GameManager.Instance.SecondaryPlayer : GameManager.Instance.PrimaryPlayer, s.Responses.ToArray());
-				ui.ConversationBar.SetSelectedResponse(s.Selected);
+					ui.ConversationBar.ShowBar(state.Speaker == 1 ? GameManager.Instance.SecondaryPlayer : GameManager.Instance.PrimaryPlayer, state.Responses.ToArray());
+				ui.ConversationBar.SetSelectedResponse(state.Selected);
 				responsesVisible = true; responseSignature = signature;
 				// Every show and hide passes the same "GT_NetworkDialogue" reason, so hiding
 				// reverses exactly what showing did.
@@ -232,7 +232,7 @@ namespace GungeonTogether.Lan {
 		/// cells this class placed before that are no longer listed, then rebuilds the affected
 		/// chunks.
 		/// </summary>
-		private void ApplySurfaces(EffectsState s) {
+		private void ApplySurfaces(EffectsState state) {
 			Dictionary<DeadlyDeadlyGoopManager, HashSet<IntVector2>> target = new Dictionary<DeadlyDeadlyGoopManager, HashSet<IntVector2>>();
 			Dictionary<DeadlyDeadlyGoopManager, HashSet<IntVector2>> dirty = new Dictionary<DeadlyDeadlyGoopManager, HashSet<IntVector2>>();
 			if (!surfacesInitialized) {
@@ -246,8 +246,8 @@ namespace GungeonTogether.Lan {
 					Mark(dirty, old.Value, old.Key);
 				}
 			}
-			foreach (SurfaceCell cell in s.Cells) {
-				DeadlyDeadlyGoopManager manager = DeadlyDeadlyGoopManager.GetGoopManagerForGoopType(Resolve(s.Kinds[cell.Kind]));
+			foreach (SurfaceCell cell in state.Cells) {
+				DeadlyDeadlyGoopManager manager = DeadlyDeadlyGoopManager.GetGoopManagerForGoopType(Resolve(state.Kinds[cell.Kind]));
 				IntVector2 pos = new IntVector2(cell.X, cell.Y);
 				if (!target.ContainsKey(manager)) target.Add(manager, new HashSet<IntVector2>());
 				target[manager].Add(pos);
@@ -304,14 +304,14 @@ namespace GungeonTogether.Lan {
 			foreach (KeyValuePair<DeadlyDeadlyGoopManager, HashSet<IntVector2>> next in target) ownedCells.Add(next.Key, next.Value);
 			foreach (KeyValuePair<DeadlyDeadlyGoopManager, HashSet<IntVector2>> chunk in dirty)
 				foreach (IntVector2 pos in chunk.Value) Rebuild.Invoke(chunk.Key, new object[] { pos.x, pos.y });
-			SurfaceCount = s.Cells.Count; particleClock = Time.realtimeSinceStartup;
+			SurfaceCount = state.Cells.Count; particleClock = Time.realtimeSinceStartup;
 		}
-		private static void Mark(Dictionary<DeadlyDeadlyGoopManager, HashSet<IntVector2>> dirty, DeadlyDeadlyGoopManager m, IntVector2 pos) {
-			if (!dirty.ContainsKey(m)) dirty.Add(m, new HashSet<IntVector2>());
+		private static void Mark(Dictionary<DeadlyDeadlyGoopManager, HashSet<IntVector2>> dirty, DeadlyDeadlyGoopManager manager, IntVector2 pos) {
+			if (!dirty.ContainsKey(manager)) dirty.Add(manager, new HashSet<IntVector2>());
 			// The divisor is CHUNK_SIZE * 4, so a chunk spans that many quarter-unit cells. With
 			// CHUNK_SIZE 8, cell (70, 3) marks chunk (2, 0).
-			int chunk = (int)AccessTools.Field(typeof(DeadlyDeadlyGoopManager), "CHUNK_SIZE").GetValue(m) * 4;
-			dirty[m].Add(new IntVector2(pos.x / chunk, pos.y / chunk));
+			int chunk = (int)AccessTools.Field(typeof(DeadlyDeadlyGoopManager), "CHUNK_SIZE").GetValue(manager) * 4;
+			dirty[manager].Add(new IntVector2(pos.x / chunk, pos.y / chunk));
 		}
 		public void Dispose() {
 			foreach (Transform box in localBoxes.Values) if (box != null) { TextBoxManager.ClearTextBox(box); UnityEngine.Object.Destroy(box.gameObject); }

@@ -65,8 +65,8 @@ namespace GungeonTogether.Lan
                 foreach (var name in names) writer.Write(name ?? "");
                 // Flush before reading the buffer so every written byte is included in the hash.
                 writer.Flush();
-                using (var h = SHA256.Create())
-                    return BitConverter.ToString(h.ComputeHash(buffer.ToArray())).Replace("-", "").ToLowerInvariant();
+                using (var sha = SHA256.Create())
+                    return BitConverter.ToString(sha.ComputeHash(buffer.ToArray())).Replace("-", "").ToLowerInvariant();
             }
         }
     }
