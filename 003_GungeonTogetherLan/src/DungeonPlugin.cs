@@ -736,8 +736,7 @@ namespace GungeonTogether.Lan
                     PlayerController p = gm.SecondaryPlayer;
                     float distance = Vector3.Distance(smokeGuestStart, p.transform.position);
                     if (distance > .2f && !smokeMovePassed) { smokeMovePassed = true; Log("GT_DUNGEON_SMOKE_REMOTE_MOVE_PASS distance=" + distance); }
-                    Projectile[] projectiles = FindObjectsOfType<Projectile>();
-                    foreach (Projectile projectile in projectiles)
+                    foreach (Projectile projectile in FindObjectsOfType<Projectile>())
                         if (projectile.Owner == p && !smokeShotPassed) { smokeShotPassed = true; Log("GT_DUNGEON_SMOKE_REMOTE_SHOOT_PASS native projectile owned by selected guest"); }
                     if (!smokeMovePassed || !smokeShotPassed) {
                         if (Time.realtimeSinceStartup >= nextControlsDiagnostic) {

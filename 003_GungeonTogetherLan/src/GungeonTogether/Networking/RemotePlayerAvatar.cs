@@ -17,8 +17,7 @@ namespace GungeonTogether.Networking {
         public float DistanceMoved { get; private set; }
         public string CollectionName { get { return collection == null ? "" : collection.name; } }
         public static RemotePlayerAvatar Create(ulong peer, Vector2 position, float rotation) {
-            GameObject foyerObject = new GameObject("GT_FoyerPeer_" + peer.ToString());
-            return foyerObject.AddComponent<RemotePlayerAvatar>();
+            return new GameObject("GT_FoyerPeer_" + peer.ToString()).AddComponent<RemotePlayerAvatar>();
         }
         public void Apply(LanPlayerState state) {
             frames.Push(state, state.Sequence, state.SentAt, Time.realtimeSinceStartup);
