@@ -84,10 +84,10 @@ namespace GungeonTogether.Networking
 
             // Scans pairs from newest to oldest; the first bracketing pair wins. The 0.0001 floor
             // avoids dividing by zero when two times are equal.
-            for (int from2 = count - 1; from2 > 0; from2--)
+            for (int newer = count - 1; newer > 0; newer--)
             {
-                Snapshot p0 = _snapshots[from2 - 1];
-                Snapshot p1 = _snapshots[from2];
+                Snapshot p0 = _snapshots[newer - 1];
+                Snapshot p1 = _snapshots[newer];
                 if (sampleTime >= p0.Time && sampleTime <= p1.Time)
                 {
                     float duration = Mathf.Max(0.0001f, p1.Time - p0.Time);
