@@ -817,7 +817,7 @@ namespace GungeonTogether.UI
                 "..###..",
                 "...#...",
             };
-            string[] y = {
+            string[] round = {
                 "..###..",
                 ".#####.",
                 "#######",
@@ -842,9 +842,9 @@ namespace GungeonTogether.UI
             _heartHalf = MakeIcon(full, (x, row) => x <= 3 ? red : grey, new Color(1f, 0.6f, 0.62f));
             _heartEmpty = MakeIcon(full, (x, row) => grey, new Color(0.38f, 0.36f, 0.4f));
             _shield = MakeIcon(shield, (x, row) => new Color(0.30f, 0.62f, 1f), new Color(0.75f, 0.9f, 1f));
-            _blank = MakeIcon(y, (x, row) => new Color(0.35f, 0.75f, 1f), new Color(0.85f, 0.95f, 1f));
+            _blank = MakeIcon(round, (x, row) => new Color(0.35f, 0.75f, 1f), new Color(0.85f, 0.95f, 1f));
             _key = MakeIcon(key, (x, row) => new Color(0.78f, 0.80f, 0.86f), Color.white);
-            _coin = MakeIcon(y, (x, row) => new Color(1f, 0.82f, 0.20f), new Color(1f, 0.97f, 0.7f));
+            _coin = MakeIcon(round, (x, row) => new Color(1f, 0.82f, 0.20f), new Color(1f, 0.97f, 0.7f));
         }
 
         private delegate Color PixelColor(int x, int y);
