@@ -263,19 +263,19 @@ namespace GungeonTogether.UI
                         BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     if (_coreHiddenField != null)
                     {
-                        Type vis = _coreHiddenField.FieldType;
-                        _overridesField = vis.GetField("m_overrides", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        _baseValueField = vis.GetField("BaseValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        Type coreHiddenType = _coreHiddenField.FieldType;
+                        _overridesField = coreHiddenType.GetField("m_overrides", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        _baseValueField = coreHiddenType.GetField("BaseValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     }
                 }
                 // If the visibility field cannot be found, the game is treated as never hiding the
                 // UI, so the panels keep drawing.
                 if (_coreHiddenField == null) return false;
-                object vis2 = _coreHiddenField.GetValue(root);
-                if (vis2 == null) return false;
+                object coreHidden = _coreHiddenField.GetValue(root);
+                if (coreHidden == null) return false;
                 // BaseValue true ise oyun UI'yi kendisi gizlemistir.
-                if (_baseValueField != null && (bool)_baseValueField.GetValue(vis2)) return true;
-                var overrides = _overridesField != null ? _overridesField.GetValue(vis2) as IEnumerable : null;
+                if (_baseValueField != null && (bool)_baseValueField.GetValue(coreHidden)) return true;
+                var overrides = _overridesField != null ? _overridesField.GetValue(coreHidden) as IEnumerable : null;
                 if (overrides == null) return false;
                 foreach (object ov in overrides)
                 {
