@@ -654,7 +654,7 @@ namespace GungeonTogether.UI
             {
                 float px = x0 + (shown % PassivesPerRow) * NameH * s;
                 float py = y0 + (shown / PassivesPerRow) * PassiveRowH * s;
-                Text(new Rect(px, py, 21f * 1.6f * s, PassiveSize * s), "+" + (count - shown),
+                Text(new Rect(px, py, PassiveSize * 1.6f * s, PassiveSize * s), "+" + (count - shown),
                     Color.white, Mathf.RoundToInt(15f * s), AlignLeft);
             }
         }
