@@ -241,7 +241,7 @@ namespace GungeonTogether.Networking.Sync
             {
                 PlayerId = localId,
                 GunId = gunId,
-                GunKey = ModCompatibility.GetPickupKey(projectile.PossibleSourceGun != null ? (PickupObject)projectile.PossibleSourceGun : (_boundPlayer != null ? (PickupObject)_boundPlayer.CurrentGun : null)),
+                GunKey = ModCompatibility.GetPickupKey(projectile.PossibleSourceGun != null ? projectile.PossibleSourceGun : (_boundPlayer != null ? _boundPlayer.CurrentGun : null)),
                 ProjectileName = NormalizePrefabName(projectile.name),
                 Position = projectile.transform.position,
                 Direction = projectile.Direction,
