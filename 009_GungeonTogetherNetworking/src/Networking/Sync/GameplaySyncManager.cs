@@ -1142,12 +1142,12 @@ namespace GungeonTogether.Networking.Sync
                     typeof(HealthHaver),
                     "Die",
                     new Type[] { typeof(Vector2) });
-                var dieTarget = typeof(GameplaySyncManager).GetMethod("PlayerHealthDiePrefix", Reflection.BindingFlags.Static | Reflection.BindingFlags.NonPublic);
-                if (dieMethod != null && dieTarget != null)
+                var diePrefix = typeof(GameplaySyncManager).GetMethod("PlayerHealthDiePrefix", Reflection.BindingFlags.Static | Reflection.BindingFlags.NonPublic);
+                if (dieMethod != null && diePrefix != null)
                 {
                     // Shared revival is disabled, so a player death must follow the real run
                     // summary path instead of entering an unreachable downed state.
-                    harmony.Patch(dieMethod, prefix: new HarmonyMethod(dieTarget));
+                    harmony.Patch(dieMethod, prefix: new HarmonyMethod(diePrefix));
                 }
             }
             catch (Exception ex)
