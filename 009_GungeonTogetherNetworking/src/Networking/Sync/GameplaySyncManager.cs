@@ -36,7 +36,7 @@ namespace GungeonTogether.Networking.Sync
         private float _nextBeamTime;
         private const float VitalsInterval = 0.2f;
         private const float BeamInterval = 0.05f;
-        private const float ReviveDistance = 2.25f;
+        private const float PickupMatchDistance = 2.25f;
         private const float ReviveSeconds = 3.0f;
         private const float GroundPickupScanInterval = 0.5f;
         private const float InventoryScanInterval = 0.35f;
@@ -468,7 +468,7 @@ namespace GungeonTogether.Networking.Sync
                 }
                 else _clientGroundPickups.TryGetValue(packet.WorldObjectId, out target);
             }
-            float best = ReviveDistance;
+            float best = PickupMatchDistance;
             var pickups = UnityEngine.Object.FindObjectsOfType<PickupObject>();
             foreach (var pickup in pickups)
             {
@@ -589,7 +589,7 @@ namespace GungeonTogether.Networking.Sync
                 bool matches = !string.IsNullOrEmpty(packet.PickupKey)
                     ? string.Equals(ModCompatibility.GetPickupKey(pickup), packet.PickupKey, StringComparison.Ordinal)
                     : pickup.PickupObjectId == packet.PickupId;
-                if (!matches || Vector2.Distance(pickup.transform.position, packet.Position) > ReviveDistance || _clientGroundPickups.ContainsValue(pickup)) continue;
+                if (!matches || Vector2.Distance(pickup.transform.position, packet.Position) > PickupMatchDistance || _clientGroundPickups.ContainsValue(pickup)) continue;
                 _clientGroundPickups[packet.WorldObjectId] = pickup;
                 return;
             }
