@@ -19,25 +19,25 @@ namespace GungeonTogether.Networking.Packets
         public Vector2 AnchorPosition;
         public bool IsRequest;
 
-        public void Serialize(BinaryWriter w)
+        public void Serialize(BinaryWriter writer)
         {
-            w.Write(WorldSessionId);
-            w.Write(WorldEpoch);
+            writer.Write(WorldSessionId);
+            writer.Write(WorldEpoch);
             // A null room name is sent as "".
-            w.Write(RoomName ?? "");
-            w.Write(PlayerId);
-            w.Write(AnchorPosition.x);
-            w.Write(AnchorPosition.y);
-            w.Write(IsRequest);
+            writer.Write(RoomName ?? "");
+            writer.Write(PlayerId);
+            writer.Write(AnchorPosition.x);
+            writer.Write(AnchorPosition.y);
+            writer.Write(IsRequest);
         }
-        public void Deserialize(BinaryReader r)
+        public void Deserialize(BinaryReader reader)
         {
-            WorldSessionId = r.ReadUInt64();
-            WorldEpoch = r.ReadUInt32();
-            RoomName = r.ReadString();
-            PlayerId = r.ReadUInt64();
-            AnchorPosition = new Vector2(r.ReadSingle(), r.ReadSingle());
-            IsRequest = r.ReadBoolean();
+            WorldSessionId = reader.ReadUInt64();
+            WorldEpoch = reader.ReadUInt32();
+            RoomName = reader.ReadString();
+            PlayerId = reader.ReadUInt64();
+            AnchorPosition = new Vector2(reader.ReadSingle(), reader.ReadSingle());
+            IsRequest = reader.ReadBoolean();
         }
     }
 }
