@@ -37,7 +37,7 @@ namespace GungeonTogether
             }
             ulong.TryParse(hostId, out _hostId);
 
-            NetworkManager net = NetworkManager.Instance;
+            _ = NetworkManager.Instance;
             _ = PlayerManager.Instance;
             _ = LoadingSyncManager.Instance;
             _ = NetworkEntityManager.Instance;
