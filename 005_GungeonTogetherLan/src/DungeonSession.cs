@@ -18,7 +18,7 @@ namespace GungeonTogether.Lan
         /// ButtonCount.
         /// </summary>
         private const int ShootButton = 8, ButtonCount = 41, QueryableButtonLimit = 34;
-        private const int SkippedButtonA = 13, SkippedButtonB = 19, SkippedButtonC = 26;
+        private const int MapButton = 13, PauseButton = 19, EquipmentMenuButton = 26;
         private readonly LanTransport transport;
         private readonly GameObject timeOwner;
         private readonly Action<string> log;
@@ -244,9 +244,9 @@ namespace GungeonTogether.Lan
             {
                 switch (i)
                 {
-                    case SkippedButtonA:
-                    case SkippedButtonB:
-                    case SkippedButtonC:
+                    case MapButton:
+                    case PauseButton:
+                    case EquipmentMenuButton:
                         continue;
                 }
                 // Actions from QueryableButtonLimit up are never looked up, even though the wire
