@@ -132,9 +132,9 @@ namespace GungeonTogether.Lan
             try
             {
                 if (!UsesSeparateProfile) throw new IOException("Normal save profile is active; start the LAN profile.");
-                int p; if (!int.TryParse(port, out p) || p < 1 || p > 65535) throw new IOException("Invalid TCP port.");
+                int portNumber; if (!int.TryParse(port, out portNumber) || portNumber < 1 || portNumber > 65535) throw new IOException("Invalid TCP port.");
                 if (!GameManager.HasInstance || !GameManager.Instance.IsFoyer || GameManager.Instance.PrimaryPlayer == null) throw new IOException("Choose a character in the foyer before connecting.");
-                if (host) transport.Host(bind.Trim(), p, code, fingerprint); else transport.Join(ip.Trim(), p, code, fingerprint);
+                if (host) transport.Host(bind.Trim(), portNumber, code, fingerprint); else transport.Join(ip.Trim(), portNumber, code, fingerprint);
                 error = "";
             }
             catch (Exception ex) { error = ex.Message; }

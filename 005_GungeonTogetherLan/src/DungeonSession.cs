@@ -93,14 +93,14 @@ namespace GungeonTogether.Lan
             seed = UnityEngine.Random.Range(1, 999999999);
             scene = "tt_castle";
             if (DungeonPlugin.Instance != null && DungeonPlugin.Instance.IsSmoke)
-                foreach (string a in Environment.GetCommandLineArgs())
+                foreach (string arg in Environment.GetCommandLineArgs())
                 {
                     int value;
                     // The prefix "--gt-smoke-seed=" is 16 characters long, so Substring(16) is the
                     // number. Non-positive values are ignored because LevelCommand.Decode rejects
                     // a seed of zero or less.
-                    if (a.StartsWith("--gt-smoke-seed=", StringComparison.Ordinal) &&
-                        int.TryParse(a.Substring(16), out value) &&
+                    if (arg.StartsWith("--gt-smoke-seed=", StringComparison.Ordinal) &&
+                        int.TryParse(arg.Substring(16), out value) &&
                         value > 0) seed = value;
                 }
             // The phase must be Generating before LoadCustomLevel runs. HostLevelLoading can fire
@@ -291,10 +291,10 @@ namespace GungeonTogether.Lan
                 sprites.SuppressLocalSimulation();
                 // Ready echoes both the epoch and the hash. The host accepts it only when both
                 // match its current run.
-                Send(Wire.Write(DungeonMessage.Ready, W =>
+                Send(Wire.Write(DungeonMessage.Ready, w =>
                 {
-                    W.Write(epoch);
-                    W.Write(hash);
+                    w.Write(epoch);
+                    w.Write(hash);
                 }));
                 Status = "Synchronized dungeon: controlling " + CharacterCatalog.Prefab(GuestCharacter);
                 log("GT_DUNGEON_CLIENT_READY epoch=" + epoch);

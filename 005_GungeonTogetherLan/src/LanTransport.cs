@@ -196,12 +196,12 @@ namespace GungeonTogether.Lan
             {
                 if (listener != null && listener.Poll(0, SelectMode.SelectRead))
                 {
-                    var p = listener.Accept();
+                    var accepted = listener.Accept();
                     if (peer != null)
-                        p.Close();   // one peer only; close the intruder
+                        accepted.Close();   // one peer only; close the intruder
                     else
                     {
-                        peer = p;
+                        peer = accepted;
                         BeginHandshake();
                     }
                 }
@@ -326,7 +326,7 @@ namespace GungeonTogether.Lan
 
         private void Drop(string status)
         {
-            bool was = peer != null;
+            bool hadPeer = peer != null;
             if (peer != null)
             {
                 try
@@ -346,7 +346,7 @@ namespace GungeonTogether.Lan
             latest.Clear();
             offset = queued = 0;
             Status = status + (listener != null ? " Waiting for another connection." : "");
-            if (was && DisconnectedEvent != null)
+            if (hadPeer && DisconnectedEvent != null)
                 DisconnectedEvent();
         }
 

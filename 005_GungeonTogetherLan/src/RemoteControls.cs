@@ -28,7 +28,7 @@ namespace GungeonTogether.Lan
             }
             public override void Update(ulong tick, float deltaTime)
             {
-                RemoteInput i = owner.state;
+                RemoteInput input = owner.state;
                 bool stale = UnityEngine.Time.realtimeSinceStartup - owner.lastReceived > 0.25f || !owner.Enabled;
                 for (int action = 0; action < 41; action++)
                 {
@@ -36,15 +36,15 @@ namespace GungeonTogether.Lan
                     if (!stale)
                         switch (action)
                         {
-                            case 0: value = UnityEngine.Mathf.Max(0f, -i.MoveX); break;
-                            case 1: value = UnityEngine.Mathf.Max(0f, i.MoveX); break;
-                            case 2: value = UnityEngine.Mathf.Max(0f, i.MoveY); break;
-                            case 3: value = UnityEngine.Mathf.Max(0f, -i.MoveY); break;
-                            case 4: value = UnityEngine.Mathf.Max(0f, -i.AimX); break;
-                            case 5: value = UnityEngine.Mathf.Max(0f, i.AimX); break;
-                            case 6: value = UnityEngine.Mathf.Max(0f, i.AimY); break;
-                            case 7: value = UnityEngine.Mathf.Max(0f, -i.AimY); break;
-                            default: value = (((long)i.Buttons & (1L << action)) != 0) ? 1f : 0f; break;
+                            case 0: value = UnityEngine.Mathf.Max(0f, -input.MoveX); break;
+                            case 1: value = UnityEngine.Mathf.Max(0f, input.MoveX); break;
+                            case 2: value = UnityEngine.Mathf.Max(0f, input.MoveY); break;
+                            case 3: value = UnityEngine.Mathf.Max(0f, -input.MoveY); break;
+                            case 4: value = UnityEngine.Mathf.Max(0f, -input.AimX); break;
+                            case 5: value = UnityEngine.Mathf.Max(0f, input.AimX); break;
+                            case 6: value = UnityEngine.Mathf.Max(0f, input.AimY); break;
+                            case 7: value = UnityEngine.Mathf.Max(0f, -input.AimY); break;
+                            default: value = (((long)input.Buttons & (1L << action)) != 0) ? 1f : 0f; break;
                         }
                     UpdateWithValue(ControlFor(action), value, tick, deltaTime);
                 }
@@ -90,14 +90,14 @@ namespace GungeonTogether.Lan
 
         private static InputControlType ControlFor(int action)
         {
-            InputControlType[] dpad =
+            InputControlType[] sticks =
             {
                 InputControlType.LeftStickLeft, InputControlType.LeftStickRight,
                 InputControlType.LeftStickUp, InputControlType.LeftStickDown,
                 InputControlType.RightStickLeft, InputControlType.RightStickRight,
                 InputControlType.RightStickUp, InputControlType.RightStickDown
             };
-            if (action < 8) return dpad[action];
+            if (action < 8) return sticks[action];
             if (action < 20) return (InputControlType)((int)InputControlType.Action1 + action - 8);
             if (action < 40) return (InputControlType)((int)InputControlType.Button0 + action - 20);
             return InputControlType.Back;
