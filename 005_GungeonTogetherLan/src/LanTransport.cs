@@ -234,7 +234,7 @@ namespace GungeonTogether.Lan
         private static bool IsWouldBlock(SocketException ex)
         {
             return ex.SocketErrorCode == SocketError.WouldBlock
-                || (int)ex.SocketErrorCode == 997
+                || ex.SocketErrorCode == SocketError.IOPending
                 || ex.SocketErrorCode == SocketError.NoBufferSpaceAvailable;
         }
 
