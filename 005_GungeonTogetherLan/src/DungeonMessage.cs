@@ -1,6 +1,3 @@
-using UnityEngine;
-using GungeonTogether.Lan;
-
 namespace GungeonTogether.Lan {
 // Application-layer message prefixes.
 public enum DungeonMessage : byte {
