@@ -115,9 +115,9 @@ namespace GungeonTogether.Lan
             GUILayout.BeginHorizontal(); GUILayout.Label("TCP port", GUILayout.Width(70)); port = GUILayout.TextField(port, 5, GUILayout.Width(70)); GUILayout.Label("Session code", GUILayout.Width(95)); code = GUILayout.TextField(code, 64); GUILayout.EndHorizontal();
             // The current enabled state is saved and restored later, so the disconnect button
             // stays usable while connect buttons are greyed out.
-            bool canConnect = GUI.enabled; GUI.enabled = !transport.Active; GUILayout.BeginHorizontal(); if (GUILayout.Button("HOST")) Connect(true); if (GUILayout.Button("JOIN BY IP")) Connect(false); GUILayout.EndHorizontal(); GUI.enabled = transport.Connected && transport.IsHost && Session != null && !Session.InRun;
+            bool enabled = GUI.enabled; GUI.enabled = !transport.Active; GUILayout.BeginHorizontal(); if (GUILayout.Button("HOST")) Connect(true); if (GUILayout.Button("JOIN BY IP")) Connect(false); GUILayout.EndHorizontal(); GUI.enabled = transport.Connected && transport.IsHost && Session != null && !Session.InRun;
             // Start is only enabled for a connected host whose session is not yet in a run.
-            if (GUILayout.Button("START SYNCHRONIZED DUNGEON (host only)")) { try { ClearAvatar(); Session.StartHost(); visible = false; } catch (Exception ex) { error = ex.Message; Log(error); } } GUI.enabled = canConnect;
+            if (GUILayout.Button("START SYNCHRONIZED DUNGEON (host only)")) { try { ClearAvatar(); Session.StartHost(); visible = false; } catch (Exception ex) { error = ex.Message; Log(error); } } GUI.enabled = enabled;
             if (GUILayout.Button("DISCONNECT / RETURN TO FOYER")) ReturnToFoyer();
             GUILayout.Label(transport.Status); if (Session != null) GUILayout.Label(Session.Status); if (error.Length != 0) GUILayout.Label(error);
             GUILayout.Label("Client: your usual movement/aim/shoot/roll/reload/interact/blank keys.\nClient plays native Cultist. Host chooses pause, map and floor transitions.");

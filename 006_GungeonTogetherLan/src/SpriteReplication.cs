@@ -123,12 +123,12 @@ namespace GungeonTogether.Lan
             if (collections.TryGetValue(id, out found) && found != null) return found;
             CollectionInfo info;
             if (!definitions.TryGetValue(id, out info)) throw new IOException("Snapshot arrived before its sprite definition.");
-            var sprites = Resources.FindObjectsOfTypeAll<tk2dSpriteCollectionData>();
-            for (int i = 0; i < sprites.Length; i++)
-                if (!String.IsNullOrEmpty(info.Guid) && sprites[i].spriteCollectionGUID == info.Guid || sprites[i].spriteCollectionName == info.Name && String.IsNullOrEmpty(info.Guid))
+            var loaded = Resources.FindObjectsOfTypeAll<tk2dSpriteCollectionData>();
+            for (int i = 0; i < loaded.Length; i++)
+                if (!String.IsNullOrEmpty(info.Guid) && loaded[i].spriteCollectionGUID == info.Guid || loaded[i].spriteCollectionName == info.Name && String.IsNullOrEmpty(info.Guid))
                 {
-                    collections[id] = sprites[i].inst;
-                    return sprites[i].inst;
+                    collections[id] = loaded[i].inst;
+                    return loaded[i].inst;
                 }
             if (!String.IsNullOrEmpty(info.Guid))
             {
