@@ -16,7 +16,7 @@ namespace GungeonTogether.Lan
         /// higher bit makes the packet invalid. Epoch 0 is the value before any level, so it is
         /// never valid on the wire.
         /// </summary>
-        public static RemoteInput Decode(byte[] bytes) { return Wire.Read(bytes, DungeonMessage.Input, r => { var i = new RemoteInput { Epoch = r.ReadInt32(), Sequence = r.ReadUInt32(), MoveX = r.ReadSingle(), MoveY = r.ReadSingle(), AimX = r.ReadSingle(), AimY = r.ReadSingle(), Buttons = r.ReadUInt64() }; Wire.Range(i.MoveX, -1, 1); Wire.Range(i.MoveY, -1, 1); Wire.Range(i.AimX, -1, 1); Wire.Range(i.AimY, -1, 1); if (i.Buttons >> 41 != 0 || i.Epoch < 1) throw new IOException("Invalid remote controls."); return i; }); }
+        public static RemoteInput Decode(byte[] bytes) { return Wire.Read(bytes, DungeonMessage.Input, r => { var input = new RemoteInput { Epoch = r.ReadInt32(), Sequence = r.ReadUInt32(), MoveX = r.ReadSingle(), MoveY = r.ReadSingle(), AimX = r.ReadSingle(), AimY = r.ReadSingle(), Buttons = r.ReadUInt64() }; Wire.Range(input.MoveX, -1, 1); Wire.Range(input.MoveY, -1, 1); Wire.Range(input.AimX, -1, 1); Wire.Range(input.AimY, -1, 1); if (input.Buttons >> 41 != 0 || input.Epoch < 1) throw new IOException("Invalid remote controls."); return input; }); }
     }
     public sealed class LevelCommand
     {
@@ -28,7 +28,7 @@ namespace GungeonTogether.Lan
         /// because it is passed directly to LoadCustomLevel. The hash must be exactly 64
         /// characters, the fixed length of the host layout hash.
         /// </summary>
-        public static LevelCommand Decode(byte[] bytes) { return Wire.Read(bytes, DungeonMessage.Level, r => { var l = new LevelCommand { Epoch = r.ReadInt32(), Seed = r.ReadInt32(), Scene = Wire.String(r, 128), LayoutHash = Wire.String(r, 64), GenerationData = Wire.String(r, 131072) }; if (l.Epoch < 1 || l.Seed <= 0 || !l.Scene.StartsWith("tt", StringComparison.Ordinal) || l.Scene.IndexOfAny(new[] { '/', '\\', '.' }) >= 0 || l.LayoutHash.Length != 64) throw new IOException("Invalid dungeon command."); return l; }); }
+        public static LevelCommand Decode(byte[] bytes) { return Wire.Read(bytes, DungeonMessage.Level, r => { var command = new LevelCommand { Epoch = r.ReadInt32(), Seed = r.ReadInt32(), Scene = Wire.String(r, 128), LayoutHash = Wire.String(r, 64), GenerationData = Wire.String(r, 131072) }; if (command.Epoch < 1 || command.Seed <= 0 || !command.Scene.StartsWith("tt", StringComparison.Ordinal) || command.Scene.IndexOfAny(new[] { '/', '\\', '.' }) >= 0 || command.LayoutHash.Length != 64) throw new IOException("Invalid dungeon command."); return command; }); }
     }
     public sealed class CollectionInfo
     {
@@ -186,11 +186,11 @@ namespace GungeonTogether.Lan
             // When muted or unfocused, the input still goes out with zero controls, so the host
             // keeps getting sequence numbers with nothing pressed.
             if (MuteClientInput || !UnityEngine.Application.isFocused) return input;
-            var hand = BraveInput.GetInstanceForPlayer(0); if (hand == null || hand.ActiveActions == null) return input;
-            var actions = hand.ActiveActions;
+            var brave = BraveInput.GetInstanceForPlayer(0); if (brave == null || brave.ActiveActions == null) return input;
+            var actions = brave.ActiveActions;
             var move = UnityEngine.Vector2.ClampMagnitude(actions.Move.Vector, 1f);
             var aim = actions.Aim.Vector;
-            if (hand.IsKeyboardAndMouse(false))
+            if (brave.IsKeyboardAndMouse(false))
             {
                 var mouse = GameManager.Instance.MainCameraController.Camera.ScreenToWorldPoint(UnityEngine.Input.mousePosition);
                 // With mouse and keyboard, aim runs from the remote player's replicated position
@@ -250,15 +250,15 @@ namespace GungeonTogether.Lan
                 {
                     // Input is decoded, and so validated, before the epoch and phase check.
                     // Malformed input faults the session even if it is stale.
-                    var i = RemoteInput.Decode(bytes); if (i.Epoch == epoch && Phase == RunPhase.Running) controls.Apply(i);
+                    var input = RemoteInput.Decode(bytes); if (input.Epoch == epoch && Phase == RunPhase.Running) controls.Apply(input);
                     return;
                 }
                 if (type == DungeonMessage.Ready)
                 {
                     // An epoch mismatch maps to "", which never equals a set hash. A stale Ready
                     // is therefore ignored instead of starting the run.
-                    var rep = Wire.Read(bytes, DungeonMessage.Ready, r => { int e = r.ReadInt32(); string h = Wire.String(r, 64); return e == epoch ? h : ""; });
-                    if (Phase == RunPhase.AwaitingClient && rep == hash)
+                    var ready = Wire.Read(bytes, DungeonMessage.Ready, r => { int readyEpoch = r.ReadInt32(); string value = Wire.String(r, 64); return readyEpoch == epoch ? value : ""; });
+                    if (Phase == RunPhase.AwaitingClient && ready == hash)
                     {
                         Phase = RunPhase.Running; controls.Enabled = true;
                         foreach (var player in GameManager.Instance.AllPlayers) if (player != null) player.ClearInputOverride("GT_LevelSync");

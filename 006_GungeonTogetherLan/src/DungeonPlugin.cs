@@ -45,11 +45,11 @@ namespace GungeonTogether.Lan
             // Profile choice reads the command line and install paths; it decides whether LAN is
             // usable at all in this launch.
             UsesSeparateProfile = ProfilePolicy.UsesSeparateProfile(Environment.GetCommandLineArgs(), BepInEx.Paths.GameRootPath, BepInEx.Paths.BepInExRootPath, profileMode);
-            foreach (string a in Environment.GetCommandLineArgs())
+            foreach (string arg in Environment.GetCommandLineArgs())
             {
-                if (a == "--gt-dungeon-smoke-host") smokeRole = "host";
-                if (a == "--gt-dungeon-smoke-client") smokeRole = "client";
-                if (a == "--gt-profile-check") profileCheck = true;
+                if (arg == "--gt-dungeon-smoke-host") smokeRole = "host";
+                if (arg == "--gt-dungeon-smoke-client") smokeRole = "client";
+                if (arg == "--gt-profile-check") profileCheck = true;
             }
             // Normal launches show the panel only when the user presses Ctrl+P.
             visible = UsesSeparateProfile && !profileCheck;
@@ -90,7 +90,7 @@ namespace GungeonTogether.Lan
             if (Session != null && Session.InRun) return;
             // Foyer positions are sent at most every 0.05 seconds, about 20 per second, and only
             // while no run is active.
-            if (transport.Connected && Time.realtimeSinceStartup >= nextPosition) { nextPosition = Time.realtimeSinceStartup + .05f; GameManager instance = FindObjectOfType<GameManager>(); if (instance != null && instance.IsFoyer && instance.PrimaryPlayer != null && instance.PrimaryPlayer.sprite != null) { PlayerController p = instance.PrimaryPlayer; transport.Send(new LanPlayerState { InFoyer = true, X = p.transform.position.x, Y = p.transform.position.y, Rotation = p.transform.eulerAngles.z, SpriteId = p.sprite.spriteId, FlipX = p.sprite.FlipX, Collection = p.sprite.Collection.name }.Encode()); } }
+            if (transport.Connected && Time.realtimeSinceStartup >= nextPosition) { nextPosition = Time.realtimeSinceStartup + .05f; GameManager instance = FindObjectOfType<GameManager>(); if (instance != null && instance.IsFoyer && instance.PrimaryPlayer != null && instance.PrimaryPlayer.sprite != null) { PlayerController player = instance.PrimaryPlayer; transport.Send(new LanPlayerState { InFoyer = true, X = player.transform.position.x, Y = player.transform.position.y, Rotation = player.transform.eulerAngles.z, SpriteId = player.sprite.spriteId, FlipX = player.sprite.FlipX, Collection = player.sprite.Collection.name }.Encode()); } }
         }
         private void Receive(byte[] bytes)
         {
@@ -127,7 +127,7 @@ namespace GungeonTogether.Lan
         {
             // The port must parse into 1..65535, and a character must already be chosen in the
             // foyer before host or join.
-            try { if (!UsesSeparateProfile) throw new IOException("Start LAN using the updated GungeonTogether-LAN.exe; normal save profile is active."); int p; if (!int.TryParse(port, out p) || p < 1 || p > 65535) throw new IOException("Invalid TCP port."); GameManager instance = FindObjectOfType<GameManager>(); if (instance == null || !instance.IsFoyer || instance.PrimaryPlayer == null) throw new IOException("Choose a character in the foyer before connecting."); if (host) transport.Host(bind.Trim(), p, code, fingerprint); else transport.Join(ip.Trim(), p, code, fingerprint); error = ""; } catch (Exception ex) { error = ex.Message; }
+            try { if (!UsesSeparateProfile) throw new IOException("Start LAN using the updated GungeonTogether-LAN.exe; normal save profile is active."); int portNumber; if (!int.TryParse(port, out portNumber) || portNumber < 1 || portNumber > 65535) throw new IOException("Invalid TCP port."); GameManager instance = FindObjectOfType<GameManager>(); if (instance == null || !instance.IsFoyer || instance.PrimaryPlayer == null) throw new IOException("Choose a character in the foyer before connecting."); if (host) transport.Host(bind.Trim(), portNumber, code, fingerprint); else transport.Join(ip.Trim(), portNumber, code, fingerprint); error = ""; } catch (Exception ex) { error = ex.Message; }
         }
 
         private void ReturnToFoyer()
@@ -238,7 +238,7 @@ namespace GungeonTogether.Lan
                 {
                     PlayerController cultist = gm.SecondaryPlayer; float distance = Vector3.Distance(smokeCultistStart, cultist.transform.position);
                     if (distance > .2f && !smokeMovePassed) { smokeMovePassed = true; Log("GT_DUNGEON_SMOKE_REMOTE_MOVE_PASS distance=" + distance); }
-                    foreach (Projectile p in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (p.Owner == cultist && !smokeShotPassed) { smokeShotPassed = true; Log("GT_DUNGEON_SMOKE_REMOTE_SHOOT_PASS native projectile owned by Cultist"); }
+                    foreach (Projectile projectile in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (projectile.Owner == cultist && !smokeShotPassed) { smokeShotPassed = true; Log("GT_DUNGEON_SMOKE_REMOTE_SHOOT_PASS native projectile owned by Cultist"); }
                     if ((!smokeMovePassed || !smokeShotPassed) && Time.realtimeSinceStartup >= nextControlsDiagnostic) { nextControlsDiagnostic = Time.realtimeSinceStartup + 1f; Log("GT_SMOKE_CONTROLS move=" + distance + " ammo=" + (cultist.CurrentGun == null ? -1 : cultist.CurrentGun.CurrentAmmo) + " activeShoot=" + Session.Controls.Actions.ShootAction.Value + " activeMove=" + Session.Controls.Actions.Move.Vector + " input=" + cultist.CurrentInputState + " override=" + cultist.IsInputOverridden + " paused=" + gm.IsPaused + " delta=" + BraveTime.DeltaTime + " packetSeq=" + Session.Controls.LastInputSequence + " packetMove=" + Session.Controls.LastMoveX + " attached=" + Session.Controls.Device.IsAttached); }
                 }
                 // One screenshot is taken per role nine seconds in.
