@@ -62,7 +62,7 @@ namespace GungeonTogether.Lan
             // OnDestroy.
             harmony = new HarmonyLib.Harmony("com.gungeontogether.lan.dungeon-0.2.2"); harmony.PatchAll(typeof(DungeonPlugin).Assembly);
             // The session code is 8 random hex characters taken from a new GUID on each launch.
-            ip = Config.Bind("LAN", "HostIP", "127.0.0.1", "Host's Radmin IPv4.").Value; bind = Config.Bind("LAN", "BindIP", "0.0.0.0", "Host's own Radmin IPv4 or all interfaces.").Value; port = Config.Bind("LAN", "Port", 27631, "TCP port.").Value.ToString(); code = Guid.NewGuid().ToString("N").Substring(0, 8); fingerprint = GameFingerprint();
+            ip = Config.Bind("LAN", "HostIP", "127.0.0.1", "Host's Radmin IPv4.").Value; bind = Config.Bind("LAN", "BindIP", "0.0.0.0", "Host's own Radmin IPv4 or all interfaces.").Value; port = Config.Bind("LAN", "Port", LanTransport.DefaultPort, "TCP port.").Value.ToString(); code = Guid.NewGuid().ToString("N").Substring(0, 8); fingerprint = GameFingerprint();
             // A new connection always throws away the previous session before building one, so
             // only one DungeonSession is ever bound to the transport. Disconnect keeps the session
             // object so it can report its state rather than vanish.
@@ -98,7 +98,7 @@ namespace GungeonTogether.Lan
             // when the two games show different sprite collections. Any other type first removes
             // the foyer avatar and goes to the session; type 3 also hides the panel.
             if (bytes.Length == 0) return; if (bytes[0] == 1) { if (Session != null && Session.InRun) return; LanPlayerState state = LanPlayerState.Decode(bytes); GameManager instance = FindObjectOfType<GameManager>(); if (instance == null || !instance.IsFoyer || instance.PrimaryPlayer == null || instance.PrimaryPlayer.sprite == null || state.Collection != instance.PrimaryPlayer.sprite.Collection.name) return; if (foyerAvatar == null) foyerAvatar = RemotePlayerAvatar.Create(transport.IsHost ? 2UL : 1UL, new Vector2(state.X, state.Y), state.Rotation); foyerAvatar.Apply(new Vector2(state.X, state.Y), state.Rotation, state.FlipX, state.SpriteId); }
-            else if (Session != null) { ClearAvatar(); if (bytes[0] == 3) visible = false; Session.Receive(bytes); }
+            else if (Session != null) { ClearAvatar(); if (bytes[0] == (byte)DungeonMessage.Level) visible = false; Session.Receive(bytes); }
         }
         private void ClearAvatar() { if (foyerAvatar != null) Destroy(foyerAvatar.gameObject); foyerAvatar = null; }
         private void OnGUI()
