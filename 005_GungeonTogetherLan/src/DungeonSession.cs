@@ -136,8 +136,8 @@ namespace GungeonTogether.Lan
             generationContext = NativeWorld.ExportGenerationContext();
             // Both roles can compute the next seed without it being negotiated, and it is sent
             // anyway. The product is done in long to avoid int overflow. A negative seed gives a
-            // negative remainder: for seed = -5, -5517626213 % 999999998 = -517626223, plus 1
-            // gives -517626222, which LevelCommand.Decode would reject. For positive seeds the
+            // negative remainder: for seed = -5, -5517563880 % 999999998 = -517563890, plus 1
+            // gives -517563889, which LevelCommand.Decode would reject. For positive seeds the
             // result falls in 1..999999998.
             seed = (int)(((long)seed * 1103515245L + 12345L) % 999999998L) + 1;
             GameManager.Instance.InitializeForRunWithSeed(seed);
