@@ -263,7 +263,7 @@ namespace GungeonTogether.Lan
         private void Read()
         {
             bool closed = false;   // frames that came before the close are still read
-            for (int packets = 0; packets < 16 && peer != null && peer.Poll(0, SelectMode.SelectRead); packets++)
+            for (int reads = 0; reads < 16 && peer != null && peer.Poll(0, SelectMode.SelectRead); reads++)
             {
                 var buf = new byte[16 * 1024];
                 int n = peer.Receive(buf);

@@ -19,7 +19,7 @@ namespace GungeonTogether.Lan
         public static bool UsesSeparateProfile(string[] arguments, string gameRoot = null,
             string bepInExRoot = null, SaveProfileMode mode = SaveProfileMode.Auto)
         {
-            bool argument = false;
+            bool lanArgumentGiven = false;
             if (arguments != null)
                 foreach (string value in arguments)
                 {
@@ -27,11 +27,11 @@ namespace GungeonTogether.Lan
                     if (value == "--gt-dungeon-smoke-host" || value == "--gt-dungeon-smoke-client")
                         return true;
                     if (value == LanArgument)
-                        argument = true;
+                        lanArgumentGiven = true;
                 }
             if (mode == SaveProfileMode.Normal)
                 return false;
-            if (mode == SaveProfileMode.LAN || argument)
+            if (mode == SaveProfileMode.LAN || lanArgumentGiven)
                 return true;
             if (string.IsNullOrEmpty(gameRoot) || string.IsNullOrEmpty(bepInExRoot))
                 return false;
