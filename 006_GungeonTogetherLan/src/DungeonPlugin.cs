@@ -208,7 +208,7 @@ namespace GungeonTogether.Lan
                 if (smokeLayout && smokeRole == "client")
                 {
                     float t = Time.realtimeSinceStartup - smokeStarted;
-                    // Move right briefly, then shoot on alternating frames.
+                    // Move right briefly, then shoot in alternating sixths of a second.
                     Session.SmokeControls = Session.Epoch == 1;
                     Session.SmokeMoveX = (t > 2f && t < 2.4f) ? 1 : 0;
                     // Shooting toggles every sixth of a second between 3 and 12 seconds, e.g.
