@@ -11,7 +11,7 @@ namespace GungeonTogether.Networking.Steam
     public static class SteamReflectionHelper
     {
         private static bool _resolved;
-        private static Type _steamId;
+        private static Type _steamIdType;
         private static FieldInfo _steamIdValue;
         private static MethodInfo _init, _getSteamId, _getPersonaName, _getFriendPersonaName;
         private static MethodInfo _send, _available, _read, _close;
@@ -31,27 +31,27 @@ namespace GungeonTogether.Networking.Steam
 
         private static bool Resolve()
         {
-            if (_resolved) return _steamId != null;
+            if (_resolved) return _steamIdType != null;
             _resolved = true;
             try
             {
-                _steamId = FindType("Steamworks.CSteamID");
+                _steamIdType = FindType("Steamworks.CSteamID");
                 Type api = FindType("Steamworks.SteamAPI");
                 Type user = FindType("Steamworks.SteamUser");
                 Type friends = FindType("Steamworks.SteamFriends");
                 Type networking = FindType("Steamworks.SteamNetworking");
                 Type sendType = FindType("Steamworks.EP2PSend");
-                if (_steamId == null || user == null || networking == null || sendType == null)
+                if (_steamIdType == null || user == null || networking == null || sendType == null)
                 {
-                    _steamId = null;
+                    _steamIdType = null;
                     Debug.LogError("[Steam] Steamworks was not found; the session cannot reach other players.");
                     return false;
                 }
-                _steamIdValue = _steamId.GetField("m_SteamID");
+                _steamIdValue = _steamIdType.GetField("m_SteamID");
                 _init = api != null ? api.GetMethod("Init", Type.EmptyTypes) : null;
                 _getSteamId = user.GetMethod("GetSteamID", Type.EmptyTypes);
                 _getPersonaName = friends != null ? friends.GetMethod("GetPersonaName", Type.EmptyTypes) : null;
-                _getFriendPersonaName = friends != null ? friends.GetMethod("GetFriendPersonaName", new[] { _steamId }) : null;
+                _getFriendPersonaName = friends != null ? friends.GetMethod("GetFriendPersonaName", new[] { _steamIdType }) : null;
                 _send = networking.GetMethod("SendP2PPacket");
                 _available = networking.GetMethod("IsP2PPacketAvailable");
                 _read = networking.GetMethod("ReadP2PPacket");
@@ -63,13 +63,13 @@ namespace GungeonTogether.Networking.Steam
             }
             catch (Exception ex)
             {
-                _steamId = null;
+                _steamIdType = null;
                 Debug.LogError("[Steam] Could not bind Steamworks: " + ex.Message);
                 return false;
             }
         }
 
-        private static object ToSteamId(ulong id) { return Activator.CreateInstance(_steamId, id); }
+        private static object ToSteamId(ulong id) { return Activator.CreateInstance(_steamIdType, id); }
         private static ulong FromSteamId(object value) { return value == null ? 0UL : (ulong)_steamIdValue.GetValue(value); }
 
         /// <summary>This machine's Steam id; 0 when Steam cannot be reached.</summary>
