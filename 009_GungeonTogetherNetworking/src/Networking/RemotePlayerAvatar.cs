@@ -429,11 +429,11 @@ namespace GungeonTogether.Networking
         {
             PlayerController local = ETGReflectionHelper.GetPrimaryPlayer() as PlayerController;
             bool loading = NetworkManager.Instance.IsClient && !WorldSyncManager.Instance.IsClientWorldReady;
-            bool sameLevel = local != null && _player != null && local.CurrentRoom != null &&
+            bool sameRoom = local != null && _player != null && local.CurrentRoom != null &&
                 local.CurrentRoom == _player.CurrentRoom;
             // Kept out of the camera while loading or whenever the local player is in a different
             // room or has none.
-            SetIgnoredByCamera(loading || !sameLevel);
+            SetIgnoredByCamera(loading || !sameRoom);
         }
 
         private void SuspendForWorldLoad()
