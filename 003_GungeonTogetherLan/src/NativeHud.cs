@@ -407,8 +407,8 @@ public sealed class NativeHud : IDisposable
             if (inventory != null)
                 root.ammoControllers[0].UpdateUIGun(inventory, 0);
             root.itemControllers[0].UpdateItem(item, items);
-            EffectsState presentation = DungeonPlugin.Instance.Session.SceneEffects.LastState;
-            if (presentation != null)
+            EffectsState effects = DungeonPlugin.Instance.Session.SceneEffects.LastState;
+            if (effects != null)
             {
                 // The local player's meters are borrowed to draw the remote ones, so their real
                 // values are saved first.
@@ -420,11 +420,11 @@ public sealed class NativeHud : IDisposable
                 bool oldBurning = player.IsOnFire;
                 try
                 {
-                    player.CurrentFireMeterValue = presentation.Fire;
-                    player.CurrentPoisonMeterValue = presentation.Poison;
-                    player.CurrentCurseMeterValue = presentation.Curse;
-                    player.CurrentDrainMeterValue = presentation.Drain;
-                    burning.SetValue(player, presentation.Burning);
+                    player.CurrentFireMeterValue = effects.Fire;
+                    player.CurrentPoisonMeterValue = effects.Poison;
+                    player.CurrentCurseMeterValue = effects.Curse;
+                    player.CurrentDrainMeterValue = effects.Drain;
+                    burning.SetValue(player, effects.Burning);
                     // Draw the remote meters, then restore the local player's real values.
                     root.p_playerReloadBar.UpdateStatusBars(player);
                 }

@@ -538,16 +538,16 @@ namespace GungeonTogether.Lan
                 Vector3 statePosition = new Vector3(state.X, state.Y, state.Z);
                 float rotation = state.Rotation;
                 bool clientOwned = motion != null && (state.Flags & 16) != 0;
-                SpriteState previousState;
-                if (!clientOwned && nextSprites.TryGetValue(state.Id, out previousState) &&
-                    previousState.CollectionId == state.CollectionId && previousState.Kind == state.Kind)
+                SpriteState nextState;
+                if (!clientOwned && nextSprites.TryGetValue(state.Id, out nextState) &&
+                    nextState.CollectionId == state.CollectionId && nextState.Kind == state.Kind)
                 {
-                    Vector3 previous = new Vector3(previousState.X, previousState.Y, previousState.Z);
+                    Vector3 nextPosition = new Vector3(nextState.X, nextState.Y, nextState.Z);
                     // Blends from the current frame toward the matching sprite in the next frame;
                     // moves of 8 units or more snap instead. Client-owned sprites are skipped
                     // because they are placed by prediction.
-                    if ((previous - statePosition).sqrMagnitude < 64f) statePosition = Vector3.Lerp(statePosition, previous, blend);
-                    rotation = Mathf.LerpAngle(rotation, previousState.Rotation, blend);
+                    if ((nextPosition - statePosition).sqrMagnitude < 64f) statePosition = Vector3.Lerp(statePosition, nextPosition, blend);
+                    rotation = Mathf.LerpAngle(rotation, nextState.Rotation, blend);
                 }
                 if (clientOwned) statePosition += new Vector3(clientProgress.x, clientProgress.y, 0f);
                 sprite.transform.position = statePosition;
