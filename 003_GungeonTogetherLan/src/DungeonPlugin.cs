@@ -120,7 +120,7 @@ namespace GungeonTogether.Lan
             }
             ip = Config.Bind("LAN", "HostIP", "127.0.0.1", "Host's Radmin IPv4.").Value;
             bind = Config.Bind("LAN", "BindIP", "0.0.0.0", "Host's own Radmin IPv4 or all interfaces.").Value;
-            port = Config.Bind("LAN", "Port", 27631, "TCP port.").Value.ToString();
+            port = Config.Bind("LAN", "Port", LanTransport.DefaultPort, "TCP port.").Value.ToString();
             guestChoice = Config.Bind("LAN", "GuestCharacter", 0, "Guest run character: 0 Cultist, 1 Pilot, 2 Marine, 3 Convict, 4 Hunter.").Value;
             // An out-of-range stored choice falls back to 0 rather than being passed to the
             // session.
@@ -263,9 +263,9 @@ namespace GungeonTogether.Lan
                 foyerAvatar.Apply(remote);
                 return;
             }
-            // Type 3 removes the foyer avatar and hides the menu before the session handles the
-            // message; messages arriving before a session exists are dropped.
-            if (Session != null) { if (bytes[0] == 3) { ClearAvatar(); visible = false; } Session.Receive(bytes); }
+            // A Level message (type 3) removes the foyer avatar and hides the menu before the
+            // session handles it; messages arriving before a session exists are dropped.
+            if (Session != null) { if (bytes[0] == (byte)DungeonMessage.Level) { ClearAvatar(); visible = false; } Session.Receive(bytes); }
         }
 
         private void ClearAvatar()
@@ -543,9 +543,9 @@ namespace GungeonTogether.Lan
 
         private void ChangeGuest(int direction)
         {
-            // Adding 5 before the modulo keeps the value in 0..4 when stepping back from 0: (0 - 1
-            // + 5) % 5 = 4.
-            guestChoice = (guestChoice + direction + 5) % 5;
+            // Adding GuestCount (5) before the modulo keeps the value in 0..4 when stepping back
+            // from 0: (0 - 1 + 5) % 5 = 4.
+            guestChoice = (guestChoice + direction + CharacterCatalog.GuestCount) % CharacterCatalog.GuestCount;
             // Binding the same key again returns the existing entry, so this saves the new choice
             // to the config.
             Config.Bind("LAN", "GuestCharacter", 0, "Guest run character: 0 Cultist, 1 Pilot, 2 Marine, 3 Convict, 4 Hunter.").Value = guestChoice;
