@@ -275,7 +275,7 @@ namespace GungeonTogether.Lan
             var camera = GameManager.Instance.MainCameraController.Camera;
             // The aspect is clamped to 0.25..8 so the host's view calculation never receives a
             // degenerate ratio.
-            if (camera != null) result.ViewAspect = Mathf.Clamp(camera.aspect, 0.25f, 8f);
+            if (camera != null) result.ViewAspect = Mathf.Clamp(camera.aspect, RemoteInput.MinViewAspect, RemoteInput.MaxViewAspect);
             if (SmokeControls)
             {
                 result.MoveX = SmokeMoveX;

@@ -127,7 +127,7 @@ namespace GungeonTogether.Lan
             return signature;
         }
 
-        public WorldSnapshot Capture(int epoch, uint sequence, Action<byte[]> send, float guestAspect = 16f / 9f)
+        public WorldSnapshot Capture(int epoch, uint sequence, Action<byte[]> send, float guestAspect = RemoteInput.DefaultViewAspect)
         {
             long start = Stopwatch.GetTimestamp();
             WorldSnapshot snapshot = new WorldSnapshot { Epoch = epoch, Sequence = sequence, SentAt = Time.realtimeSinceStartup };
@@ -150,18 +150,18 @@ namespace GungeonTogether.Lan
                 if (gun != null)
                 {
                     snapshot.GunId = gun.PickupObjectId;
-                    snapshot.ClipAmmo = Mathf.Clamp(gun.ClipShotsRemaining, 0, 1000000);
-                    snapshot.ClipCapacity = Mathf.Clamp(gun.ClipCapacity, 0, 1000000);
+                    snapshot.ClipAmmo = Mathf.Clamp(gun.ClipShotsRemaining, 0, WorldSnapshot.MaxHudCounter);
+                    snapshot.ClipCapacity = Mathf.Clamp(gun.ClipCapacity, 0, WorldSnapshot.MaxHudCounter);
                     snapshot.Reloading = gun.IsReloading;
                 }
-                snapshot.Ammo = gun == null ? 0 : Mathf.Clamp(gun.CurrentAmmo, 0, 1000000);
+                snapshot.Ammo = gun == null ? 0 : Mathf.Clamp(gun.CurrentAmmo, 0, WorldSnapshot.MaxHudCounter);
                 snapshot.GunName = gun == null ? "" : WorldSnapshot.CleanHudName(gun.EncounterNameOrDisplayName);
                 snapshot.InfiniteAmmo = gun != null && gun.InfiniteAmmo;
-                snapshot.Blanks = Mathf.Clamp(player.Blanks, 0, 1000000);
+                snapshot.Blanks = Mathf.Clamp(player.Blanks, 0, WorldSnapshot.MaxHudCounter);
                 if (player.carriedConsumables != null)
                 {
-                    snapshot.Currency = Mathf.Clamp(player.carriedConsumables.Currency, 0, 1000000);
-                    snapshot.Keys = Mathf.Clamp(player.carriedConsumables.KeyBullets, 0, 1000000);
+                    snapshot.Currency = Mathf.Clamp(player.carriedConsumables.Currency, 0, WorldSnapshot.MaxHudCounter);
+                    snapshot.Keys = Mathf.Clamp(player.carriedConsumables.KeyBullets, 0, WorldSnapshot.MaxHudCounter);
                     snapshot.InfiniteKeys = player.carriedConsumables.InfiniteKeys;
                 }
                 snapshot.IsGhost = player.IsGhost;
