@@ -4,7 +4,7 @@ using HarmonyLib;
 namespace GungeonTogether.Lan;
 
 // Once a LAN client is mirroring, native game code is no longer its authority.
-// Keep one mutex here so boss intros and the physics step do not run locally
+// Keep one guard here so boss intros and the physics step do not run locally
 // on a mirroring client.
 internal static class ClientSimulationGuard
 {
