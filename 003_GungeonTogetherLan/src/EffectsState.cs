@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using SpriteAnim;
 using tk2dRuntime.TileMap;
 using UnityEngine;
 
