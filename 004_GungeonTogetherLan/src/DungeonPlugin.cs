@@ -1,14 +1,11 @@
 using BepInEx;
 using GungeonTogether.Networking;
-using GungeonTogether.Lan;
 using HarmonyLib;
 using System;
 using System.Collections;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace GungeonTogether.Lan {
 [BepInPlugin("com.gungeontogether.lan", "Gungeon Together LAN Alpha", "0.4.0")]

@@ -1,11 +1,9 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Diagnostics;
 using UnityEngine;
 using InControl;
 using Dungeonator;
-using GUI = UnityEngine.GUI;
 
 namespace GungeonTogether.Lan
 {

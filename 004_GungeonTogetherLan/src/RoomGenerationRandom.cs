@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using Dungeonator;
 using HarmonyLib;
-using UnityEngine;
 using Random = UnityEngine.Random;
 
 namespace GungeonTogether.Lan
