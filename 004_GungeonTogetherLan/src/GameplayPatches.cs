@@ -238,7 +238,7 @@ namespace GungeonTogether.Lan {
         if (session != null && !session.CanClientLoadLevel) { __result = EmptyTransition(); return false; }
         // Host-side level loads report the target scene name to the session before the game
         // proceeds.
-        if (session != null && (object)__0 != null) session.HostLevelLoading(__0.dungeonSceneName);
+        if (session != null && __0 != null) session.HostLevelLoading(__0.dungeonSceneName);
         return true;
       }
     }
