@@ -32,7 +32,7 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
     bool smokeRunStarted, smokeLayout, smokeSnapshot, smokeMovePassed, smokeShotPassed, smokeCaptureRequested;
     AIActor smokeEnemy; float smokeEnemyHealth; bool smokeEnemyCreated, smokeDamagePassed, smokeSecondFloor;
     float smokeSecondFloorAt; bool smokeComplete;
-    Vector3 smokeCultistStart; int smokeStartAmmo;
+    Vector3 smokeGuestStart; int smokeStartAmmo;
     DesktopSmoke desktopSmoke;
     float smokeLobbyAt; bool smokeFoyerPassed, smokeDesktopPassed, smokeMenuRequested, smokeMenuVisible;
     int smokePort = 27639;
@@ -570,7 +570,7 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
         if(Session!=null&&Session.Phase==DungeonSession.RunPhase.Fault)throw new IOException(Session.Status);
         if(Session!=null&&Session.Phase==DungeonSession.RunPhase.Running&&!smokeLayout){
             smokeLayout=true;smokeStarted=Time.realtimeSinceStartup;Log("GT_DUNGEON_SMOKE_LAYOUT_PASS");
-            if(smokeRole=="host"){smokeCultistStart=manager.SecondaryPlayer.transform.position;smokeStartAmmo=manager.SecondaryPlayer.CurrentGun==null?0:manager.SecondaryPlayer.CurrentGun.CurrentAmmo;}
+            if(smokeRole=="host"){smokeGuestStart=manager.SecondaryPlayer.transform.position;smokeStartAmmo=manager.SecondaryPlayer.CurrentGun==null?0:manager.SecondaryPlayer.CurrentGun.CurrentAmmo;}
             VerifySmokeCharacters(manager);
         }
         if(smokeRole=="client"&&Session!=null&&Session.Snapshot!=null&&!smokeSnapshot){
@@ -590,9 +590,9 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
             Time.realtimeSinceStartup-smokeStarted>3){
             smokeEnemyCreated=true;
             AIActor prefab=EnemyDatabase.GetOrLoadByGuid("01972dee89fc4404a5c408d50007dad5");
-            PlayerController cultist=manager.SecondaryPlayer;
-            Vector2 position=cultist.specRigidbody.UnitCenter+Vector2.right*2.5f;
-            smokeEnemy=AIActor.Spawn(prefab,position,cultist.CurrentRoom,true,AIActor.AwakenAnimationType.Default,true);
+            PlayerController guest=manager.SecondaryPlayer;
+            Vector2 position=guest.specRigidbody.UnitCenter+Vector2.right*2.5f;
+            smokeEnemy=AIActor.Spawn(prefab,position,guest.CurrentRoom,true,AIActor.AwakenAnimationType.Default,true);
             smokeEnemy.behaviorSpeculator.enabled=false;
             smokeEnemyHealth=smokeEnemy.healthHaver.GetCurrentHealth();
             Log("GT_DUNGEON_SMOKE_ENEMY_SPAWN health="+smokeEnemyHealth+" guid="+smokeEnemy.EnemyGuid);
@@ -603,18 +603,18 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
             Log("GT_DUNGEON_SMOKE_DAMAGE_PASS: native remote-player projectile damaged enemy");
         }
         if(smokeLayout&&smokeRole=="host"&&Time.realtimeSinceStartup-smokeStarted>3){
-            PlayerController cultist=manager.SecondaryPlayer;float distance=Vector3.Distance(smokeCultistStart,cultist.transform.position);
+            PlayerController guest=manager.SecondaryPlayer;float distance=Vector3.Distance(smokeGuestStart,guest.transform.position);
             if(distance>.2f&&!smokeMovePassed){smokeMovePassed=true;Log("GT_DUNGEON_SMOKE_REMOTE_MOVE_PASS distance="+distance);}
             foreach(Projectile shot in FindObjectsOfType<Projectile>()){
-                if(shot.Owner==cultist&&!smokeShotPassed){smokeShotPassed=true;Log("GT_DUNGEON_SMOKE_REMOTE_SHOOT_PASS native projectile owned by selected guest");}
+                if(shot.Owner==guest&&!smokeShotPassed){smokeShotPassed=true;Log("GT_DUNGEON_SMOKE_REMOTE_SHOOT_PASS native projectile owned by selected guest");}
             }
             if(!smokeMovePassed||!smokeShotPassed){
                 if(Time.realtimeSinceStartup>=nextControlsDiagnostic){
                     nextControlsDiagnostic=Time.realtimeSinceStartup+1;
-                    Log("GT_SMOKE_CONTROLS move="+distance+" ammo="+(cultist.CurrentGun==null?-1:cultist.CurrentGun.CurrentAmmo)+
+                    Log("GT_SMOKE_CONTROLS move="+distance+" ammo="+(guest.CurrentGun==null?-1:guest.CurrentGun.CurrentAmmo)+
                         " activeShoot="+Session.Controls.Actions.ShootAction.Value+
                         " activeMove="+Session.Controls.Actions.Move.Vector+
-                        " input="+cultist.CurrentInputState+" override="+cultist.IsInputOverridden+
+                        " input="+guest.CurrentInputState+" override="+guest.IsInputOverridden+
                         " paused="+manager.IsPaused+" delta="+BraveTime.DeltaTime+
                         " packetSeq="+Session.Controls.LastInputSequence+
                         " packetMove="+Session.Controls.LastMoveX+
