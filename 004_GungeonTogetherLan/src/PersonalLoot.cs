@@ -504,7 +504,7 @@ namespace GungeonTogether.Lan
                 var stock = purchasing.GetComponent<PersonalShopStock>();
                 if (stock == null) return;
                 int buyer = RunEconomy.Owner(__instance);
-                // Owner index becomes a bit position; owner 0 is bit 1, owner 1 is bit 2.
+                // Owner index becomes a bit position; owner 0 is bit 0 (value 1), owner 1 is bit 1 (value 2).
                 stock.SoldMask |= 1 << buyer;
                 var prefabObject = BraveResources.Load("Global Prefabs/Sign_SoldOut", ".prefab");
                 if (!(UnityEngine.Object.Instantiate(prefabObject) is GameObject copy) || copy == null) return;
