@@ -290,7 +290,7 @@ public sealed class DungeonPlugin : BaseUnityPlugin {
         LobbyRules.PersonalLoot=Config.Bind("RunRules","PersonalLoot",false,"Separate ordinary chest openings and run shop purchases.").Value;
         ip=Config.Bind("LAN","HostIP","127.0.0.1","Host's Radmin IPv4.").Value;
         bind=Config.Bind("LAN","BindIP","0.0.0.0","Host's own Radmin IPv4 or all interfaces.").Value;
-        port=Config.Bind("LAN","Port",27631,"TCP port.").Value.ToString();
+        port=Config.Bind("LAN","Port",LanTransport.DefaultPort,"TCP port.").Value.ToString();
         guestChoice=Config.Bind("LAN","GuestCharacter",0,"Guest run character: 0 Cultist, 1 Pilot, 2 Marine, 3 Convict, 4 Hunter.").Value;
         // A stored value out of range falls back to hero 0.
         if(!CharacterCatalog.ValidGuest(guestChoice))guestChoice=0;
