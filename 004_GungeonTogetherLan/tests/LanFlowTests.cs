@@ -45,14 +45,22 @@ namespace GungeonTogether.Lan.Tests
         }
         static void Click(string label) { EngineLoop.Click(label); Frames(2); }
         static void Check(bool ok, string what) { if (!ok) throw new Xunit.Sdk.XunitException(what); }
-        string[] GuestScreen() { Frames(10); return guest.Screen(Tick); }
+        /// <summary>The guest's screen, read again until it shows what a check looks for or ten seconds go by: the guest runs its own frames and may be some behind.</summary>
+        string[] GuestScreen(Func<string[], bool> shows)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(10);
+            string[] screen;
+            do { Frames(10); screen = guest.Screen(Tick); } while (!shows(screen) && DateTime.UtcNow < until);
+            return screen;
+        }
         AIActor BossOnBothScreens(PlayerController one)
         {
             AIActor boss = AIActor.Spawn(EnemyDatabase.GetOrLoadByGuid(EnemyDatabase.BossGuid), one.CurrentRoom.area.Center + new Vector2(4, 0), one.CurrentRoom, true, AIActor.AwakenAnimationType.Default, false);
             boss.behaviorSpeculator.enabled = false;
             GameUIRoot.Instance.bossController.RegisterBossHealthHaver(boss.healthHaver, "Test Boss");
             Frames(20);
-            Check(GuestScreen().Any(l => l.Contains("Boss Test Boss")), "boss bar on the guest");
+            Func<string[], bool> bossBar = s => s.Any(l => l.Contains("Boss Test Boss"));
+            Check(bossBar(GuestScreen(bossBar)), "boss bar on the guest");
             return boss;
         }
 
@@ -124,7 +132,8 @@ namespace GungeonTogether.Lan.Tests
             // The guest sees the host's rules, read-only.
             Check(Session.Rules.Flags == 7, "host session rules");
             guest.Send("click RULES");
-            Check(GuestScreen().Count(l => l.Contains("Button [ON] (disabled)")) == 3, "guest sees three rules on, read-only");
+            Func<string[], bool> rules = s => s.Count(l => l.Contains("Button [ON] (disabled)")) == 3;
+            Check(rules(GuestScreen(rules)), "guest sees three rules on, read-only");
             guest.Send("click BACK", "key Escape");
             Passed.Add("rules");
 
@@ -165,7 +174,8 @@ namespace GungeonTogether.Lan.Tests
             Passed.Add("sprites");
 
             // HUD mirror: the guest's HUD shows player two's gun and item.
-            Check(GuestScreen().Any(l => l.Contains("HUD P1") && l.Contains(two.CurrentGun.gunName)), "guest HUD shows player two's gun");
+            Func<string[], bool> hud = s => s.Any(l => l.Contains("HUD P1") && l.Contains(two.CurrentGun.gunName));
+            Check(hud(GuestScreen(hud)), "guest HUD shows player two's gun");
             Passed.Add("hud");
 
             // Labels and boss bars reach the guest through the scene effects.
@@ -252,7 +262,8 @@ namespace GungeonTogether.Lan.Tests
             hostWallet.KeyBullets = guestKeys + 4;
             Check(guestWallet.KeyBullets == guestKeys, "keys are separate");
             UnityEngine.Object.Destroy(enemy.gameObject);
-            Check(GuestScreen().Any(l => l.Contains("HUD P1") && l.Contains("$" + (guestMoney + 9) + " ")), "guest HUD shows its own money");
+            Func<string[], bool> money = s => s.Any(l => l.Contains("HUD P1") && l.Contains("$" + (guestMoney + 9) + " "));
+            Check(money(GuestScreen(money)), "guest HUD shows its own money");
             Passed.Add("economy");
 
             // Personal loot: each plain chest gets a copy; each copy is only its owner's to open.
@@ -267,7 +278,8 @@ namespace GungeonTogether.Lan.Tests
 
             // The inventory book on the guest (key I) lists player two's equipment as the host holds it.
             guest.Send("key I");
-            Check(GuestScreen().Any(l => l.Contains("PLAYER TWO")) && GuestScreen().Any(l => l.Contains(two.CurrentGun.gunName)), "guest's book shows player two's gun");
+            Func<string[], bool> book = s => s.Any(l => l.Contains("PLAYER TWO")) && s.Any(l => l.Contains(two.CurrentGun.gunName));
+            Check(book(GuestScreen(book)), "guest's book shows player two's gun");
             guest.Send("key Escape");
             Passed.Add("book");
 
@@ -288,8 +300,9 @@ namespace GungeonTogether.Lan.Tests
             one.transform.position = keeper.transform.position + new Vector3(0.5f, 0f, 0f); one.ForceChangeRoom(keeper.GetComponentInParent<BaseShopController>().room);
             Frames(2);
             EngineLoop.PressKeys(KeyCode.E); Frames(20);
-            string[] talk = GuestScreen();
-            Check(talk.Any(l => l.Contains("TextBox: Welcome! Take a look around.")) && talk.Any(l => l.Contains("Responses: [Browse] | Leave")), "dialogue on the guest:\n" + string.Join("\n", talk));
+            Func<string[], bool> dialogue = s => s.Any(l => l.Contains("TextBox: Welcome! Take a look around.")) && s.Any(l => l.Contains("Responses: [Browse] | Leave"));
+            string[] talk = GuestScreen(dialogue);
+            Check(dialogue(talk), "dialogue on the guest:\n" + string.Join("\n", talk));
             Passed.Add("dialogue");
 
             // Background: focus loss during a live run keeps the game running.
@@ -306,8 +319,9 @@ namespace GungeonTogether.Lan.Tests
             Until(() => Gui("The host run is paused") && Gui("Window 27631"), "host menu reopens with the reason");
             Click("DISCONNECT / FOYER");
             Until(() => Session == null && Game.IsFoyer && !Game.IsLoadingLevel, "host back in the foyer", 30);
-            string[] foyer = GuestScreen();
-            Check(foyer.Any(l => l.Contains("HUD P1") && l.Contains("no gun")), "guest back in its foyer");
+            Func<string[], bool> guestFoyer = s => s.Any(l => l.Contains("HUD P1") && l.Contains("no gun"));
+            string[] foyer = GuestScreen(guestFoyer);
+            Check(guestFoyer(foyer), "guest back in its foyer");
             Passed.Add("disconnect");
             Check(!foyer.Any(l => l.Contains("Label: Boss")) && !Gui("Label: Boss"), "no boss bar left in either foyer:\n" + string.Join("\n", foyer));
             Passed.Add("boss-bar");
