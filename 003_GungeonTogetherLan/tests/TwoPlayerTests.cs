@@ -350,6 +350,9 @@ namespace GungeonTogether.Lan.Tests
                 host.Expect("GT_GUEST_CHARACTER PlayerConvict");
                 host.Send("click START RUN");
                 guest.Expect("GT_DUNGEON_CLIENT_READY epoch=1");
+                // The Molotov is thrown from where the guest sees player two: its HUD, which comes with the host's snapshots, shows first.
+                guest.Send("gui");
+                guest.Expect(@"Label: HUD P1 .* Molotov ready");
                 Assert.DoesNotContain(guest.Objects(), o => o.Name.StartsWith("Goop_"));
                 guest.Send("key Q", "wait 0.1", "key Q", "wait 0.1", "key Q");
                 guest.Expect(@"Label: HUD P1 .* Molotov \d+%");   // the item's cooldown, from the host
